@@ -1,0 +1,18 @@
+using System;
+
+namespace WinFwView
+{
+public class Ban
+{
+    public string Ip; public DateTime Banned;
+    /// <summary>When this ban ends (null = forever).</summary>
+    public DateTime? Expires;
+    /// <summary>Why it was banned.</summary>
+    public string Reason;
+    public bool Auto;
+    public int Attempts;
+    public DateTime? LastAttempt;
+    public int Offense = 1;
+    public bool Expired => Expires.HasValue && DateTime.UtcNow > UtcTime.ToUtc(Expires.Value);
+}
+}
