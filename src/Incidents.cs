@@ -18,9 +18,7 @@ namespace WinFwView {
 
     internal const string Me = "Quametix";
 
-    public static readonly string Folder = Path.Combine(
-      Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-      @"Quametix\incidents");
+    public static readonly string Folder = Path.Combine(EngineSettings.AppDir, "incidents");
 
     static string FileOf(string id) { return Path.Combine(Folder, id + ".json"); }
 
@@ -112,7 +110,7 @@ namespace WinFwView {
       }
       // Bare ticks are a local wall-clock time.
       return long.TryParse(raw, out var t) && t > 0 && t < DateTime.MaxValue.Ticks
-        ? UtcTime.WallToUtc(new DateTime(t)) : DateTime.MinValue;
+        ? UtcTime.WallToUtc(new DateTime(t), false) : DateTime.MinValue;
     }
 
     /// <summary>Round-trip stamp: 'u' followed by the UTC ticks.</summary>
@@ -401,6 +399,21 @@ namespace WinFwView {
         var ch = Changed;
         if (ch != null) { try { ch(i); } catch { } }
         return true;
+      }
+    }
+
+    internal const string ReopenedText = "Reopened";
+
+    /// <summary>Opens a closed incident again; the reason stays in the chain.</summary>
+    public static void Reopen(Incident i, string who) {
+      lock (_lock) {
+        i = Get(i.Id) ?? i;                       // entries written meanwhile stay
+        Add(i, who, ReopenedText + (i.AutoClosed ? " (was closed automatically: " + i.AutoCloseReason + ")" : ""));
+        i.Status = "open";
+        i.Closed = DateTime.MinValue;
+        Save(i);
+        var ch = Changed;
+        if (ch != null) { try { ch(i); } catch { } }
       }
     }
 

@@ -91,7 +91,7 @@ namespace WinFwView {
             if (port <= 0)
                 return "";
             var sb = new System.Text.StringBuilder();
-            var rules = (_allRules ?? new List<FwRule>()).Where(x => x.Direction == "In" && x.Enabled == "True" && ((x.Protocol == proto || x.Protocol == "Any") && PortListMatches(x.LocalPort, port) || x.Protocol == "Any" && x.LocalPort == "Any")).Take(15).ToList();
+            var rules = (_allRules ?? new List<FwRule>()).Where(x => x.Dir == "In" && x.Enabled == "Yes" && ((x.Protocol == proto || x.Protocol == "Any") && PortListMatches(x.LocalPort, port) || x.Protocol == "Any" && x.LocalPort == "Any")).Take(15).ToList();
             sb.AppendLine("Enabled inbound rules matching " + proto + " " + port + ": " + (rules.Count == 0 ? "none (blocked by the default unless the program has its own rule)" : ""));
             foreach (var x in rules)
                 sb.AppendLine("  " + x.Action + "  " + x.Name + "  (profiles " + x.Profiles + ", remote " + x.RemoteIp + (string.IsNullOrEmpty(x.Program) || x.Program == "Any" ? "" : ", program " + x.Program) + ")");
@@ -167,7 +167,7 @@ namespace WinFwView {
             go.Click += (s, e) => {
                 msg.ForeColor = Color.Firebrick; msg.Text = "";
                 if (!ok.Checked) { msg.Text = "Tick the box if you want to receive the newsletter."; return; }
-                if (Privacy.EmailAllowed(mail.Text)) {
+                if (!Privacy.EmailAllowed(mail.Text)) {
                     msg.ForeColor = Color.Firebrick; msg.Text = "Please give a reachable work or personal e-mail address.";
                     return;
                 }

@@ -13,7 +13,7 @@ public partial class MainForm : Form
 	{
 		Cursor = Cursors.WaitCursor;
 		Dictionary<string, object> info;
-		try { info = License.PlanRequest("info", null); }
+		try { info = License.PlanRequest("info", null, null, 0); }
 		catch (Exception ex)
 		{ MessageBox.Show(owner, "The Quametix license server cannot be reached: " + ex.Message, "Change plan", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
 		finally { Cursor = Cursors.Default; }
@@ -72,9 +72,7 @@ public partial class MainForm : Form
 
 			Func<string, Dictionary<string, object>> run = cmd =>
 			{
-				var b = new Dictionary<string, string> { { "current", cur + "|" + curBill }, { "plan", planId() }, { "billing", billings[cbBill.SelectedIndex] }, { "qty", ((int)qty.Value).ToString() } };
-				if (preselect != null) b["preselect"] = preselect;
-				return License.PlanRequest(cmd, b);
+				return License.PlanRequest(cmd, planId(), billings[cbBill.SelectedIndex], (int)qty.Value);
 			};
 			btnShow.Click += (s, e) =>
 			{
@@ -84,7 +82,7 @@ public partial class MainForm : Form
 					var r = WithServerTrust(f, () => run("preview"), out var cancelled);
 					if (r == null && cancelled) return;
 					if (r == null)
-					{ MessageBox.Show(f, "The Quametix license server cannot be reached: " + License.Last.Error, "Change plan", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
+					{ MessageBox.Show(f, "The Quametix license server cannot be reached.", "Change plan", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
 					if (S(r, "error").Length > 0) { MessageBox.Show(f, S(r, "error"), "Change plan", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
 					result.Text = S(r, "text").Replace("\n", Environment.NewLine);   //the server's breakdown, exact to the cent
 					btnOk.Text = S(r, "action") == "upgrade" ? "Upgrade now" : "Change plan";
@@ -112,6 +110,7 @@ public partial class MainForm : Form
 				}
 				finally { Cursor = Cursors.Default; }
 			};
+			_changePlan = f;
 			f.ShowDialog(owner);
 		}
 	}
@@ -144,10 +143,10 @@ public partial class MainForm : Form
 		context = (context ?? "").TrimEnd() + "\n\nTHIS COMPUTER (" + Environment.MachineName + "):\n" + SystemProfile.Text.Replace("\r", "") + "\nQuametix runs " + (_elevated ? "as administrator" : "WITHOUT administrator rights") + ".";
 		LearnNames();
 		context = Privacy.Hide(context);
-		var chat = new AiChatForm(question, context, useClaude: claude != null, useRelay: relay,
+		var chat = new AiChatForm(question, context, local: claude != null, relay: relay,
 			relayName: AiRelayClient.ServiceName,
-			mcp: mcp => McpUrlFor(mcp),
-			build: (q, ctx, tools) => "You are helping the administrator of the Windows computer " + Environment.MachineName +
+			mcpUrl: mcp => McpUrlFor(mcp),
+			prompt: (q, ctx, tools) => "You are helping the administrator of the Windows computer " + Environment.MachineName +
 				", protected by Quametix (Windows AI Security Manager: firewall log, rules, bans, failed-login and port-scan protection). " +
 				"Answer in plain language for a busy administrator first, then give the technical detail. Be concrete about what to do. " +
 				"If you are not sure, say so. Format the answer in Markdown (short headings, bullet lists, tables where useful, commands in code blocks) - it is shown rendered." +
@@ -259,17 +258,17 @@ public partial class MainForm : Form
 			Action refresh = () =>
 			{
 				License.Invalidate();
-				var i = License.Active ? License.Load() : null;
+				var i = License.Active ? License.Last : null;
 				bool paid = i != null && !i.Trial;
 				bool missing = License.Active && (License.Key.Length == 0 || (i != null && i.Trial && License.StateText.Contains("not reached")));
-				state.Text = (licenseNotice ? NoticeText : License.StateText) + (License.Active && i != null && i.PerWorkstation ? "\nLicensed per user account: this user only - every user on this computer needs their own key." : "");
+				state.Text = licenseNotice ? NoticeText : License.StateText;
 				state.ForeColor = licenseNotice ? Color.FromArgb(140, 0, 0) : (paid || licenseNotice) ? Color.FromArgb(0, 120, 50) : License.Active ? (missing ? Color.FromArgb(190, 110, 0) : Color.FromArgb(0, 120, 50)) : Color.FromArgb(200, 0, 0);
 				details.Text = i == null ? ""
-					: paid ? "Subscription to " + (i.Holder.Length > 0 ? i.Holder : "your Quametix account") + (i.Expires > DateTime.Today ? "" : ", " + i.Days + " days overdue") + "\nNothing to type when you pay: Change plan automatically, or paste your new account key then."
-					: missing ? "" : "Valid until " + i.Expires.ToString("yyyy-MM-dd") + " for " + (i.Holder.Length > 0 ? i.Holder : "this computer");
+					: paid ? "Subscription to " + (i.Customer.Length > 0 ? i.Customer : "your Quametix account") + (!i.ValidUntil.HasValue || i.ValidUntil.Value >= DateTime.Today ? "" : ", " + (int)(DateTime.Today - i.ValidUntil.Value).TotalDays + " days overdue") + "\nNothing to type when you pay: Change plan automatically, or paste your new account key then."
+					: missing ? "" : (i.ValidUntil.HasValue ? "Valid until " + i.ValidUntil.Value.ToString("yyyy-MM-dd") : "Valid") + " for " + (i.Customer.Length > 0 ? i.Customer : "this computer");
 				licenseNotice = false;
-				btn.Text = i != null && i.Offline && License.Key == null ? "Activate" : "Check license";
-				trial.Visible = !License.HasRun(License.TrialMarker);   //one trial per computer and internet address - gone once it was claimed
+				btn.Text = "Check license";
+				trial.Visible = License.Key.Length == 0;   //one trial per computer and internet address - gone once it was claimed
 				buy.Text = paid ? "Change plan..." : "Buy / Upgrade...";
 				manage.Visible = paid && License.ManageUrl.Length > 0;
 			};
@@ -321,7 +320,7 @@ public partial class MainForm : Form
 								if (MessageBox.Show(f, q["message"].ToString(), "Quametix", MessageBoxButtons.OKCancel, MessageBoxIcon.Information) != DialogResult.OK)
 								{ done = true; return; }
 							}
-							var hst = License.Archived(License.HostedMarker);
+							var hst = (Dictionary<string, object>)null;   //no hosted account is kept on this computer
 							var hw = hst != null && hst.Count > 0 ? (Dictionary<string, object>)hst["work"] : null;
 							var extendingHosted = toShow == "wsecurity";   //the Quametix suite is hosted on the server: buy = payment link
 							if (!extendingHosted)
@@ -345,8 +344,8 @@ public partial class MainForm : Form
 									{
 										Cursor = Cursors.Default;
 										if (wl != null && Convert.ToInt32(wl["ok"]) == 1)
-										{ try { User.SetKey(AiRelayClient.Key); Help.License = "Work security account set up.\nThis computer joins after the WORK SECURITY payment - Quametix keeps working until then, same protection, no trial in between. Every computer of the account needs the account's key and this email; the account email gets login codes and the payment notices.\nYour subscription covers it as soon as the payment is through; with a trial, this set-up is all - add the card once the trial runs out."; } catch { } System.Diagnostics.Process.Start((string)wl["payUrl"]); done = true; ok = true; return; }
-										if (wl != null && wl.ContainsKey("error")) { MessageBox.Show(f, Localize(wl["error"].ToString()), "Suite extension", MessageBoxButtons.OK, MessageBoxIcon.Warning); done = true; return; }
+										{ try { License.SetKey(AiRelayClient.Key); NoticeText = "Work security account set up.\nThis computer joins after the WORK SECURITY payment - Quametix keeps working until then, same protection, no trial in between. Every computer of the account needs the account's key and this email; the account email gets login codes and the payment notices.\nYour subscription covers it as soon as the payment is through; with a trial, this set-up is all - add the card once the trial runs out."; } catch { } System.Diagnostics.Process.Start((string)wl["payUrl"]); done = true; ok = true; return; }
+										if (wl != null && wl.ContainsKey("error")) { MessageBox.Show(f, wl["error"].ToString(), "Suite extension", MessageBoxButtons.OK, MessageBoxIcon.Warning); done = true; return; }
 										normalBuy(); done = true; offline = true;
 									})));
 								done = true; return;
@@ -372,16 +371,16 @@ public partial class MainForm : Form
 								{
 									Cursor = Cursors.Default;
 									if (link != null && Convert.ToInt32(link["ok"]) == 1)
-									{ try { User.SetKey(AiRelayClient.Key); Help.License = "Suite extension.\nAfter the payment Quametix follows the global one by itself - no key to type. The key stays valid.\n" + (hst == null ? "With a trial running, this set-up is all - add the card in Paddle once the trial runs out."
+									{ try { License.SetKey(AiRelayClient.Key); NoticeText = "Suite extension.\nAfter the payment Quametix follows the global one by itself - no key to type. The key stays valid.\n" + (hst == null ? "With a trial running, this set-up is all - add the card in Paddle once the trial runs out."
 									: "Active from now on - " + (hw == null ? "" : "in addition to " + hw["cases"] + ". " ) + "The full switch-over (all connected computers belong to this key) is free: Quametix server > your email > Login codes, or go online in Paddle > Account with that email and choose Quametix."); } catch { } System.Diagnostics.Process.Start((string)link["payUrl"]); done = true; ok = true; return; }
-									if (link != null && link.ContainsKey("error")) { MessageBox.Show(f, Localize(link["error"].ToString()), "Suite extension", MessageBoxButtons.OK, MessageBoxIcon.Warning); done = true; return; }
+									if (link != null && link.ContainsKey("error")) { MessageBox.Show(f, link["error"].ToString(), "Suite extension", MessageBoxButtons.OK, MessageBoxIcon.Warning); done = true; return; }
 									normalBuy(); done = true; offline = true;
 								})));
 						})));
 					while (!done) { Application.DoEvents(); System.Threading.Thread.Sleep(30); }
 					// only a subscription without a running checkout produces a NEW key: adopt it HERE, so the danger text below names the real key (never what typing the machine key at Paddle produced)
 					if (ok && q["hosted"] != null)
-						try { var st3 = AiRelayClient.Request("status"); if (st3["key"] != null) { User.SetKey(st3["key"].ToString()); License.Invalidate(); Inform("Your new Quametix subscription is activated on this computer - nothing to type. Work security: assign this computer to your organization (Help), or connect it from the Quametix server > Hosted security."); } } catch { }
+						try { var st3 = AiRelayClient.Request("status"); if (st3["key"] != null) { License.SetKey(st3["key"].ToString()); License.Invalidate(); Inform("Your new Quametix subscription is activated on this computer - nothing to type. Work security: assign this computer to your organization (Help), or connect it from the Quametix server > Hosted security."); } } catch { }
 				}))();
 				done = true; return;
 			};
@@ -390,33 +389,26 @@ public partial class MainForm : Form
 				// a license question never defaults to yes: an accidental Enter must not replace the key
 				if (MessageBox.Show(f, "Replace the Quametix license?\n\nOnly do this to enter ANOTHER Quametix account's key - this computer leaves the account you entered last (and its trial on the server is used up), wherever you got the key.\nTo pay for this computer, cancel and use Buy / Upgrade...", "Quametix", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.OK) { key.Focus(); return; }
 				var oldKey = License.Key;            //to tell the server apart
-				bool wasHosted = License.HostedKey != null;
-				bool untrusted = false;
-				var res = License.CheckNow(key.Text, out untrusted);
-				if (untrusted)                //first contact with our own server: ask, trust, and check again with the key just entered
-					if (!CheckServerTrusted(f, msg)) return;
-					else if (!string.IsNullOrEmpty(key.Text))
-					{
-						License.Key = key.Text.Trim();
-						res = License.CheckNow(key.Text, out untrusted);
-					}
-					else
-					{
-						License.Key = key.Text.Trim();
-						res = License.Check(false);
-					}
+				bool wasHosted = false;             //no hosted account is kept on this computer
+				bool cancelled;
+				string res = null;
+				License.SetKey(key.Text);
+				var checkedInfo = WithServerTrust(f, () => License.Check(out res), out cancelled);   //first contact with our own server: ask, trust, and check again with the key just entered
+				if (cancelled) { msg.Text = "The Quametix server's certificate was not trusted - nothing was checked."; msg.ForeColor = Color.FromArgb(190, 110, 0); return; }
+				if (checkedInfo != null && checkedInfo.Valid) res = License.StateText;
 				msg.Text = res;
+				refresh();
 				// this correction happens WITHOUT a new install: the local registration says what is sold
 				if ((res == "Not licensed" || res == "Invalid license key format") && res != null)
 				{
-					bool hosted = License.Key != null && License.Key.Length == 0;
+					bool hosted = false;
 					bool online = false;
 					if (!hosted && oldKey.Length > 0)
 						// the host's own server (Quametix server, URL on every installation) reports THIS key's state - on any error the key is simply wrong, as before
-						try { var st3 = AiRelayClient.RequestAt(License.Configured ? License.Host : "quametix.io", "status", new Dictionary<string, string> { { "key", key.Text.Trim() } });
+						try { var st3 = AiRelayClient.RequestAt(AiRelayClient.Host.Length > 0 ? AiRelayClient.Host : "quametix.io", "status", new Dictionary<string, string> { { "key", key.Text.Trim() } });
 							if (Convert.ToInt32(st3["ok"]) == 1 && st3["key"] != null) { hosted = true; online = true; }
 							else if (Convert.ToInt32(st3["ok"]) == 1 && st3["plan"] != null && st3["plan"].ToString()[0] >= '0' && st3["plan"].ToString()[0] <= '9')
-							{ hosted = true; msg.Text = "\nServer answer: " + License.Localize(st3["plan"].ToString()); msg.ForeColor = Color.FromArgb(190, 110, 0); return; } }
+							{ hosted = true; msg.Text = "\nServer answer: " + st3["plan"].ToString(); msg.ForeColor = Color.FromArgb(190, 110, 0); return; } }
 						catch { }
 					else if (oldKey.Length > 0)
 						try
@@ -425,16 +417,16 @@ public partial class MainForm : Form
 							if (Convert.ToInt32(st3["ok"]) == 1 && st3["key"] != null) { hosted = true; online = true; }
 						}
 						catch { }
-					var l = CorrectLearned(License.Key);
+					var l = License.Last;
 					if (hosted || l != null)
 					{
-						if (key.Text.Trim().Length > 0) User.SetKey(key.Text.Trim());   //the server accepted this key: store it, no reinstall needed
-						bool isWork = l != null && l["plan"].ToString().Contains("WORK SECURITY");
+						if (key.Text.Trim().Length > 0) License.SetKey(key.Text.Trim());   //the server accepted this key: store it, no reinstall needed
+						bool isWork = l != null && l.Plan.Contains("WORK SECURITY");
 						string pay = isWork ? "WORK SECURITY subscription (assigned to an organization: signed in as its owner)" : "Quametix subscription (normal buy or upgrade page)";
-						string more = License.HostedKey != null
+						string more = hosted
 							? "\n\nIf the payment went through on the hosted Quametix account, switch once and no key is needed any more: Quametix server (quametix.io/account) > your email > Login codes (one-time codes by email - the video shows how)."
 							: (wasHosted ? "\nThis computer was on the hosted Quametix account - use the codes from your email > Login codes again." : "");
-						msg.Text = "The server accepted this key but says: " + (license2q != null && license2q.Length > 0 ? license2q : "not active at the moment") + "\n\nDoes this computer count as one computer of the plan you paid for, or do you want to pay now? " + pay + "." + more + "\nDownload the current Quametix.exe below if you want this Quametix to carry your plan (and switch to the hosted account) after the next check.";
+						msg.Text = "The server accepted this key but says: " + (l != null && l.Message.Length > 0 ? l.Message : "not active at the moment") + "\n\nDoes this computer count as one computer of the plan you paid for, or do you want to pay now? " + pay + "." + more + "\nDownload the current Quametix.exe below if you want this Quametix to carry your plan (and switch to the hosted account) after the next check.";
 						msg.ForeColor = Color.FromArgb(190, 110, 0);
 					}
 					if (!online && !hosted) DangerText(key.Text);
@@ -443,11 +435,12 @@ public partial class MainForm : Form
 			trial.Click += (s, e) =>
 			{
 				key.Text = "";
-				if (License.Key == "") { Help.License = "No trial was started because this Quametix already has a license. Enter the key in the License dialog, or buy."; Inform(NoticeText); refresh(); return; }
-				bool untrusted = false;
-				var res = License.StartTrial(out untrusted);
-				if (untrusted && CheckServerTrusted(f, msg))          //first contact with our own server: ask, trust, and try again
-					res = License.StartTrial(out untrusted);
+				if (License.Key.Length > 0) { NoticeText = "No trial was started because this Quametix already has a license. Enter the key in the License dialog, or buy."; Inform(NoticeText); refresh(); return; }
+				bool cancelled;
+				string res = null;
+				var started = WithServerTrust(f, () => License.StartTrial(out res), out cancelled);          //first contact with our own server: ask, trust, and try again
+				if (cancelled) return;
+				if (started != null && started.Valid) res = "";
 				msg.Text = res == "" ? "Trial started. Using the software is the main way: test mode is enough to get to know it, banning works once a paid license is installed." : res == "Not licensed" ? ShortDanger : res;
 				msg.ForeColor = res == "" ? Color.FromArgb(0, 120, 50) : License.Active ? Color.Black : Color.FromArgb(190, 110, 0);
 				if (res == "" && Telemetry.Enabled)
@@ -457,7 +450,7 @@ public partial class MainForm : Form
 					}
 					catch { }
 				refresh();
-				trial.Visible = !License.HasRun(License.TrialMarker);     //gone once claimed
+				trial.Visible = License.Key.Length == 0;     //gone once claimed
 			};
 			var stats = new CheckBox { Left = 12, Top = 398, Width = 500, Text = "Share anonymous attack statistics (counts only - no addresses, names or log lines)",
 				Checked = Telemetry.Enabled };
@@ -488,7 +481,7 @@ public partial class MainForm : Form
 			f.Controls.Add(use);
 			use.CheckedChanged += (s, e) =>
 			{
-				if (licensed) EngineSettings.SetInt("AiRelayOff", use.Checked ? 0 : 1);
+				if (licensed) EngineSettings.Set("AiRelayOff", use.Checked ? 0 : 1);
 				Telemetry.Purge();
 			};
 			var buyService = new LinkLabel { Left = 12, Top = 134, AutoSize = true, Text = "License..." };
@@ -502,7 +495,7 @@ public partial class MainForm : Form
 			f.Controls.Add(hide);
 			f.Controls.Add(new Label { Left = 30, Top = 222, Width = 558, Height = 30, ForeColor = Color.DimGray,
 				Text = "They are replaced by USER-1, USER-2 ... before sending; the answer shows the real names on this computer only. IP addresses stay visible." });
-			hide.CheckedChanged += (s, e) => { Privacy.Enabled = hide.Checked; if (hide.Checked) PreloadUserNames(); };
+			hide.CheckedChanged += (s, e) => { Privacy.Enabled = hide.Checked; if (hide.Checked) LearnNames(); };
 			var close = new Button { Text = "Close", Left = 503, Top = 254, Width = 85, Height = 28, DialogResult = DialogResult.OK };
 			f.Controls.Add(close);
 			f.AcceptButton = close;

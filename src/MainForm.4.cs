@@ -222,7 +222,7 @@ namespace WinFwView
         private string McpConnections(bool listening)
         {
             List<Conn> conns;
-            try { conns = Connections.List(); } catch (Exception ex) { return "error: " + ex.Message; }
+            try { conns = Connections.List(); } catch (Exception ex) { return "error: the connection table cannot be read (" + ex.GetType().Name + ": " + ex.Message + ")"; }
             var sb = new StringBuilder();
             int n = 0;
             foreach (Conn c in conns)
@@ -325,7 +325,7 @@ namespace WinFwView
                 lic.Controls.Add(new Label { Left = 10, Top = 5, Width = 334, Height = 34, Font = new Font("Segoe UI Semibold", 9.5f),
                     Text = l1, TextAlign = ContentAlignment.MiddleLeft, ForeColor = !licensed ? Color.FromArgb(200, 0, 0) : lic_warn ? Color.FromArgb(160, 90, 0) : Color.FromArgb(0, 110, 50), BackColor = Color.Transparent });
                 var lbtn = new Button { Text = "License...", Left = 352, Top = 8, Width = 90, Height = 28, BackColor = SystemColors.Control, UseVisualStyleBackColor = true };
-                lbtn.Click += (s, e) => { dlg.Close(); ShowLicense(); };
+                lbtn.Click += (s, e) => { dlg.Close(); ShowLicenseDialog(); };
                 lic.Controls.Add(lbtn);
                 dlg.Controls.Add(lic);
                 dlg.Controls.Add(new Label { Left = 24, Top = 278, AutoSize = true, Text = Copyright(), ForeColor = Color.DimGray, Font = new Font("Segoe UI", 9f) });

@@ -45,7 +45,6 @@ public partial class MainForm : Form {
             // The database is a shared connection; close the slower lookups on the
             // way out so their connection returns to the pool
             try { EventStore.CloseThread(); } catch { }
-            try { Whois.CloseThread(); } catch { }
             if (IsDisposed) return;
             try { if (IsHandleCreated) BeginInvoke(new MethodInvoker(delegate () { ApplyOverview(d); _ovBusy = false; if (_ovAgain) { _ovAgain = false; RefreshOverview(); } })); } catch { _ovBusy = false; }
         }) { IsBackground = true, Name = "Quametix overview" }.Start();
@@ -65,7 +64,7 @@ public partial class MainForm : Form {
             d.SvcRunning = st == ServiceControllerStatus.Running;
         } catch { }
         d.ActiveBans = bans.Count;
-        var bannedToday = bans.Where(delegate (Ban b) { return b.BannedAt >= todayUtc; }).Select(b => b.Ip).ToList();
+        var bannedToday = bans.Where(delegate (Ban b) { return UtcTime.ToUtc(b.Banned) >= todayUtc; }).Select(b => b.Ip).ToList();
         d.BannedToday = bannedToday.Count;
 
         // Live memory first, so the card is never empty and a lost or locked

@@ -12,6 +12,10 @@ namespace WinFwView
     {
         private sealed partial class OldVersionsOk
         {
+            public Form f;
+            public ListView lv;
+            public MainForm owner;
+
             public void OnOkClick(object s, EventArgs e)
             {
                 List<OldVerRow> picked = lv.Items.Cast<ListViewItem>()
@@ -21,13 +25,13 @@ namespace WinFwView
 
                 if (picked.Count == 0)
                 {
-                    cjl.f.Close();
+                    f.Close();
                     return;
                 }
 
-                cjl.f.DialogResult = DialogResult.OK;
-                cjl.f.Close();
-                cjm.CleanOldVersions(picked);
+                f.DialogResult = DialogResult.OK;
+                f.Close();
+                owner.CleanOldVersions(picked);
             }
         }
 
@@ -138,9 +142,9 @@ namespace WinFwView
 
             public void Apply()
             {
-                bool unchanged = sig == owner._rulesSig && owner._allRules.Count > 0;
+                bool unchanged = sig == owner._fillSig && owner._allRules.Count > 0;
                 owner._allRules = all;
-                owner._rulesSig = sig;
+                owner._fillSig = sig;
                 owner._rulesFetching = false;
                 owner.Busy(false);
                 owner._stState.Text = "running";

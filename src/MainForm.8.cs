@@ -9,8 +9,8 @@ namespace WinFwView {
             _chkManual = !startup;
             if (_chkBusy) return;
             _chkBusy = true;
-            Busy(true, "Checking online", "Fetching the latest firewall data and analyzing it...");
-            if (!startup) StatusLine.Show("Checking online...", DisplayCategory.Normal);
+            Busy(true);
+            if (!startup) _stState.Text = "Checking online...";
             new System.Threading.Thread(delegate() {
                 List<Finding> f = null; string errMsg = null;
                 try { f = BuildFindings(); } catch (Exception ex) { errMsg = ex.Message; }

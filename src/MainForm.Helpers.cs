@@ -24,7 +24,7 @@ namespace WinFwView
         }
 
         // Context menu of one network adapter in the tree.
-        private sealed class AdapterMenu
+        private sealed class AdapterMenuActions
         {
             public ContextMenuStrip m;
             public string[] ips;
@@ -143,7 +143,7 @@ namespace WinFwView
         }
 
         // What the outbound prompt is about and what the user chose.
-        private sealed class OutboundPrompt
+        private sealed class OutboundPromptState
         {
             public string path;
             public string dst;
@@ -164,7 +164,7 @@ namespace WinFwView
         private sealed class OutboundPromptForm
         {
             public Form f;
-            public OutboundPrompt prompt;
+            public OutboundPromptState prompt;
             public bool kernel;
             public string host;
             public string certIssuer;

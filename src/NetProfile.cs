@@ -478,7 +478,7 @@ namespace WinFwView {
     private static List<uint[]> Routes() {
       List<uint[]> routes = new List<uint[]>();
       int size = 0;
-      GetIpForwardTable(IntPtr.Zero, ref size, false);
+      try { GetIpForwardTable(IntPtr.Zero, ref size, false); } catch { return routes; }   // no iphlpapi.dll (Mono): the adapters alone
       if (size <= 0) return routes;
       IntPtr buf = Marshal.AllocHGlobal(size);
       try {

@@ -24,14 +24,28 @@ namespace WinFwView {
         static readonly Dictionary<string, DateTime> _last = new Dictionary<string, DateTime>();
         static readonly Dictionary<string, Item> _held = new Dictionary<string, Item>();
         static readonly Dictionary<string, int> _heldN = new Dictionary<string, int>();
+        static NotifierForm _form;
+        const int DefaultGap = 6;
+        static int _gap = DefaultGap;     // seconds between two notifications coming up
+        static bool _quiet = true;        // false: the settings and the throttle hold nothing back (the test)
 
         public static Func<string, bool> Allowed;
 
         public static bool Attached { get { return _tray != null && _ui != null; } }
 
+        // The window that shows the notifications at the bottom right of the screen.
+        public static NotifierForm Current { get { return _tray != null ? _form : null; } }
+
+        // The next notifications come up this many seconds apart - until the queue is empty.
+        public static void SetToastMinGap(int seconds) { _gap = Math.Max(0, seconds); }
+
+        // Off: kinds switched off, quiet hours and the throttle hold nothing back - until the queue is empty.
+        public static void SetQuiet(bool on) { _quiet = on; }
+
         public static void Attach(NotifyIcon tray, Control ui) {
             _tray = tray;
             _ui = ui;
+            if (_form == null) _form = new NotifierForm();
             tray.BalloonTipClicked += delegate {
                 var a = _click;
                 _click = null;
@@ -40,7 +54,10 @@ namespace WinFwView {
             };
             tray.BalloonTipClosed += delegate { _showing = false; };
             _timer = new Timer { Interval = 1000 };
-            _timer.Tick += delegate { Tick(); };
+            _timer.Tick += delegate {
+                Tick();
+                if (_queue.Count == 0) { _gap = DefaultGap; _quiet = true; }   // a test's burst is over
+            };
             _timer.Start();
         }
 
@@ -48,6 +65,7 @@ namespace WinFwView {
             if (_timer != null) { _timer.Stop(); _timer.Dispose(); _timer = null; }
             _tray = null;
             _queue.Clear(); _held.Clear(); _heldN.Clear();
+            if (_form != null) { _form.Dispose(); _form = null; }   // the notifications go with the program
         }
 
         // Urgent kinds: always shown.
@@ -82,6 +100,10 @@ namespace WinFwView {
             }
         }
 
+        public static bool Show(string kind, string title, string text, ToolTipIcon icon) {
+            return Show(kind, title, text, icon, null);
+        }
+
         public static bool Show(string kind, string title, string text, Action onClick) {
             return Show(kind, title, text, ToolTipIcon.Warning, onClick);
         }
@@ -92,13 +114,14 @@ namespace WinFwView {
             var ui = _ui;
             if (ui == null || _tray == null) return false;
             if (ui.InvokeRequired) {
-                var ok = IsAlways(kind) || Allowed == null || SafeAllowed(kind);
+                var ok = !_quiet || IsAlways(kind) || Allowed == null || SafeAllowed(kind);
                 if (ok) { try { ui.BeginInvoke((Action)(() => Show(kind, title, text, icon, onClick))); } catch { return false; } }
                 return ok;
             }
-            if (!IsAlways(kind) && Allowed != null && !SafeAllowed(kind)) return false;
+            if (_quiet && !IsAlways(kind) && Allowed != null && !SafeAllowed(kind)) return false;
             var it = new Item { Kind = kind, Title = Clip(title, 63), Text = Clip(text, 255), Icon = icon, Click = onClick };
             int th = ThrottleMin(kind);
+            if (!_quiet) { Enqueue(it); Tick(); return true; }   // the test: shown, and it does not count for the throttle
             if (th > 0 && _last.TryGetValue(kind, out var prev) && (DateTime.UtcNow - prev).TotalMinutes < th) {
                 _heldN.TryGetValue(kind, out var hn);
                 _heldN[kind] = hn + 1;
@@ -154,13 +177,15 @@ namespace WinFwView {
                 Enqueue(it);
             }
             if (_queue.Count == 0) return;
-            if (_showing && (DateTime.UtcNow - _shownAt).TotalSeconds < 6) return;
+            if (_form != null && !_form.HasRoom) return;
+            if ((_form != null || _showing) && (DateTime.UtcNow - _shownAt).TotalSeconds < _gap) return;
             var next = _queue[0];
             _queue.RemoveAt(0);
             try {
+                _shownAt = DateTime.UtcNow;
+                if (_form != null) { _form.Toast(next.Title, next.Text, next.Icon, next.Click); return; }
                 _click = next.Click;
                 _showing = true;
-                _shownAt = DateTime.UtcNow;
                 _tray.ShowBalloonTip(10000, next.Title, next.Text, next.Icon);
             } catch { _showing = false; }
         }

@@ -77,6 +77,13 @@ internal static class Privacy {
         }
     }
 
+    // A reachable e-mail address: one address and nothing else (the same pattern Hide masks).
+    public static bool EmailAllowed(string text) {
+        var t = (text ?? "").Trim();
+        var m = Email.Match(t);
+        return m.Success && m.Index == 0 && m.Length == t.Length;
+    }
+
     // Put the real names back into the AI's reply before showing it.
     public static string Reveal(string text) {
         if (string.IsNullOrEmpty(text)) return text;

@@ -81,18 +81,18 @@ namespace WinFwView
                              : code == "d" ? DateTime.UtcNow.AddDays(1) : code == "w" ? DateTime.UtcNow.AddDays(7)
                              : code == "m" ? DateTime.UtcNow.AddDays(30) : (DateTime?)null;
                     UndoStore.LogBanEdit(ip, b.Reason, BanLengthCode(b), "address changed to " + (key == "Whole PC" ? "Whole PC" : SpanText(key)));
-                    string affected;
-                    if (!_bans.Edit(ip, key, tReason.Text, exp, false, out affected) && !reset)
-                    { err.Text = "Could not make that change."; return; }
+                    string why = _bans.Edit(ip, key, tReason.Text, sel < 0 ? "keep" : code, false);
+                    if (why != null && !reset)
+                    { err.Text = why; return; }
                     if (reset)
                     {
                         if (_bans.ResetAttempts(key))
                         {
                             UndoStore.LogFact(ip, "Banned address was reset: login attempt count zeroed" + (key != ip ? " (address " + key + ")." : "."));
-                            if (LiveLog != null && LiveLog.Visible) LiveLog.AppendLines(new[] { SyslogStore.SyslogLine(DateTime.Now) +
-                                "  QUAMETIX address " + ip + (key != ip ? " (" + key + ")" : "") + " was reset." });
+                            lock (_queue) _queue.Add(new FwEvent { Time = DateTime.Now, Action = "Allowed", RawLine =
+                                "QUAMETIX address " + ip + (key != ip ? " (" + key + ")" : "") + " was reset." });
                         }
-                        else SpeechBox.Error(f, "Could not reset the attempt count.");
+                        else MessageBox.Show(f, "Could not reset the attempt count.", f.Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     }
                     f.DialogResult = DialogResult.OK;
                 };
@@ -126,19 +126,19 @@ namespace WinFwView
         private void RefreshPorts()
         {
             if (_connBusy) return; _connBusy = true; Busy(true);
-            new Thread(delegate() { var list = Connections.List(); BeginInvoke(new Action(delegate() { PortItems(list); _connSig = "x"; FillConns(); Busy(false); _connBusy = false; })); }) { IsBackground = true }.Start();
+            new Thread(delegate() { var list = ReadConns(); BeginInvoke(new Action(delegate() { PortItems(list); _connSig = "x"; FillConns(); Busy(false); _connBusy = false; })); }) { IsBackground = true }.Start();
         }
         // Column header clicks are accepted without action; right-click near the header = "Select columns"
         private void AddColumnChooser(ListView lv)
         {
             lv.ColumnClick += delegate(object s, ColumnClickEventArgs e) { };
-            lv.MouseClick += delegate(object s, MouseEventArgs e) { if (e.Button == MouseButtons.Right && e.Y <= (lv.TopItem != null ? lv.TopItem.Bounds.Top : lv.Font.Height + 8)) { lv.ContextMenuStrip = ColumnsMenu(lv, delegate(ListView l) { CfgSave(); if (NotePadForm != null && NotePadForm.Visible) NotePadForm.Populate(); }); lv.ContextMenuStrip.Show(lv.PointToScreen(e.Location)); } else if (e.Button == MouseButtons.Right) lv.ContextMenuStrip = null; };
+            lv.MouseClick += delegate(object s, MouseEventArgs e) { if (e.Button == MouseButtons.Right && e.Y <= (lv.TopItem != null ? lv.TopItem.Bounds.Top : lv.Font.Height + 8)) { lv.ContextMenuStrip = ColumnsMenu(lv, delegate(ListView l) { SaveColumns(); }); lv.ContextMenuStrip.Show(lv.PointToScreen(e.Location)); } else if (e.Button == MouseButtons.Right) lv.ContextMenuStrip = null; };
         }
         // Loads and shows the list; busy = guard against two overlapping queries
         private void RefreshConns()
         {
             if (_connBusy) return; _connBusy = true; Busy(true);
-            new Thread(delegate() { var list = Connections.List(); DnsCache.Host("");       // prime the name cache right away
+            new Thread(delegate() { var list = ReadConns(); DnsCache.Host("");       // prime the name cache right away
                 BeginInvoke(new Action(delegate() { ConnItems(list); _connSig = "x"; FillConns(); Busy(false); _connBusy = false; })); }) { IsBackground = true }.Start();
         }
         // Queues an owner (whois) lookup for a list cell; a timer fills it in later so the UI never stalls
@@ -226,8 +226,8 @@ namespace WinFwView
             var mcpRef = _mcp;
             AiRelayClient.McpHandler = delegate(string request)
             {
-                try { return mcpRef.HandleRequest(request); }
-                catch (Exception ex) { return "{\"error\":\"" + McpServer.Escape(ex.Message) + "\"}"; }
+                try { return mcpRef.HandleBody(request); }
+                catch (Exception ex) { return "{\"error\":" + new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(ex.Message) + "}"; }
             };
             _mcp.Instructions =
                 "USE THESE QUAMETIX TOOLS FOR EVERY QUESTION ABOUT THIS MACHINE'S FIREWALL, FIREWALL LOG, BLOCKED OR ALLOWED TRAFFIC, RULES, BANS, PORTS, CONNECTIONS, VPN/IPSEC OR SECURITY - " +
@@ -289,7 +289,7 @@ namespace WinFwView
             _mcp.AddTool("network_adapters", "Network adapters: name, type, network profile (Domain/Private/Public), IPv4/IPv6 addresses, gateway and DNS servers.", NoArgs(), delegate(Dictionary<string, object> a) { return McpAdapters(); });
             _mcp.AddTool("web_server", "Web servers on this machine (IIS, Caddy, nginx, Apache... - found automatically) and Quametix's web protection: which access logs it reads and whether it really understands them, the ban rule (errors per minutes, attack patterns), connection-flood limit, and the addresses that caused web errors (last request, error count, owner, country, auto-banned or not). Use for 'is my website attacked?', 'why was X banned by the web server?', 'is web protection working?'. Args: server = only this kind (e.g. IIS, Caddy), max = addresses (default 30).",
                 Args("server", "string", "max", "integer"),
-                delegate(Dictionary<string, object> a) { return OnUi(delegate { return WebLogView.McpText(ArgStr(a, "server"), ArgInt(a, "max", 30)); }); });
+                delegate(Dictionary<string, object> a) { return OnUi(delegate { return McpWeb(ArgStr(a, "server"), ArgInt(a, "max", 30)); }); });
             _mcp.AddTool("protection_settings", "Quametix's automatic protection settings and why something is or is not banned: port-scan detection, failed-login protection, web & flood protection, trap ports, ban length, the WHITELIST (never banned) and the license / plan (which modules are included). Use for 'why was this address not banned?', 'how strict is my protection?'.", NoArgs(), delegate(Dictionary<string, object> a) { return McpProtection(); });
             _mcp.AddTool("firewall_changes", "Changes to the Windows Firewall made OUTSIDE Quametix (another program, an installer, malware, a person with wf.msc / netsh / PowerShell): firewall switched off, a profile set to allow all inbound, outbound blocking switched off, rules added / changed / removed, Quametix's ban rules deleted - with which program made the change and whether Quametix undid it. Use for 'did something change my firewall?', 'who opened this port?', 'is something tampering?'. Args: hours (default 24).",
                 Args("hours", "integer"),

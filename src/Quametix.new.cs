@@ -142,9 +142,10 @@ namespace WinFwView
                 {
                     _rulesFetching = false;
                     Busy(false);
+                    if (_stState.Text == "loading rules...") _stState.Text = "running";
                     _allRules = all;
                     _loadedRules = string.IsNullOrEmpty(_rulesIfType) ? all : all.Where(r => r.AppliesTo(_rulesIfType)).ToList();
-                    if (sig != _fillSig) { _fillSig = null; FillRules(); }      // back onto the GUI thread, conditionally
+                    if (sig != _fillSig) { _fillSig = sig; FillRules(); }      // back onto the GUI thread, conditionally
                 }));
             }) { IsBackground = true }.Start();
         }
@@ -262,9 +263,10 @@ namespace WinFwView
                         if (lockBox.Checked)
                         {
                             string prof = NetProfile.ProfileOf(adapterName);
-                            string alias = new NetProfile().Alias(adapterName);
-                            if (alias != null && ProfileGuard.Apply(adapterName, alias, prof))
+                            string alias = NetProfile.AdapterId(adapterName);
+                            if (alias != null && prof.Length > 0)
                             {
+                                ProfileGuard.SetLock(alias, prof, adapterName);
                                 _stState.Text = adapterName + ": " + prof + " (locked)";
                                 ShowConfig(spec);     // refresh lock state
                             }
@@ -272,7 +274,7 @@ namespace WinFwView
                         }
                         else
                         {
-                            ProfileGuard.RemoveTask(adapterName);
+                            ProfileGuard.SetLock(aid, null, adapterName);
                             _stState.Text = adapterName + ": profile lock off";
                             ShowConfig(spec);
                         }
@@ -309,7 +311,7 @@ namespace WinFwView
                 {
                     var rb = new RadioButton { Text = label, Left = 25, Top = top, Width = 385, Tag = val, Checked = cur == val };
                     Tips.SetToolTip(rb, tip);
-                    rb.CheckedChanged += (s, e) => { if (!_configLoading && rb.Checked && NetProfile.ValidScope(typ)) ApplyIfaceSetting(typ, val); };
+                    rb.CheckedChanged += (s, e) => { if (!_configLoading && rb.Checked) SetIfaceMode(typ, val, spec); };
                     gb.Controls.Add(rb);
                 };
                 add("Filter traffic (let the firewall rules decide)", "filter", 22, "Remove Quametix's blanket interface rules - normal Windows behaviour, the individual rules + profile default apply.");

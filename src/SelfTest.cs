@@ -172,7 +172,7 @@ namespace WinFwView
                         using (var r = new EventLogReader(new EventLogQuery(entryName, PathType.LogName) { ReverseDirection = true }))
                         using (var rec = r.ReadEvent()) { return "ok"; }
                     }
-                    catch (EventLogNotFoundException) { return entryName.StartsWith("Security") || entryName == "System" || entryName == "Application" ? "FAILURE: missing" : "SKIP: not on this system (no OpenSSH / RDP log - fine)"; }
+                    catch (EventLogNotFoundException) { return entryName.StartsWith("Security") || entryName == "System" || entryName == "Application" ? must(false, "missing") : "SKIP: not on this system (no OpenSSH / RDP log - fine)"; }
                 });
             }
             once("Failed logins", "Event parsers (synthetic events)", () => { var errs = LoginGuard.SelfTest(); must(errs.Count == 0, string.Join("; ", errs.ToArray())); return "all samples ok (IPv4 + IPv6)"; });

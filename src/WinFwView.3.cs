@@ -33,7 +33,7 @@ namespace WinFwView
                 {
                     lv.BeginUpdate(); lv.Items.Clear();
                     List<string[]> rows;
-                    try { rows = _guard.VisibleRows(); }
+                    try { rows = _guard.Entries; }
                     finally { lv.EndUpdate(); }
                     string f = flt.Text.Trim().ToLower();
                     if (f.Length > 0) rows = rows.Where(r => r[2].ToLower().Contains(f) || r[1].ToLower().Contains(f)).ToList();
@@ -45,6 +45,7 @@ namespace WinFwView
                     finally { lv.EndUpdate(); }
                     cnt.Text = rows.Count + (rows.Count == 1 ? " target" : " targets")
                              + (lv.SelectedItems.Count > 0 ? "  ·  " + lv.SelectedItems.Count + " selected" : "");
+                    if (sync != null) sync();
                 };
                 flt.TextChanged += delegate { fill(); };
                 dlg.Shown += delegate { fill(); };
@@ -53,18 +54,16 @@ namespace WinFwView
                 remove.Click += delegate
                 {
                     var sel = lv.SelectedItems; if (sel.Count == 0) return;
-                    if (!Elevation.Clean(MsgIndexes(sel))) { _stState.Text = "removing needs an elevated instance, or run UAC now"; return; } foreach (ListViewItem s in sel) lv.Items.Remove(s);
+                    if (!RemoveOutboundDecisions(dlg, sel.Cast<ListViewItem>().Select(it => new[] { it.SubItems[2].Text, it.SubItems[0].Text.StartsWith("Allow (all") ? "byname" : "" }).ToList())) return; fill();
                 };
                 var change = new Button { Text = "Change...", Width = 100 };
                 Func<ListViewItem> target = delegate { return lv.SelectedItems.Count >= 1 ? lv.SelectedItems[0] : lv.FocusedItem; };
                 Action doChange = delegate
                 {
                     var it = target();
-                    if (it == null) { MessageBox.Show(dlg, "Select a row for a program first.", "Change remote address",
+                    if (it == null || it.SubItems[0].Text.StartsWith("Allow (all")) { MessageBox.Show(dlg, "Select a row for a program first.", "Change remote address",
                         MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
-                    var a = PickRemoteAddress(String.IsNullOrWhiteSpace(it.SubItems[1].Text) ? "ANY" : it.SubItems[1].Text, dlg);
-                    if (a != null && a != it.SubItems[1].Text) _stState.Text = "The new address applies the next time the program connects " +
-                        "(refresh), or directly if you uncheck, recheck and Apply No.";
+                    if (ChangeOutbound(dlg, it.SubItems[2].Text)) fill();
                 };
                 change.Click += delegate { doChange(); };
                 lv.DoubleClick += delegate { doChange(); };
@@ -72,21 +71,19 @@ namespace WinFwView
                 AiChatForm chat = null;
                 sync = delegate
                 {
-                    bool later = Elevation.RrasKibanaConflict() && Elevation.WfpSamplerIsService();
-                    if (later != ask.Visible) { ask.Visible = later; fill(); }
+                    ask.Enabled = lv.Items.Count > 0;
                 };
                 lv.SelectedIndexChanged += delegate { cnt.Text = lv.Items.Count + (lv.Items.Count == 1 ? " target" : " targets")
                     + (lv.SelectedItems.Count > 0 ? "  ·  " + lv.SelectedItems.Count + " selected" : ""); };
                 fill();
                 ask.Click += delegate
                 {
-                    if (chat == null)
+                    if (chat == null || chat.IsDisposed)
                     {
-                        var all = lv.Items.Cast<ListViewItem>().Select(it => it.SubItems[2].Text + " wants to reach " + it.SubItems[1].Text).Distinct().ToList();
-                        chat = RiskAdvisor.ShowChat(this, all.Count == 0
-                            ? "right now nothing is waiting - the programs that ask next show up in this list"
-                            : OutboundGuard.FormatAsking(all));
+                        var all = lv.Items.Cast<ListViewItem>().Select(it => new[] { it.SubItems[0].Text, it.SubItems[1].Text, it.SubItems[2].Text }).ToList();
+                        chat = AskOutboundAi(dlg, all, flt.Text.Trim().Length > 0);
                     }
+                    if (chat == null) return;
                     chat.Show(); chat.BringToFront(); chat.Focus();
                 };
                 dlg.FormClosing += delegate { if (chat != null) chat.Close(); };
@@ -323,7 +320,7 @@ namespace WinFwView
                 groups.Items.Add("(IP group)");    // placeholder
                 foreach (string gname in IpGroups.Names) groups.Items.Add(gname);
                 groups.SelectedIndex = 0;
-                groups.SelectedIndexChanged += delegate { if (groups.SelectedIndex > 0) input.Text = IpGroups.Get(groups.SelectedItem.ToString()) ?? ""; };
+                groups.SelectedIndexChanged += delegate { if (groups.SelectedIndex > 0) input.Text = "group:" + groups.SelectedItem; };
                 var add = new Button { Text = "Add", Left = 352, Top = 309, Width = 96 };
                 var err = new Label { Left = 12, Top = 338, Width = 436, Height = 18, ForeColor = Color.FromArgb(190, 0, 0) };
                 add.Click += delegate
@@ -334,8 +331,8 @@ namespace WinFwView
                     {
                         string raw = raw0.Trim();
                         if (raw.Length == 0) continue;
-                        if (!NetClassifier.IsValidRange(raw)) { es.Clear(); break; }
-                        es.Add(raw.IndexOf('-') >= 0 ? NetClassifier.FromRangeSpec(raw) : raw);
+                        if (ScanExceptions.Validate(raw) != null) { es.Clear(); break; }
+                        es.Add(raw.IndexOf('-') >= 0 ? BanStore.Norm(raw) ?? raw : raw);
                     }
                     if (es.Count == 0)
                     {
@@ -404,7 +401,7 @@ namespace WinFwView
             if (!License.Has("server")) { _vpnView.Items.Clear(); _vpnAllowView.Items.Clear(); _vpnAllowHead.Text = "VPN Users (who is connected, from where, AD accounts) is part of the Quametix Pro plan - Help > License"; return; }
             if (_vpnBusy) return;
             _vpnBusy = true;
-            new System.Threading.Thread(delegate
+            new System.Threading.Thread(delegate()
             {
                 string err; bool acct;
                 var data = FetchVpn(out err, out acct);

@@ -196,13 +196,13 @@ namespace WinFwView
                     int want = prev != null ? groups.Items.IndexOf(prev) : -1;
                     if (want >= 0) groups.SelectedIndex = want; else entries.Clear();
                 };
-                Action saveCurrent = () => { if (current != null) IpGroups.Save(current, entries.Lines); };
+                Action saveCurrent = () => { if (current != null) IpGroups.Set(current, entries.Lines); };
                 reload();
                 groups.SelectedIndexChanged += delegate
                 {
                     saveCurrent();
                     current = groups.SelectedItem as string;
-                    entries.Text = current != null ? string.Join(Environment.NewLine, IpGroups.EntriesOf(current)) : "";
+                    entries.Text = current != null ? string.Join(Environment.NewLine, IpGroups.Get(current)) : "";
                 };
                 int bx = 12;
                 Action<string, int, Action> btn = (text, w, act) =>
@@ -215,7 +215,7 @@ namespace WinFwView
                     string n = Prompt("Group name:", "New group", "");
                     if (string.IsNullOrEmpty(n)) return;
                     if (groups.Items.Contains(n)) { MessageBox.Show(f, "A group named \"" + n + "\" already exists."); return; }
-                    saveCurrent(); IpGroups.Save(n, new string[0]); groups.Items.Add(n);
+                    saveCurrent(); IpGroups.Set(n, new string[0]); groups.Items.Add(n);
                     groups.SelectedItem = n;
                 });
                 btn("Rename", 72, delegate
@@ -232,7 +232,7 @@ namespace WinFwView
                     string n = current;
                     if (MessageBox.Show(f, "Delete group \"" + n + "\"?", "Delete group",
                         MessageBoxButtons.OKCancel, MessageBoxIcon.Warning) != DialogResult.OK) return;
-                    current = null; IpGroups.Delete(n); reload();
+                    current = null; IpGroups.Remove(n); reload();
                 });
                 btn("Import...", 80, delegate
                 {
@@ -240,7 +240,7 @@ namespace WinFwView
                     {
                         d.Title = "Import IP groups"; d.Filter = "Text files|*.txt|All files|*.*";
                         if (d.ShowDialog(f) != DialogResult.OK) return;
-                        IpGroups.Import(d.FileName); saveCurrent(); reload();
+                        IpGroups.ImportFrom(d.FileName); saveCurrent(); reload();
                     }
                 });
                 btn("Export...", 80, delegate
@@ -249,7 +249,7 @@ namespace WinFwView
                     {
                         d.Title = "Export IP groups"; d.Filter = "Text files|*.txt|All files|*.*"; d.FileName = "Groups.txt";
                         if (d.ShowDialog(f) != DialogResult.OK) return;
-                        saveCurrent(); IpGroups.Export(d.FileName);
+                        saveCurrent(); IpGroups.ExportTo(d.FileName);
                     }
                 });
                 // Commit the group being edited when the dialog closes.
@@ -311,82 +311,94 @@ namespace WinFwView
                 Label lblStatus = new Label { Left = 16, Top = 406, Width = 644, Height = 40, ForeColor = Color.DimGray };
                 f.Controls.Add(lblStatus);
 
+                string lastErr = null;             // why the server last refused to start (licence, port in use)
                 Action refresh = delegate
                 {
                     if (_mcp != null && _mcp.Running)
                     {
                         string host = _mcp.BindHost ?? "127.0.0.1";
-                        string url = "http://" + host + ":" + _mcp.Port + "/mcp";
-                        bool anyIface = (host == "0.0.0.0");
-                        // Which hosts to hand out setup commands for.
+                        string url = McpUrlFor(false);     // http://<host>:<port>/<token>/ - the token is the first path segment
+                        bool anyIface = (host != "127.0.0.1");   // bound to a LAN/VPN address of this PC
+                        // Which hosts to hand out setup commands for: the server listens on one address only.
                         List<string> urls = new List<string>();
-                        if (anyIface) { urls.Add("http://127.0.0.1:" + _mcp.Port + "/mcp"); foreach (string ip in LanIps()) urls.Add("http://" + ip + ":" + _mcp.Port + "/mcp"); }
-                        else urls.Add(url);
+                        urls.Add(url);
 
                         StringBuilder napkin = new StringBuilder();
                         napkin.AppendLine("Quametix MCP server - setup commands");
-                        napkin.AppendLine("(token hidden; the file below stores the real one)");
+                        napkin.AppendLine("(the token is part of the address - keep the address secret; \"New token\" makes the old one stop working)");
                         napkin.AppendLine();
                         napkin.AppendLine("USE THE ADDRESS THE OTHER MACHINE CAN REACH - not 127.0.0.1 on another machine");
                         napkin.AppendLine("unless the AI client (or an SSH remote port-forward) is running ON THIS PC.");
                         foreach (string u in urls) napkin.AppendLine("  endpoint: " + u);
                         napkin.AppendLine();
-                        napkin.AppendLine("ANY MCP CLIENT - URL + Authorization header:");
+                        napkin.AppendLine("ANY MCP CLIENT - Streamable HTTP (JSON-RPC 2.0 by POST), the URL is all it needs (no header):");
                         foreach (string u in urls)
-                        {
                             napkin.AppendLine("    " + u);
-                            napkin.AppendLine("    Authorization: Bearer <token>");
-                        }
-                        napkin.AppendLine("  ( <token> is in the file " + _mcp.SaveTokenFile() + " )");
                         napkin.AppendLine();
                         napkin.AppendLine("CLAUDE CODE - one command:");
                         foreach (string u in urls)
-                            napkin.AppendLine(@"  claude mcp add --transport http quametix " + u + @" --header ""Authorization: Bearer <token>""");
+                            napkin.AppendLine(@"  claude mcp add --transport http quametix " + u);
                         napkin.AppendLine();
                         napkin.AppendLine("CLAUDE DESKTOP - add to claude_desktop_config.json (mcpServers):");
-                        napkin.AppendLine(@"  ""quametix"": { ""url"": """ + urls[0] + @""", ""headers"": { ""Authorization"": ""Bearer <token>"" } }");
+                        napkin.AppendLine(@"  ""quametix"": { ""url"": """ + urls[0] + @""" }");
                         napkin.AppendLine();
                         napkin.AppendLine("CODEX (CLI) - ~/.codex/config.toml:");
                         napkin.AppendLine("  [mcp_servers.quametix]");
                         napkin.AppendLine("  url = \"" + urls[0] + "\"");
-                        napkin.AppendLine("  http_headers = { Authorization = \"Bearer <token>\" }");
                         napkin.AppendLine();
-                        napkin.AppendLine("If the value shows up as \"***ref***\" in your AI tool's MCP settings, that is the");
-                        napkin.AppendLine("app demoting a URL-looking string - use README.md in the same folder as the");
-                        napkin.AppendLine("exe for the full explanation and per-tool, paste-once config snippets.");
+                        napkin.AppendLine("Only this PC and LAN / VPN (private) addresses are served; a wrong token gets 401 Unauthorized.");
                         napkin.AppendLine();
-                        napkin.AppendLine("Four tools only, all read-only:  firewall_status, query_log, list_rules, live_connections.");
+                        napkin.AppendLine("All tools are read-only:  about_quametix, firewall_status, security_scan, recent_log, list_rules, list_bans,");
+                        napkin.AppendLine("  list_connections, list_listening_ports, recent_port_scans, inbound_probe_summary, recent_failed_logins,");
+                        napkin.AppendLine("  vpn_users, outbound_decisions, network_adapters, web_server, protection_settings, firewall_changes,");
+                        napkin.AppendLine("  security_report, incidents, ftp_server, check_program.  Prompts: security_review, why_blocked, who_is_talking.");
                         cmdBox.Text = napkin.ToString();
-                        lblStatus.Text = "Endpoint: " + url + "   (a saved-to-file copy of all this is at " + _mcp.SaveTokenFile() + ")"
+                        lblStatus.Text = "Endpoint: " + url
                             + (anyIface ? "   - reachable from the LAN - Quametix adds a firewall allow rule for MCP automatically"
-                                         + (FwApi.AreAdvFirewallProfilesOn(FwApi.Profile.Public) != true ? " (Windows' Public firewall profile is OFF, so you may also need to allow TCP " + _mcp.Port + " manually)" : "")
+                                         + (FwApi.Enabled("public") == false ? " (Windows' Public firewall profile is OFF, so you may also need to allow TCP " + _mcp.Port + " manually)" : "")
                                  : "         - reachable from THIS PC only");
                     }
                     else
                     {
                         cmdBox.Text = "(Start the server to see the endpoint and commands.)";
-                        lblStatus.Text = "Tick \"Enable server\", then use the \"Listen on\" box to laid the endpoint + setup commands out.";
+                        lblStatus.Text = lastErr != null ? "The server is not running: " + lastErr
+                            : "Tick \"Enable server\", then use the \"Listen on\" box to laid the endpoint + setup commands out.";
                     }
+                };
+                // (Re)starts the server with the saved token; what it refuses (licence, port in use) is shown and the switch goes off.
+                Action<int, string> start = delegate(int p, string host)
+                {
+                    string tok = RegStr("McpToken", "");
+                    if (string.IsNullOrEmpty(tok)) { tok = McpServer.NewToken(); RegSet("McpToken", tok); }
+                    lastErr = _mcp.Start(p, tok, host);
+                    SyncMcpFirewall();
+                    if (lastErr == null)
+                    {
+                        RegSet("McpOn", 1); RegSet("McpPort", _mcp.Port); RegSet("McpHost", host);   // starts again with the window
+                        _stState.Text = "AI access: ON (" + _mcp.BindHost + ":" + _mcp.Port + ")";
+                        return;
+                    }
+                    _stState.Text = "AI access: " + lastErr;
+                    MessageBox.Show(f, "Could not start the server: " + lastErr, "AI access", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    chkEnable.Checked = false;
                 };
                 Action doEnable = delegate
                 {
-                    EnsureMcp();
+                    if (_mcp == null) SetupMcp();
                     if (chkEnable.Checked)
                     {
-                        int p; if (!int.TryParse(txtPort.Text.Trim(), out p)) p = McpServer.DefaultPort;
+                        int p; if (!int.TryParse(txtPort.Text.Trim(), out p)) p = 8731;
                         string host = cbHost.SelectedItem as string ?? "127.0.0.1";
-                        try { _mcp.Start(p, host); _stMcp.Text = "AI access: ON (" + host + ":" + _mcp.Port + ")"; SyncFirewallPin(); }
-                        catch (Exception ex) { MessageBox.Show(f, "Could not start the server: " + ex.Message, "AI access", MessageBoxButtons.OK, MessageBoxIcon.Warning); chkEnable.Checked = false; }
+                        start(p, host);
                     }
-                    else { _mcp.Stop(); _stMcp.Text = "AI access: off"; SyncFirewallPin(); }
+                    else { _mcp.Stop(); RegSet("McpOn", 0); _stState.Text = "AI access: off"; SyncMcpFirewall(); }
                     refresh();
                 };
                 Action applyPort = delegate
                 {
-                    int p; if (!int.TryParse(txtPort.Text.Trim(), out p)) p = McpServer.DefaultPort;
-                    RegSetInt("McpPort", p);                // always persist the typed value
-                    _mcp.SetPort(p);                        // only reapplies if running
-                    if (_mcp.Running) { string host = cbHost.SelectedItem as string ?? _mcp.BindHost; _mcp.Start(p, host); SyncFirewallPin(); _stMcp.Text = "AI access: ON (" + _mcp.BindHost + ":" + _mcp.Port + ")"; refresh(); }
+                    int p; if (!int.TryParse(txtPort.Text.Trim(), out p)) p = 8731;
+                    RegSet("McpPort", p);                   // always persist the typed value
+                    if (_mcp.Running && p != _mcp.Port) { string host = cbHost.SelectedItem as string ?? _mcp.BindHost; start(p, host); refresh(); }   // only reapplies if running
                 };
                 txtPort.Leave += delegate { applyPort(); };
                 txtPort.KeyDown += delegate(object sender, KeyEventArgs ke) { if (ke.KeyCode == Keys.Enter) { ke.SuppressKeyPress = true; applyPort(); } };
@@ -395,12 +407,12 @@ namespace WinFwView
                 cbHost.SelectedIndexChanged += delegate
                 {
                     string host = cbHost.SelectedItem as string ?? "127.0.0.1";
-                    RegSetStr("McpHost", host);
-                    if (_mcp != null && _mcp.Running) { int p; if (!int.TryParse(txtPort.Text.Trim(), out p)) p = McpServer.DefaultPort; _mcp.Start(p, host); SyncFirewallPin(); _stMcp.Text = "AI access: ON (" + _mcp.BindHost + ":" + _mcp.Port + ")"; }
+                    RegSet("McpHost", host);
+                    if (_mcp != null && _mcp.Running) { int p; if (!int.TryParse(txtPort.Text.Trim(), out p)) p = 8731; start(p, host); }
                     refresh();
                 };
                 chkEnable.CheckedChanged += delegate { doEnable(); };
-                btnToken.Click += delegate { RegSetStr("McpAuthMode", "plain"); _mcp.RegenerateKey(); MessageBox.Show(f, "New token generated. Update your AI tool's Bearer token and re-add the endpoint.", "AI access", MessageBoxButtons.OK, MessageBoxIcon.Information); refresh(); };
+                btnToken.Click += delegate { RegSet("McpToken", McpServer.NewToken()); if (_mcp.Running) start(_mcp.Port, _mcp.BindHost); MessageBox.Show(f, "New token generated. The old address stops working: give your AI tool the new address shown here.", "AI access", MessageBoxButtons.OK, MessageBoxIcon.Information); refresh(); };
                 refresh();
                 f.ShowDialog(this);
             }
@@ -436,11 +448,11 @@ namespace WinFwView
         void SyncMcpFirewall()
         {
             if (!_elevated) return;
-            QuietNetsh("advfirewall firewall delete rule name=\"Quametix AI access (MCP)\"");
+            RunNetsh("advfirewall firewall delete rule name=\"Quametix AI access (MCP)\"");
             if (_mcp == null || !_mcp.Running || string.IsNullOrEmpty(_mcp.BindHost) || _mcp.BindHost == "127.0.0.1") return;
             // remoteip scopes the accept to private networks only -- a VPN-facing bind must not
             // become reachable from arbitrary non-VPN sources on a second NIC.
-            QuietNetsh("advfirewall firewall add rule name=\"Quametix AI access (MCP)\" dir=in action=allow protocol=tcp localport=" + _mcp.Port
+            RunNetsh("advfirewall firewall add rule name=\"Quametix AI access (MCP)\" dir=in action=allow protocol=tcp localport=" + _mcp.Port
                 + " localip=" + _mcp.BindHost + " remoteip=" + NetProfile.LanRuleRemoteIps + " program=\"" + Application.ExecutablePath
                 + "\" profile=any enable=yes description=\"Quametix: read-only AI access from LAN/VPN addresses only\"");
         }

@@ -13,6 +13,8 @@ public class Ban
     public int Attempts;
     public DateTime? LastAttempt;
     public int Offense = 1;
+    /// <summary>Unbanned; the record goes with the next BanStore.Flush.</summary>
+    public bool Removed;
     public bool Expired => Expires.HasValue && DateTime.UtcNow > UtcTime.ToUtc(Expires.Value);
 }
 }

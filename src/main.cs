@@ -16,10 +16,11 @@ namespace WinFwView {
         // the Active Directory read is slow - do it in the background, at most once a day,
         // and refresh the tab when it is ready
         void RefreshVpnAllowedAsync() {
-            if (!tabs.TabPages.Contains(tabVpnAllow) || _vpnAllowBusy) return;
+            if (!_vpnPanel.Visible || _vpnAllowBusy) return;
             // who is connected right now - they will not show by their last actual logon (today) and
             // need to be found (short name vs UPN), so mark and count them too
-            var connected = _vpnCache != null ? _vpnCache : Vpn.Active();
+            string vpnErr;
+            var connected = _vpnCache != null ? _vpnCache : VpnUsers.Current(out vpnErr) ?? new List<VpnSession>();
             // row build + coloring + the "not used 90+ days" count, on the UI thread (the read is the background part)
             Action fill = () => {
                 if (_vpnAllowed == null) return;

@@ -167,9 +167,8 @@ namespace WinFwView
             DateTime sinceUtc = UtcTime.ToUtc(since);
             var log = new List<FwEvent>();
             lock (_logHistory)
-                log = _logHistory.Where(e => e.Action == "Block" && e.RawLine != null
-                    && e.RawLine.IndexOf(" CONNECT DstIP=", StringComparison.Ordinal) >= 0
-                    && e.Time >= sinceUtc && ports.Contains(e.DstPort)).ToList();
+                log = _logHistory.Where(e => e.Action == "Blocked" && e.Kind == null && e.Direction == "Inbound"
+                    && UtcTime.ToUtc(e.Time) >= sinceUtc && ports.Contains(e.DstPort)).ToList();
             var th = new Thread(() =>
             {
                 var map = new Dictionary<string, UaRow>(StringComparer.OrdinalIgnoreCase);
@@ -177,57 +176,53 @@ namespace WinFwView
                 // 1. the blocked connections in this window's live log
                 foreach (FwEvent e in log)
                 {
-                    string k = (e.Connection ?? "") + "|" + ((e.RawLine.Length > 48 ? e.RawLine.Substring(0, 48) : e.RawLine));
+                    string k = e.SrcIp + ":" + e.SrcPort + "|" + e.DstPort;
                     if (!seen.Add(k)) continue;
                     UaRow r;
-                    if (!map.TryGetValue(e.Address + "|" + e.DstPort, out r)) map[e.Address + "|" + e.DstPort] = r = new UaRow { Ip = e.Address, Port = e.DstPort };
-                    if (r.N == 0) r.Last = e.Time;            // log is newest first - the first row is the last attempt
+                    if (!map.TryGetValue(e.SrcIp + "|" + e.DstPort, out r)) map[e.SrcIp + "|" + e.DstPort] = r = new UaRow { Ip = e.SrcIp, Port = e.DstPort };
+                    if (e.Time > r.Last) r.Last = e.Time;     // the last attempt (the history is oldest first)
                     r.N++;
                 }
-                // 2. the protection service's own table of the same thing (port scans and trap-port hits block addresses before they ever connect)
-                if (NetProtect.ReadAttackers(since, null, 2000, out List<Dictionary<string, string>> atts, out _))
-                    foreach (var m in atts)
+                // 2. the protection engine's own records of the same thing (port scans and trap-port hits block addresses before they ever connect)
+                foreach (ScanInfo m in ScanRecords(sinceUtc))
+                {
+                    bool scan = !m.Trap;
+                    string purl = m.PortList ?? "";
+                    int p = 0;
+                    if (purl.Length == 0)
                     {
-                        string reason = m.ContainsKey("reason") ? m["reason"] : "";
-                        bool scan = reason.IndexOf("scan", StringComparison.OrdinalIgnoreCase) >= 0;
-                        string purl = m.ContainsKey("ports") ? m["ports"] : "";
-                        int p = 0;
-                        if (purl.Length == 0)
-                        {
-                            // a scan: every closed port it confirmed by connecting now (4 tries in 60 s, the engine's rule) ...
-                            DateTime first = new DateTime(0), last = new DateTime(0);
-                            foreach (var w in new List<Dictionary<string, string>>(_fwEvents))
-                                if (w.ContainsKey("dropip") && string.Equals(w["dropip"], m["ip"], StringComparison.OrdinalIgnoreCase)
-                                    && w.ContainsKey("port") && int.TryParse(w["port"], out int sp) && ports.Contains(sp)
-                                    && ParseUtcTime(w["time"]) >= since)
-                                { if (first.Year < 2000) first = ParseUtcTime(w["time"]); last = ParseUtcTime(w["time"]); p = sp; }
-                            // ... or, in point mode's strict hit mode, the one blocked trap port recorded right before the block ...
-                            if (p == 0) p = ports.Contains(445) ? 445 : (ports.Contains(3389) ? 3389 : 0);
-                            if (p == 0 && !scan) continue;
-                            UaRow r;
-                            if (!map.TryGetValue(m["ip"] + "|" + p, out r)) map[m["ip"] + "|" + p] = r = new UaRow { Ip = m["ip"], Port = p, N = 4 };
-                            if (first.Year >= 2000) r.Last = last;
-                            if (string.IsNullOrEmpty(r.Country) && m.ContainsKey("nation")) r.Country = m["nation"];
-                        }
-                        else
-                        {
-                            // legacy unexplained block printed with the closed port list
-                            foreach (string part in purl.Split('.'))
-                                if (int.TryParse(part, out p) && ports.Contains(p))
-                                {
-                                    UaRow r;
-                                    if (!map.TryGetValue(m["ip"] + "|" + p, out r)) map[m["ip"] + "|" + p] = r = new UaRow { Ip = m["ip"], Port = p, N = 4 };
-                                    if (string.IsNullOrEmpty(r.Country) && m.ContainsKey("nation")) r.Country = m["nation"];
-                                }
-                        }
+                        // a scan: every closed port it confirmed by connecting now (4 tries in 60 s, the engine's rule) ...
+                        DateTime first = new DateTime(0), last = new DateTime(0);
+                        foreach (FwEvent w in log)
+                            if (string.Equals(w.SrcIp, m.Ip, StringComparison.OrdinalIgnoreCase) && ports.Contains(w.DstPort))
+                            { if (first.Year < 2000) first = w.Time; last = w.Time; p = w.DstPort; }
+                        // ... or, in point mode's strict hit mode, the one blocked trap port recorded right before the block ...
+                        if (p == 0) p = ports.Contains(445) ? 445 : (ports.Contains(3389) ? 3389 : 0);
+                        if (p == 0 && !scan) continue;
+                        UaRow r;
+                        if (!map.TryGetValue(m.Ip + "|" + p, out r)) map[m.Ip + "|" + p] = r = new UaRow { Ip = m.Ip, Port = p, N = 4 };
+                        if (first.Year >= 2000) r.Last = last;
+                        if (string.IsNullOrEmpty(r.Country)) r.Country = Whois.Country(m.Ip);
                     }
+                    else
+                    {
+                        // the ports the scan or trap hit ("22 SSH, 445 SMB, 3389 RDP +4"), those the mode closed
+                        foreach (string part in purl.Split(','))
+                            if (int.TryParse(new string(part.Trim().TakeWhile(char.IsDigit).ToArray()), out p) && ports.Contains(p))
+                            {
+                                UaRow r;
+                                if (!map.TryGetValue(m.Ip + "|" + p, out r)) map[m.Ip + "|" + p] = r = new UaRow { Ip = m.Ip, Port = p, N = 4, Last = m.Time };
+                                if (string.IsNullOrEmpty(r.Country)) r.Country = Whois.Country(m.Ip);
+                            }
+                    }
+                }
                 // 3. name the owners
                 var rows = map.Values.OrderByDescending(r => r.N).ToList();
                 int looked = 0;
                 foreach (UaRow r in rows)
                 {
-                    r.Owner = OwnerCache.LookupNow(r.Ip, false) ?? "";
-                    if (r.Owner.Length == 0 && looked++ < 300) try { OwnerCache.Resolve(r.Ip, null); } catch { }
+                    r.Owner = Whois.Owner(r.Ip) ?? "";
+                    if (r.Owner.Length == 0 && looked++ < 300) try { Whois.Owner(r.Ip, true); } catch { }
                 }
                 if (IsHandleCreated) try
                     {
@@ -417,7 +412,9 @@ namespace WinFwView
             {
                 foreach (string p in todo)
                 {
-                    string pub = OutboundGuard.AppPublisherText(p);        // "" when there is none - remembered all the same
+                    string pub, signer;                                    // "" when there is none - remembered all the same
+                    try { Signature.Status st = Signature.Check(p, out signer); pub = st == Signature.Status.Valid ? signer : st == Signature.Status.Invalid ? "invalid signature" : ""; }
+                    catch { pub = ""; }
                     lock (_pubCache) _pubCache[p] = pub;
                 }
                 if (IsHandleCreated) try { BeginInvoke(new Action(() => { _pgPubBusy = false; ApplyProgPage(); })); } catch { }

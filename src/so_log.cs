@@ -17,11 +17,11 @@ namespace WinFwView
     {
         const string Ids = "EventID=5156 or EventID=5157 or EventID=5152 or EventID=4650 or EventID=4651 or EventID=4652 or EventID=4653 or EventID=4654 or EventID=4655 or EventID=5451 or EventID=5452 or EventID=4976 or EventID=4977 or EventID=4978";
         const string QueryXPath = "*[System[(" + Ids + ")]]";
-        EventLogWatcher _watcher;
+        IDisposable _watcher;            // an EventLogWatcher (typed loosely: Mono has no Eventing.Reader, and a field of it stops the class loading)
         public event Action<FwEvent> OnEvent;
         public event Action<string> OnError;
         long _lastRecordId; // high-water across the watcher and the poller
-        EventBookmark _bookmark;
+        object _bookmark;                // an EventBookmark
         readonly object _ridLock = new object();
         int _pollFailures;
         public DateTime LastEventUtc { get; private set; }
@@ -135,8 +135,9 @@ namespace WinFwView
                 catch { }
             }
             EventLogQuery q = new EventLogQuery("Security", PathType.LogName, QueryXPath);
-            _watcher = new EventLogWatcher(q);
-            _watcher.EventRecordWritten += delegate(object s, EventRecordWrittenEventArgs e)
+            EventLogWatcher watcher = new EventLogWatcher(q);
+            _watcher = watcher;
+            watcher.EventRecordWritten += delegate(object s, EventRecordWrittenEventArgs e)
             {
                 if (e.EventRecord == null) return;
                 try
@@ -151,7 +152,7 @@ namespace WinFwView
             };
             try
             {
-                _watcher.Enabled = true;
+                watcher.Enabled = true;
             }
             catch (Exception ex)
             {
@@ -183,7 +184,7 @@ namespace WinFwView
         {
             long lastRid;
             EventBookmark bm;
-            lock (_ridLock) { lastRid = _lastRecordId; bm = _bookmark; }
+            lock (_ridLock) { lastRid = _lastRecordId; bm = _bookmark as EventBookmark; }
             int delivered = 0;
             try
             {
@@ -234,8 +235,7 @@ namespace WinFwView
         {
             if (_watcher != null)
             {
-                try { _watcher.Enabled = false; } catch { }
-                _watcher.Dispose();
+                _watcher.Dispose();              // disposing the watcher also disables it
                 _watcher = null;
             }
         }

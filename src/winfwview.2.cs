@@ -177,7 +177,7 @@ namespace WinFwView
                                     ImageList = MakeTreeIcons(), ShowLines = true };
             _tree.AfterExpand += (s, ev) => FitTree();
             _tree.AfterCollapse += (s, ev) => FitTree();
-            _tree.HandleCreated += (s, ev) => BeginInvoke((Action)(() => FitTree()));
+            _tree.HandleCreated += (s, ev) => _tree.BeginInvoke((Action)(() => FitTree()));
             var root = new TreeNode(Environment.MachineName) { Tag = "server",
                 ImageKey = "server", SelectedImageKey = "server" };
 
@@ -216,6 +216,7 @@ namespace WinFwView
             }
             catch { }
             root.Nodes.Add(adapters);
+            root.Nodes.Add(new TreeNode("Firewall rules") { Tag = "rules", ImageKey = "rules", SelectedImageKey = "rules" });
             // Reports and Incidents (DORA) are context for other things, not
             // data the firewall produces: they belong at the top so per-period
             // and per-incident artefacts are less buried.
@@ -287,7 +288,7 @@ namespace WinFwView
                     var cm = new ContextMenuStrip();
                     var src = ScanMenu(new ToolStripMenuItem("x"));
                     while (src.DropDownItems.Count > 0) cm.Items.Add(src.DropDownItems[0]);
-                    cm.Opening += (s2, e2) => ScanMenuOpening(cm, e2);
+                    HookScanMenu(cm);
                     cm.Show(_tree, ev.Location);
                 }
             };

@@ -12,11 +12,11 @@ public partial class MainForm
         using (var f = new Form
         {
             Text = inc.Id + " - " + inc.Title,
-            ClientSize = new Size(820, 640),
+            ClientSize = new Size(820, 720),      // room for the timeline above the bottom bar
             StartPosition = FormStartPosition.CenterParent,
             MinimizeBox = false,
             ShowInTaskbar = false,
-            MinimumSize = new Size(760, 560),
+            MinimumSize = new Size(760, 700),
         })
         {
             int y = 10;
@@ -32,7 +32,7 @@ public partial class MainForm
                 "Availability / outage", "Other" });
             cat.Text = inc.Category;
             f.Controls.Add(cat);
-            L("Status:", 340, y);
+            L("Status:", 340, y).Width = 50;
             var st = new ComboBox { Left = 392, Top = y, Width = 130, DropDownStyle = ComboBoxStyle.DropDownList };
             st.Items.AddRange(new object[] { "open", "investigating", "resolved", "closed" });
             st.SelectedItem = inc.Status;
@@ -44,7 +44,7 @@ public partial class MainForm
             y += 30;
             L("Detected " + UtcTime.ToLocal(inc.Detected).ToString("yyyy-MM-dd HH:mm") + "  -  " + inc.Source +
                         (inc.AutoClosed ? "  -  CLOSED AUTOMATICALLY: " + inc.AutoCloseReason
-                         : inc.NeedsReview ? "  -  NEEDS REVIEW (firewall changed outside Quametix - never closed automatically)" : ""), 12, y);
+                         : inc.NeedsReview ? "  -  NEEDS REVIEW (firewall changed outside Quametix - never closed automatically)" : ""), 12, y).Width = 790;
             y += 26;
 
             // --- classification + major decision ------------------------------------------
@@ -77,7 +77,7 @@ public partial class MainForm
                 Duration = c5.Checked, Spread = c6.Checked, DataLoss = c7.Checked, Economic = c8.Checked,
                 MajorDecided = dec.SelectedIndex != 0, Major = dec.SelectedIndex == 1,
             };
-            Action syncSugg = () => suggLabel.Text = "Suggestion from the criteria: " + (Incidents.Suggest(current()) ? "MAJOR" : "not major");
+            Action syncSugg = () => suggLabel.Text = "Suggestion from the criteria: " + (current().SuggestMajor ? "MAJOR" : "not major");
             foreach (var c in new[] { c1, c2, c3, c4, c5, c6, c7, c8 }) c.CheckedChanged += (_, _) => syncSugg();
             syncSugg();
             y += 160;
@@ -86,20 +86,22 @@ public partial class MainForm
             var rp = new GroupBox { Left = 12, Top = y, Width = 790, Height = 56, Text = "Reporting to the competent authority (major incidents)",
                 Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right };
             f.Controls.Add(rp);
-            bool iS = inc.InitialSent, mS = inc.IntermediateSent, fS = inc.FinalSent;
+            DateTime iS = inc.InitialSent, mS = inc.IntermediateSent, fS = inc.FinalSent;      // MinValue = not sent yet
+            Func<DateTime, string> on = t => " " + UtcTime.ToLocal(t).ToString("MM-dd HH:mm");
             var b1 = new Button { Left = 12, Top = 20, Width = 250, Height = 26 };
             var b2 = new Button { Left = 268, Top = 20, Width = 250, Height = 26 };
             var b3 = new Button { Left = 524, Top = 20, Width = 250, Height = 26 };
             rp.Controls.AddRange(new Control[] { b1, b2, b3 });
             Action syncR = () =>
             {
-                b1.Text = iS ? "Initial notification - sent" : "Mark INITIAL notification as sent";
-                b2.Text = mS ? "Intermediate report - sent" : fS ? "Intermediate report - sent" : "Mark INTERMEDIATE report as sent";
-                b3.Text = fS ? "Final report - sent" : "Mark FINAL report as sent";
+                b1.Text = iS > DateTime.MinValue ? "Initial notification - sent" + on(iS) : inc.IsMajor ? "Mark INITIAL sent - due" + on(inc.InitialDue) : "Mark INITIAL notification as sent";
+                b2.Text = mS > DateTime.MinValue ? "Intermediate report - sent" + on(mS) : fS > DateTime.MinValue ? "Intermediate report - sent" : "Mark INTERMEDIATE report as sent";
+                b3.Text = fS > DateTime.MinValue ? "Final report - sent" + on(fS) : "Mark FINAL report as sent";
             };
-            b1.Click += (_, _) => { iS = !iS; syncR(); };
-            b2.Click += (_, _) => { mS = !mS; syncR(); };
-            b3.Click += (_, _) => { fS = !fS; if (fS) mS = true; syncR(); };
+            Func<DateTime, DateTime> flip = t => t > DateTime.MinValue ? DateTime.MinValue : DateTime.UtcNow;
+            b1.Click += (_, _) => { iS = flip(iS); syncR(); };
+            b2.Click += (_, _) => { mS = flip(mS); syncR(); };
+            b3.Click += (_, _) => { fS = flip(fS); if (fS > DateTime.MinValue && mS == DateTime.MinValue) mS = fS; syncR(); };
             syncR();
             y += 62;
 
@@ -174,6 +176,20 @@ public partial class MainForm
 
             Action apply = () =>
             {
+                inc = Incidents.Get(inc.Id) ?? inc;      // what the service appended meanwhile stays
+                // what changed goes into the timeline too
+                var changes = new List<string>();
+                Action<string, string, string> diff = (what, a, b) => { if ((a ?? "") != (b ?? "")) changes.Add(what + ": " + (b ?? "")); };
+                diff("title", inc.Title, title.Text.Trim()); diff("category", inc.Category, cat.Text.Trim());
+                diff("status", inc.Status, st.SelectedItem as string ?? inc.Status); diff("responsible", inc.Owner, owner.Text.Trim());
+                diff("impact", inc.Impact, impact.Text); diff("root cause", inc.RootCause, cause.Text); diff("measures", inc.Measures, meas.Text);
+                var cc = current();
+                bool decCh = cc.CriticalServices != inc.CriticalServices || cc.MaliciousAccess != inc.MaliciousAccess || cc.Clients != inc.Clients
+                    || cc.Reputation != inc.Reputation || cc.Duration != inc.Duration || cc.Spread != inc.Spread || cc.DataLoss != inc.DataLoss
+                    || cc.Economic != inc.Economic || cc.MajorDecided != inc.MajorDecided || cc.Major != inc.Major;
+                if (iS != inc.InitialSent) changes.Add(iS > DateTime.MinValue ? "initial notification sent" : "initial notification not sent");
+                if (mS != inc.IntermediateSent) changes.Add(mS > DateTime.MinValue ? "intermediate report sent" : "intermediate report not sent");
+                if (fS != inc.FinalSent) changes.Add(fS > DateTime.MinValue ? "final report sent" : "final report not sent");
                 inc.Title = title.Text.Trim();
                 inc.Category = cat.Text.Trim();
                 inc.Status = st.SelectedItem as string ?? inc.Status;
@@ -196,12 +212,19 @@ public partial class MainForm
                 inc.FinalSent = fS;
                 if (inc.Status == "closed" && inc.Closed == DateTime.MinValue) inc.Closed = DateTime.UtcNow;
                 if (inc.Status != "closed") inc.Closed = DateTime.MinValue;
-                Incidents.Save(inc);
-                foreach (var t in pending) Incidents.AddEntry(inc, t, Environment.UserName);
+                if (decCh)
+                {
+                    if (inc.Classified == DateTime.MinValue) inc.Classified = DateTime.UtcNow;
+                    changes.Add("classification: " + (inc.IsMajor ? "MAJOR" : "not major") + (inc.MajorDecided ? " (decided)" : " (by the criteria)"));
+                }
+                if (changes.Count > 0) pending.Insert(0, "Changed - " + string.Join("; ", changes.ToArray()));
+                foreach (var t in pending) Incidents.Add(inc, Environment.UserName, t);
                 pending.Clear();
+                Incidents.Save(inc);
             };
             save.Click += (_, _) =>
             {
+                if (NeedAdmin()) return;
                 pending.Add("Record updated.");
                 apply();
                 f.DialogResult = DialogResult.OK;

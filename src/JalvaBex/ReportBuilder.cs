@@ -257,12 +257,12 @@ namespace WinFwView {
         /// <summary>Last calendar month - saved as a file when asked, and/or mailed when asked, once, on the
         /// first days of the month (re-checked until it happens, so a server that was down on the 1st still
         /// gets it). Server licence only.</summary>
-        public static void MonthlyTick(Action<string> log) {
+        public static void MonthlyTick(Action<string> log, bool now = false) {
             try {
                 if (!License.Has("server") || !EventStore.Available) return;
                 DateTime prev = DateTime.Today.AddMonths(-1);                 // any day of last month
                 string month = prev.ToString("yyyy-MM", CultureInfo.InvariantCulture);
-                if (DateTime.Today.Day > 5 || DateTime.Now.Hour < 6) return;  // early in the month, morning
+                if (!now && (DateTime.Today.Day > 5 || DateTime.Now.Hour < 6)) return;  // early in the month, morning
                 bool save = SaveMonthly && EngineSettings.Text("ReportSaved", "") != month;
                 bool send = MailMonthly && Alerts.MailConfigured && EngineSettings.Text("ReportMailed", "") != month;
                 if (!save && !send) return;
@@ -285,10 +285,85 @@ namespace WinFwView {
             } catch (Exception ex) { log("monthly report: " + ex.Message); }
         }
 
+        /// <summary>The monthly job now, whatever the day (Reports page: "Send last month's now").</summary>
+        public static void MaybeMonthly(out string msg) {
+            var said = new List<string>();
+            MonthlyTick(said.Add, true);
+            msg = said.Count > 0 ? string.Join("; ", said.ToArray())
+                : !License.Has("server") ? "Reports are part of the Quametix Pro plan - Help > License."
+                : !EventStore.Available ? "No history available: " + EventStore.Error
+                : "Nothing to do: last month's report was already saved and sent.";
+        }
+
+        /// <summary>The Quametix data folder (the reports folder's default parent).</summary>
+        public static string Root { get { return EngineSettings.AppDir; } }
+
+        /// <summary>Opens a saved report in the browser.</summary>
+        public static void OpenIn(string path) {
+            try { System.Diagnostics.Process.Start(path); } catch { }
+        }
+
+        /// <summary>The security report for the period, saved in the reports folder and handed to open; null when not possible (msg says why).</summary>
+        public static string Build(DateTime from, DateTime to, string posture, Action<string> open, string license, out string msg) {
+            if (!EventStore.Available) { msg = "No history available: " + EventStore.Error; return null; }
+            var builder = new ReportBuilder(from, to);
+            var data = builder.Collect(true);
+            string file = Save(builder.Html(data, posture, license ?? License.StateText), FileName(from, to));
+            if (open != null) open(file);
+            msg = "report created: " + file;
+            return file;
+        }
+
+        // --- AI drafts (the local AI tool or the AI relay; never part of the record) ---
+
+        /// <summary>One question to the AI; null with err when no AI can answer.</summary>
+        internal static string AskAi(string prompt, out string err) {
+            if (!License.Has("ai")) { err = "Ask AI is part of Quametix Pro + AI - Help > License."; return null; }
+            string session = null, a;
+            prompt = Privacy.Hide(prompt);
+            if (AiRunner.FindClaude() != null) a = AiRunner.Ask(prompt, "quametix", null, 300, ref session, out err, false);
+            else if (AiRelayClient.Configured) a = AiRelayClient.Ask(prompt, null, ref session, out err);
+            else { err = "no AI is set up (Help > AI relay service, or install Claude Code)"; return null; }
+            return a == null ? null : Privacy.Reveal(a);
+        }
+
+        private static string SaveAi(string title, string answer, string name, Action<string> open) {
+            string file = Save("<!doctype html><html><head><meta charset='utf-8'><title>" + H(title) + "</title><style>body{font-family:'Segoe UI',Arial,sans-serif;color:#1b2430;max-width:900px;margin:28px auto;padding:0 18px}"
+                + "pre{white-space:pre-wrap;font-family:inherit;font-size:14px}.muted{color:#7a8796;font-size:12px}</style></head><body><h1>" + H(title) + "</h1><p class='muted'>Draft written by AI on "
+                + DateTime.Now.ToString("yyyy-MM-dd HH:mm") + " - check every statement before you use it.</p><pre>" + H(answer) + "</pre></body></html>", name);
+            if (open != null) open(file);
+            return file;
+        }
+
+        /// <summary>A management summary of the period, written by the AI from the report's numbers.</summary>
+        public static string CreateAi(DateTime from, DateTime to, Action<string> open, out string msg) {
+            if (!EventStore.Available) { msg = "No history available: " + EventStore.Error; return null; }
+            var builder = new ReportBuilder(from, to);
+            string err, a = AskAi("Write a short management summary of this computer's security for the period below: the situation in plain language, "
+                + "whether it is getting better or worse, what needs a decision. Use only these numbers.\n\n" + builder.Summary(builder.Collect(true)), out err);
+            if (a == null) { msg = "Security report assistant not available: " + err; return null; }
+            string file = SaveAi("Management summary - " + Environment.MachineName + " - " + PeriodText(from, to), a,
+                "quametix-summary-" + Environment.MachineName + "-" + from.ToString("yyyy-MM-dd") + "_" + to.ToString("yyyy-MM-dd") + ".html", open);
+            msg = "AI summary created: " + file;
+            return file;
+        }
+
+        /// <summary>The AI's draft of the incident's notification to the authority, from its record.</summary>
+        public static string CreateIncidentAi(Incident i, Action<string> open, out string msg) {
+            string record = Regex.Replace(Regex.Replace(Incidents.ReportHtml(i), @"<style.*?</style>|</(tr|h1|h2|p)>|<br>", "\n"), "<[^>]+>", " ");
+            string err, a = AskAi("Draft the " + (i.InitialSent == DateTime.MinValue ? "initial notification" : i.IntermediateSent == DateTime.MinValue ? "intermediate report" : "final report")
+                + " of this ICT incident under DORA (what happened, impact, classification, root cause, measures) in plain, factual language, only from the record below; list what is missing.\n\n"
+                + System.Net.WebUtility.HtmlDecode(record), out err);
+            if (a == null) { msg = "Incident report assistant not available: " + err; return null; }
+            string file = SaveAi(i.Id + " - draft for the authority", a, i.Id + "-ai-draft-" + DateTime.Now.ToString("yyyy-MM-dd-HHmm") + ".html", open);
+            msg = "AI draft created: " + file;
+            return file;
+        }
+
         // --- settings and file output ---------------------------------------------------------
 
         public static bool MailMonthly { get { return EngineSettings.Int("ReportMail", 0) == 1; } set { EngineSettings.Set("ReportMail", value ? 1 : 0); } }
-        public static string Folder { get { string f = EngineSettings.Text("ReportFolder", ""); return f.Length > 0 ? f : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Quametix\\Reports"); } set { EngineSettings.SetText("ReportFolder", (value ?? "").Trim()); } }
+        public static string Folder { get { string f = EngineSettings.Text("ReportFolder", ""); return f.Length > 0 ? f : Path.Combine(Root, "Reports"); } set { EngineSettings.SetText("ReportFolder", (value ?? "").Trim()); } }
         public static bool SaveMonthly { get { return EngineSettings.Int("ReportSave", 1) == 1; } set { EngineSettings.Set("ReportSave", value ? 1 : 0); } }
 
         public static string FileName(DateTime from, DateTime to) {

@@ -34,6 +34,13 @@ namespace WinFwView {
 
         private static DateTime _last = DateTime.MinValue;
 
+        // Drops what was counted and not sent yet (the user changed what goes to the server).
+        public static void Purge() {
+            Interlocked.Exchange(ref _inbound, 0); Interlocked.Exchange(ref _retries, 0);
+            Interlocked.Exchange(ref _bansScan, 0); Interlocked.Exchange(ref _bansLogin, 0);
+            Interlocked.Exchange(ref _bansWeb, 0); Interlocked.Exchange(ref _bansFlood, 0); Interlocked.Exchange(ref _bansOther, 0);
+        }
+
         // Sends at most once an hour, and the counters only go down on an ACKNOWLEDGED
         // report: while the line is down the tallies keep accumulating, so the first report
         // that gets through carries everything.

@@ -178,8 +178,8 @@ namespace WinFwView
         }
         void CheckSecurityLog(bool quiet)   // runs only on a background thread - the event-log query can take seconds
         {
-            string problem;
-            FirewallLogStatus status = FirewallLog.SecurityLogStatus(out problem);
+            bool problem;
+            string status = FirewallLog.SecurityLogStatus(out problem);
             BeginInvoke(new Action(delegate { ShowSecurityLogStatus(status, problem, quiet); }));
         }
 
@@ -326,7 +326,7 @@ namespace WinFwView
             }.Where(x => x != null).ToArray());
             if ((LocationLine(ext) ?? "").EndsWith(LookingUp))
                 new Thread(delegate () { // async lookup - the dialog is already on screen
-                    try { string p = LocationLine(ext, true); dlg.BeginInvoke(new Action(delegate { if (!det.IsDisposed) det.Text = det.Text.Replace(LookingUp, p.Substring("Location:     ".Length)); })); } catch { }
+                    try { string p = LocationLine(ext); for (int i = 0; i < 40 && p.EndsWith(LookingUp); i++) { Thread.Sleep(250); p = LocationLine(ext); } dlg.BeginInvoke(new Action(delegate { if (!det.IsDisposed) det.Text = det.Text.Replace(LookingUp, p.Substring("Location:     ".Length)); })); } catch { }
                 }) { IsBackground = true }.Start();
 
             // ---- buttons ----
@@ -336,9 +336,9 @@ namespace WinFwView
                 b.Click += delegate { act(); };
                 bar.Controls.Add(b);
             };
-            button("Ban IP", delegate { BanDialog(fe.SrcIp == HostIp() ? fe.DstIp : fe.SrcIp); _logView.SelectedItems.Clear(); });
-            button("Who is", delegate { ShowWhoIs(ExternalOf(fe)); });
-            button("Make rule", delegate { ShowMakeRuleForEvent(fe); dlg.Close(); }); // the rule changes which lines display at all
+            button("Ban IP", delegate { DoBan(ExternalOf(fe), _defaultBanExpiry); _logView.SelectedItems.Clear(); });
+            button("Who is", delegate { ShowWhois(ExternalOf(fe)); });
+            button("Make rule", delegate { MakeRule(); dlg.Close(); }); // the rule changes which lines display at all
             button("Copy", delegate { Clipboard.SetText(det.Text); });
             var close = new Button { Text = "Close", Width = 90, DialogResult = DialogResult.OK };
             bar.Controls.Add(close);

@@ -27,33 +27,16 @@ static string ShortAuth(string a) {
     switch (a) { case "1": return "PAP"; case "2": return "CHAP"; case "3": return "MS-CHAP"; case "4": return "MS-CHAP v2"; case "5": return "EAP"; }
     return a;
 }
-// The list of accounts allowed to connect is loaded off the UI thread and kept for 5 minutes.
+// The list of accounts allowed to connect is read from Active Directory off the UI thread (RefreshVpnAllowedAsync).
 void RefreshVpnAllowed(List<VpnSession> connected) {
+    _vpnCache = connected;
     if (!IsDomainJoined())
     {
+        _vpnAllowView.Items.Clear();
         _vpnAllowHead.Text = "Allowed to connect by VPN: this server is not in a domain - access is set per local user";
         return;
     }
-    Action fill = delegate {
-        var lines = new List<string>();
-        foreach (var v in connected)
-        {
-            VpnAllowed a = null;
-            if (_vpnAllowed != null) foreach (var x in _vpnAllowed)
-                if (x.Account.Equals(v.User, StringComparison.OrdinalIgnoreCase)) { a = x; break; }
-            string how = AuthAndTunnel(v);
-            lines.Add("What " + v.User + " says (" + v.Device + (how.Length > 0 ? ", " + how : "") + "):");
-            lines.Add(a == null ? "  (could not be checked)" : "  " + Describe(a));
-        }
-        _vpnAllowHead.Text = string.Join(Environment.NewLine, lines);
-    };
-    if (_vpnAllowed != null && (DateTime.UtcNow - _vpnAllowedAt).TotalMinutes < 5) { fill(); return; }
-    if (_vpnAllowBusy) return;                              // a check is already running
-    _vpnAllowBusy = true;
-    new Thread(delegate() {
-        var res = Account.Load().AllowedToConnect().ToList();
-        if (IsHandleCreated) BeginInvoke(new Action(delegate() { _vpnAllowed = res; _vpnAllowedAt = DateTime.UtcNow; _vpnAllowBusy = false; fill(); }));
-    }) { IsBackground = true }.Start();
+    RefreshVpnAllowedAsync();
 }
 // Search: blank-separated words, all must match, order free
 bool LoginMatches(ListViewItem it) {
@@ -109,43 +92,18 @@ void UpdateLoginCount()
 }
 void OnLoginFailed(LoginFailure f)
 {
-    lock (_loginsSeen) { _loginsSeen.Add(f); if (_loginsSeen.Count > 3000) _loginsSeen.RemoveRange(0, _loginsSeen.Count - 3000); }
-    if ((f.Service ?? "").StartsWith("Web (")) { OnWebFailed(f); return; }
+    lock (_loginsSeen)
+    {
+        // The watcher may read the same records twice - keep one per event, or every resend is counted again.
+        if (_loginsSeen.Exists(x => x.Utc == f.Utc && x.Ip == f.Ip && x.Service == f.Service && x.User == f.User)) return;
+        _loginsSeen.Add(f); if (_loginsSeen.Count > 3000) _loginsSeen.RemoveRange(0, _loginsSeen.Count - 3000);
+    }
     try
     {
         if (!IsHandleCreated) return;
-        BeginInvoke(new Action(delegate {
-            // Counted per source address. The watcher may read the same records twice - keep one
-            // row per event, or every resend is counted again.
-            var attempt = f.Server + "|" + f.Port + "|" + f.Attempt.ToUniversalTime().Ticks;
-            ListViewItem row;
-            if (_loginRows.TryGetValue(attempt, out row)) return;                                        // the same attempt, read again
-            if (f.Victim.Length > 0 && f.Server.ToLowerInvariant() != "unknown"
-                && _loginRows.Values.Any(x => x.SubItems[1].Text == f.Server && x.SubItems[3].Text.StartsWith(f.Victim, StringComparison.Ordinal)
-                                              && x.SubItems[3].Text != f.Victim)) return;
-            if (_loginRows.Values.Reverse().Take(300)
-                   .Select(x => FailKey(x).Contains(f.Server + "|" + f.Victim + "|" + f.Service + "|" + f.Status + "|" + (f.Server.ToLowerInvariant() == "unknown" ? "" : f.Port))
-                               ? x : null).FirstOrDefault(x => x != null) is ListViewItem hit)
-            {                                                                                            // a straggler of the same failure
-                int t; int.TryParse(hit.SubItems[6].Text, out t); hit.SubItems[6].Text = (t + 1).ToString();
-                if (f.Detail.Length > 0 && hit.SubItems[2].Text.StartsWith("other")) { hit.SubItems[2].Text = f.Detail; hit.BackColor = Color.FromArgb(255, 243, 220); }
-                hit.SubItems[8].Text = f.Attempt.ToString("yyyy-MM-dd HH:mm:ss");
-            }
-            else
-            {
-            var item = _loginView.Items.Add(new ListViewItem(new[]
-            {
-                f.Attempt.ToString("yyyy-MM-dd HH:mm:ss"), f.Server, f.Status, f.Victim, f.Service, "", "1", "", ""
-            }));
-            // Rows with a detail from the log are marked orange.
-            if (f.Detail.Length > 0) { item.SubItems[2].Text = f.Detail; item.BackColor = Color.FromArgb(255, 243, 220); }
-            item.Tag = f.Attempt;
-            _loginRows[f.Server + "|" + f.Port + "|" + f.Attempt.ToUniversalTime().Ticks] = item;
-            const int LoginKeep = 3000;
-            while (_loginView.Items.Count > LoginKeep) { var old = _loginView.Items[0]; _loginRows.Remove(FailKey(old)); _loginView.Items.RemoveAt(0); }
-            }
-            UpdateLoginCount();
-        }));
+        // Counted per source address: one row per address, service and user (web: per address and server).
+        if ((f.Service ?? "").StartsWith("Web (")) AddWebFailure(f);
+        else AddTrackedLogin(f);
     }
     catch { }
 }
@@ -191,7 +149,8 @@ void ShowAlertSettings()
             int tp; int.TryParse(port.Text, out tp);
             testRes.Text = "Sending...";
             testRes.Refresh();
-            testRes.Text = Alerts.SendTest(host.Text.Trim(), tp > 0 ? tp : 587, tls.Checked, user.Text.Trim(), pass.Text.Length > 0 ? pass.Text : Alerts.Password, from.Text.Trim(), to.Text.Trim());
+            testRes.Text = Alerts.SendWith(host.Text.Trim(), tp > 0 ? tp : 587, tls.Checked, user.Text.Trim(), pass.Text.Length > 0 ? pass.Text : Alerts.Password, from.Text.Trim(), to.Text.Trim(),
+                "Test mail", "This is a test mail from Quametix on " + Environment.MachineName + ".") ?? "Test mail sent to " + to.Text.Trim();
         };
         label("Quametix events:", 12, 222, 300);
         label("Mail", 488, 222, 40);
@@ -256,16 +215,20 @@ void WireAskAiMenus(Control root)
     foreach (Control c in root.Controls)
     {
         var l = c as ListView;
-        if (l != null && l.ContextMenuStrip != null && _askWired.Add(l.ContextMenuStrip))
+        if (l != null && l.ContextMenuStrip != null && _askWired.Add(l.ContextMenuStrip)
+            && !l.ContextMenuStrip.Items.Cast<ToolStripItem>().Any(x => x.Text.StartsWith("Ask AI")))      // a menu with its own Ask AI entry keeps it
         {
             // The entry names the row under the mouse at the moment the menu opens, not the tab.
             var cm = l.ContextMenuStrip;
+            ListViewItem t = null;
+            cm.Items.Insert(0, new ToolStripMenuItem("Ask AI...", null, delegate {
+                if (t != null) AskAi("What is this " + RowKind(l) + ", is it a problem, and what should I do about it?", RowKind(l) + ": " + RowText(l, t), null);
+            }));
             cm.Opening += delegate(object s, CancelEventArgs e) {
                 int idx = RowIndexAt(l);
-                var t = (idx < 0 || idx >= l.Items.Count) ? null : l.Items[idx].Tag as TunnelErrorView;
-                var info = LogInfoFor(t != null ? t.Product : null, t != null ? t.Title : l.Name);
-                cm.Items[0].Text = "Ask AI about this " + (t != null ? t.Product : l.Name);
-                SetChipAsync(l.Name, info != null ? RawLogUrl(info) : "");
+                t = (idx < 0 || idx >= l.Items.Count) ? null : l.Items[idx];
+                cm.Items[0].Text = "Ask AI about this " + RowKind(l);
+                cm.Items[0].Enabled = t != null;
                 cm.Items[0].ToolTipText = "";
             };
         }
@@ -277,37 +240,6 @@ static string WebKind(string service)
     string s = service ?? "";
     int a = s.IndexOf('('), b = s.LastIndexOf(')');
     return a >= 0 && b > a ? s.Substring(a + 1, b - a - 1) : s;
-}
-void OnWebFailed(LoginFailure f)
-{
-    try
-    {
-        if (!IsHandleCreated) return;
-        BeginInvoke(new Action(delegate {
-            var key = f.Server + "|" + f.Port + "|" + f.Service + "|" + f.Status;
-            ListViewItem it;
-            if (_webRows.TryGetValue(key, out it))
-            {
-                int n; int.TryParse(it.SubItems[5].Text, out n);
-                it.SubItems[5].Text = (n + 1).ToString();
-                ApplyWebGeoAsync();
-                it.SubItems[8].Text = f.Attempt.ToString("yyyy-MM-dd HH:mm:ss");
-                it.Tag = f.Attempt;
-                RebuildWebView();
-                return;
-            }
-            it = _webView.Items.Add(new ListViewItem(new[] {
-                f.Attempt.ToString("yyyy-MM-dd HH:mm:ss"), f.Server, f.Victim, f.Service, WebKind(f.Service), "1", "", "", ""
-            }));
-            it.Tag = f.Attempt;
-            _webRows[key] = it;
-            const int keep2 = 3000;
-            while (_webView.Items.Count > keep2) { var old = _webView.Items[0]; _webRows.Remove(old.SubItems[1].Text + "|" + (old.SubItems.Count > 3 ? old.SubItems[3].Text : "") + "|" + (old.SubItems.Count > 4 ? old.SubItems[4].Text : "") + "|" + old.SubItems[2].Text); _webView.Items.RemoveAt(0); }
-            UpdateWebCount();
-            if (_webFilter == null || WebKind(f.Service) == _webFilter) ApplyWebGeoAsync();
-        }));
-    }
-    catch { }
 }
 void RebuildWebView()
 {
@@ -353,6 +285,10 @@ string LogState(string path)
 {
     List<string> st = null;
     try { st = _engine.WebStatus; } catch { }
+    return LogState(st, path);
+}
+string LogState(List<string> st, string path)
+{
     var p = st == null ? null : st.Select(x => x.Split('|')).FirstOrDefault(x => x.Length >= 4 && x[0] == path);
     if (p == null) return path + " (" + (EngineSettings.WebBan ? "starting..." : "web protection off") + ")";
     long off, lines;

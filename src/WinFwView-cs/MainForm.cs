@@ -18,6 +18,7 @@ namespace WinFwView
             _ruleSortAsc = RegInt("SortAsc", 1) != 0;
             _ruleFilter = RegInt("RuleFilter", _ruleFilter);
             _hideLoopback = RegInt("HideLoopback", _hideLoopback ? 1 : 0) != 0;
+            _defaultBanExpiry = BanExpiryOf(RegInt("DefaultBanExpiry", _defaultBanExpiry));   // the Ban tab's default length, as last chosen
 
             // First run with the service: if nobody has chosen settings for this machine yet,
             // adopt this user's so a first login does not leave the service on its hidden defaults.
@@ -207,14 +208,14 @@ namespace WinFwView
             ToolStripMenuItem showAll = new ToolStripMenuItem("Show: all rules") { Checked = _ruleFilter == 0 };
             ToolStripMenuItem showWfv = new ToolStripMenuItem("Show: only Quametix rules") { Checked = _ruleFilter == 1 };
             ToolStripMenuItem showNoWfv = new ToolStripMenuItem("Show: hide Quametix rules") { Checked = _ruleFilter == 2 };
-            Action<int, ToolStripMenuItem> pick = (f, chosen) => { _ruleFilter = f; showAll.Checked = showWfv.Checked = showNoWfv.Checked = false; chosen.Checked = true; RulesPage().ShowRules(); UpdateStatus(); };
+            Action<int, ToolStripMenuItem> pick = (f, chosen) => { _ruleFilter = f; showAll.Checked = showWfv.Checked = showNoWfv.Checked = false; chosen.Checked = true; FillRules(); UpdateStatus(); };
             showAll.Click += (s, e) => pick(0, showAll);
             showWfv.Click += (s, e) => pick(1, showWfv);
             showNoWfv.Click += (s, e) => pick(2, showNoWfv);
             rules.DropDownItems.Add(showAll); rules.DropDownItems.Add(showWfv); rules.DropDownItems.Add(showNoWfv);
             rules.DropDownItems.Add(new ToolStripSeparator());
             ToolStripMenuItem ifCheck = new ToolStripMenuItem("When viewing an adapter: only interface-scoped rules") { Checked = _ifaceSpecificOnly, CheckOnClick = true, ToolTipText = "Hide rules that apply to ALL interfaces (InterfaceTypes=Any) and show only rules explicitly scoped to the selected adapter's interface type." };
-            ifCheck.CheckedChanged += (s, e) => { _ifaceSpecificOnly = ifCheck.Checked; RulesPage().ShowRules(); };
+            ifCheck.CheckedChanged += (s, e) => { _ifaceSpecificOnly = ifCheck.Checked; FillRules(); };
             rules.DropDownItems.Add(ifCheck);
             ToolStripMenuItem bans = new ToolStripMenuItem("Ban List");
             bans.DropDownItems.Add("Show", null, (s, e) => { SelectTree("bans"); });
@@ -244,9 +245,8 @@ namespace WinFwView
                 mi.CheckedChanged += (s, e) =>
                 {
                     if (NeedAdmin()) { mi.Checked = OutboundGuard.IsProfileBlockingOutbound(p); return; }
-                    OutboundGuard.SetProfileBlocking(p, mi.Checked);
-                    OutboundGuard.Reload();
-                    OutboundService.Kick();                       // re-apply now, instead of "next check"
+                    OutboundGuard.SetProfileBlockOutbound(p, mi.Checked);
+                    _guard.UpdateLanRules();                      // re-apply now, instead of "next check"
                     _guardOn = OutboundGuard.IsProfileBlockingOutbound("domain")
                             || OutboundGuard.IsProfileBlockingOutbound("private")
                             || OutboundGuard.IsProfileBlockingOutbound("public");

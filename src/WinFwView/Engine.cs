@@ -242,5 +242,7 @@ namespace WinFwView
         void Forget(string ip);
         bool IsRemote { get; }
         List<string> WebStatus { get; }
+        /// <summary>Read the stored data again (the service may have written it meanwhile).</summary>
+        void ReloadData();
     }
 }

@@ -120,8 +120,17 @@ namespace WinFwView
                     NamedPipeServerStream pipe = null;
                     try
                     {
-                        pipe = new NamedPipeServerStream(PipeName, PipeDirection.InOut, -1,
-                            PipeTransmissionMode.Byte, PipeOptions.None, 65536, 65536, Security());
+                        try
+                        {
+                            pipe = new NamedPipeServerStream(PipeName, PipeDirection.InOut, -1,
+                                PipeTransmissionMode.Byte, PipeOptions.None, 65536, 65536, Security());
+                        }
+                        catch (PlatformNotSupportedException)
+                        {
+                            // no pipe ACLs off Windows (Mono); write commands still need an administrator (RunAsClient)
+                            pipe = new NamedPipeServerStream(PipeName, PipeDirection.InOut, -1,
+                                PipeTransmissionMode.Byte, PipeOptions.None, 65536, 65536, (PipeSecurity)null);
+                        }
                         pipe.WaitForConnection();
                         var reader = new StreamReader(pipe, Encoding.UTF8);
                         string line = reader.ReadLine();
@@ -274,7 +283,7 @@ namespace WinFwView
 
                     case "edit":
                     {
-                        string why = _bans.Edit(S(req, "ip"), S(req, "new"), S(req, "reason"), S(req, "expiry"), S(req, "reset") == "1");
+                        string why = _bans.Edit(S(req, "ip"), S(req, "new"), req.ContainsKey("reason") ? S(req, "reason") : null, S(req, "expiry"), S(req, "reset") == "1");
                         if (why != null) return Err(why);
                         _bans.Flush();
                         ok["ok"] = true;
@@ -362,6 +371,9 @@ namespace WinFwView
         }
 
         public void ForgetSessions() { EngineIpc.Call("forget_all", null, 3000); }
+
+        // fetch what the service has now, without waiting for the next poll
+        public void ReloadData() { ThreadPool.QueueUserWorkItem(delegate { Poll(); }); }
 
         public void Forget(string ip) { EngineIpc.Call("forget", new Dictionary<string, object> { { "ip", ip } }); }
 

@@ -52,9 +52,9 @@ namespace WinFwView
         // IPv6 transition tunnels (6to4/Teredo/ISATAP), the print spooler: things this box has no use for.
         private static void DisableTunnels()
         {
-            QuietNetsh("interface 6to4 set state disabled");
-            QuietNetsh("interface teredo set state disabled");
-            QuietNetsh("interface isatap set state disabled");
+            RunExe("netsh", "interface 6to4 set state disabled");
+            RunExe("netsh", "interface teredo set state disabled");
+            RunExe("netsh", "interface isatap set state disabled");
         }
 
         // An outbound rule for LSASS.
@@ -74,7 +74,7 @@ namespace WinFwView
                 }
             }
             catch { }
-            RunHidden("sc.exe", "config Spooler start= disabled");
+            RunExe("sc.exe", "config Spooler start= disabled");
         }
         // A listener not bound to loopback can be reached from outside.
         private static bool IsReachableListener(Conn c) => !IsLoopback(IpOnly(c.Local));

@@ -285,8 +285,8 @@ namespace WinFwView
             Func<Incident> sel = () => _incView.SelectedItems.Count == 0 ? null : Incidents.Get((string)_incView.SelectedItems[0].Tag);
 
             btnNew.Click += (s2, e2) => NewIncident();
-            btnOpen.Click += (s2, e2) => { Incident inc = sel(); if (inc != null) IncidentEdit(inc); };
-            _incView.DoubleClick += (s2, e2) => { Incident inc = sel(); if (inc != null) IncidentEdit(inc); };
+            btnOpen.Click += (s2, e2) => { Incident inc = sel(); if (inc != null) EditIncident(inc); };
+            _incView.DoubleClick += (s2, e2) => { Incident inc = sel(); if (inc != null) EditIncident(inc); };
             btnRep.Click += (s2, e2) =>
             {
                 var targets = (_incView.SelectedItems.Count > 0

@@ -660,8 +660,8 @@ namespace WinFwView
 			public string Log;
 			public string Query;
 			public Parser Parse;
-			public EventLogWatcher Watcher;
-			public EventBookmark Bookmark;
+			public IDisposable Watcher;		// an EventLogWatcher, an EventBookmark: typed loosely, Mono has no Eventing.Reader
+			public object Bookmark;
 			public long LastId;
 		}
 
@@ -913,7 +913,7 @@ namespace WinFwView
 			}
 		}
 
-		void PollWeb()
+		internal void PollWeb()
 		{
 			if (!EngineSettings.WebBan || !License.Has("server"))
 			{
@@ -1095,11 +1095,7 @@ namespace WinFwView
 
 		public void Start()
 		{
-			Add("Security", "*[System[(EventID=4625 or EventID=4771 or EventID=4768 or EventID=6273 or EventID=6272 or EventID=4653 or EventID=4976)]]", ParseSecurity);
-			Add("System", "*[System[(EventID=20271 or EventID=1035)]]", ParseSystem);
-			Add("Application", "*[System[(EventID=18456 or EventID=258 or Provider[@Name='MySQL' or @Name='MariaDB' or @Name='PostgreSQL' or @Name='WinVNC4' or @Name='VNC Server' or @Name='vncserver' or @Name='WinVNC' or @Name='UltraVNC' or @Name='uvnc_service' or @Name='tvnserver' or @Name='TightVNC' or @Name='TightVNC Server' or @Name='TigerVNC' or @Name='TigerVNC Server'])]]", ParseApplication);
-			Add("OpenSSH/Operational", "*", ParseSsh);
-			Add("Microsoft-Windows-RemoteDesktopServices-RdpCoreTS/Operational", "*[System[(EventID=140)]]", ParseRdpCore);
+			try { AddEventLogs(); } catch { }	// no event log reader (Mono): the log files and web logs are still watched
 			try
 			{
 				_files = FileSources();
@@ -1112,10 +1108,19 @@ namespace WinFwView
 				String.Join("", _files.Select(f => ", " + f.Name).ToArray()));
 		}
 
+		void AddEventLogs()
+		{
+			Add("Security", "*[System[(EventID=4625 or EventID=4771 or EventID=4768 or EventID=6273 or EventID=6272 or EventID=4653 or EventID=4976)]]", ParseSecurity);
+			Add("System", "*[System[(EventID=20271 or EventID=1035)]]", ParseSystem);
+			Add("Application", "*[System[(EventID=18456 or EventID=258 or Provider[@Name='MySQL' or @Name='MariaDB' or @Name='PostgreSQL' or @Name='WinVNC4' or @Name='VNC Server' or @Name='vncserver' or @Name='WinVNC' or @Name='UltraVNC' or @Name='uvnc_service' or @Name='tvnserver' or @Name='TightVNC' or @Name='TightVNC Server' or @Name='TigerVNC' or @Name='TigerVNC Server'])]]", ParseApplication);
+			Add("OpenSSH/Operational", "*", ParseSsh);
+			Add("Microsoft-Windows-RemoteDesktopServices-RdpCoreTS/Operational", "*[System[(EventID=140)]]", ParseRdpCore);
+		}
+
 		public void Stop()
 		{
 			if (_poll != null) _poll.Dispose();
-			foreach (var s in _sources){ try { s.Watcher.Enabled = false; s.Watcher.Dispose(); } catch { } }
+			foreach (var s in _sources){ try { s.Watcher.Dispose(); } catch { } }	// disposing the watcher also disables it
 		}
 
 		void Add(string log, string query, Parser parse)
@@ -1128,9 +1133,10 @@ namespace WinFwView
 				using (var seed = new EventLogReader(new EventLogQuery(log, PathType.LogName) { ReverseDirection = true }))
 				using (var newest = seed.ReadEvent())
 					if (newest != null) { src.LastId = newest.RecordId ?? 0; src.Bookmark = newest.Bookmark; }
-				src.Watcher = new EventLogWatcher(new EventLogQuery(log, PathType.LogName, query));
-				src.Watcher.EventRecordWritten += (s, e) => { if (e.EventRecord != null) using (e.EventRecord) Handle(src, e.EventRecord); };
-				src.Watcher.Enabled = true;
+				var watcher = new EventLogWatcher(new EventLogQuery(log, PathType.LogName, query));
+				src.Watcher = watcher;
+				watcher.EventRecordWritten += (s, e) => { if (e.EventRecord != null) using (e.EventRecord) Handle(src, e.EventRecord); };
+				watcher.Enabled = true;
 				_sources.Add(src);
 			}
 			catch { }
@@ -1141,7 +1147,7 @@ namespace WinFwView
 			try
 			{
 				EventBookmark mark;
-				lock (s) mark = s.Bookmark;
+				lock (s) mark = s.Bookmark as EventBookmark;
 				using (var reader = mark != null ?
 					new EventLogReader(new EventLogQuery(s.Log, PathType.LogName, s.Query), mark) :
 					new EventLogReader(new EventLogQuery(s.Log, PathType.LogName, s.Query)))

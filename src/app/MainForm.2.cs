@@ -87,9 +87,9 @@ namespace WinFwView {
 				if (on) {
 					var since = UnderAttack.Since;
 					var sinceUtc = UtcTime.ToUtc(since);	// bans are stored in UTC, so compare in UTC
-					int bans = _bans.Active.Count(b => b.Time.ToUniversalTime() >= sinceUtc);
+					int bans = _bans.Active.Count(b => UtcTime.ToUtc(b.Banned) >= sinceUtc);
 					// Copy the failed logins under their lock so the watcher can't change the list mid-read.
-					List<LoginFailure> fl; lock (_loginsSeen) fl = _loginsSeen.Where(x => x.When >= since).ToList();
+					List<LoginFailure> fl; lock (_loginsSeen) fl = _loginsSeen.Where(x => x.Time >= since).ToList();
 					int scans = _scanAll.Count(item => { DateTime t; return DateTime.TryParse(item.Text, CultureInfo.CurrentCulture, DateTimes.Styles, out t) && t >= since; });
 					string[] topUsers = fl.Where(x => x.User.Length > 0).GroupBy(x => x.User).OrderByDescending(g => g.Count()).Take(3)
 						.Select(g => g.Key + " (" + g.Count() + ")").ToArray();
@@ -111,8 +111,8 @@ namespace WinFwView {
 					bStop = new Button { Text = "Stop now", Left = 14, Top = 286, Width = 110, Height = 30 };
 					f.Controls.AddRange(new Control[] { bStop, bMore, bAi, bClose });
 					f.CancelButton = bClose;
-					bStop.Click += (s, e) => { UnderAttack.Off(); NoteQ("Under Attack mode stopped", "by hand"); RefreshPolicy(); f.Close(); };
-					bMore.Click += (s, e) => { UnderAttack.Start(UnderAttack.Why); RefreshPolicy(); f.Close(); };
+					bStop.Click += (s, e) => { UnderAttack.Stop("stopped by hand"); RefreshPolicy(); f.Close(); };
+					bMore.Click += (s, e) => { var u = UnderAttack.Until; UnderAttack.Start(u.HasValue && u.Value != DateTime.MaxValue ? u.Value.AddHours(4) - DateTime.Now : (TimeSpan?)null, UnderAttack.Why, EngineSettings.Text("UnderAttackKeep", "").Split(','), UnderAttack.BlockTools); RefreshPolicy(); f.Close(); };
 					bAi.Click += (s, e) => {
 						var sb = new StringBuilder();
 						sb.AppendLine("Under Attack mode is on since " + since.ToString("yyyy-MM-dd HH:mm") + " (" + UnderAttack.Why + ")");
@@ -161,7 +161,7 @@ namespace WinFwView {
 					bStop.Click += (s, e) => {
 						var h = new[] { 1, 4, 24, 0 };
 						string rd = UnderAttack.CurrentRdpClient();
-						UnderAttack.Start(UnderAttack.Why, h[dur.SelectedIndex], tool.Checked, rd);
+						UnderAttack.Start(h[dur.SelectedIndex] > 0 ? TimeSpan.FromHours(h[dur.SelectedIndex]) : (TimeSpan?)null, "started by hand", rd != null ? new[] { rd } : null, tool.Checked);
 						RefreshPolicy(); f.Close();
 					};
 				}
@@ -188,7 +188,7 @@ namespace WinFwView {
 		}
 
 		string IncidentsText(int days) {
-			var list = Incidents.All().Where(i => i.Detected >= DateTime.Now.AddDays(-days) || !i.Closed.HasValue).ToList();
+			var list = Incidents.All().Where(i => i.Detected >= DateTime.Now.AddDays(-days) || i.Closed == DateTime.MinValue).ToList();
 			string auto = "Automatic close: " + (Incidents.AutoCloseOn ? "on (Quametix's own incidents - stopped protection service, interrupted security logging, Under Attack mode - are closed once resolved and quiet for 24 h; never major ones, ones a person worked on, or firewall tampering)" : "off") + ".";
 			if (list.Count == 0) return "No incidents in the last " + days + " days and none open (incident log " + (Incidents.On ? "on" : "off") + "). " + auto;
 			// Auto-closed ones are marked by IncidentText, so they aren't listed separately.

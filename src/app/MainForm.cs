@@ -10,7 +10,7 @@ using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
-using WinFwView.Engine;
+using WinFwView;
 using Timer = System.Windows.Forms.Timer;
 
 namespace WinFwView
@@ -96,7 +96,7 @@ namespace WinFwView
                         while (showMe.WaitOne())
                         {
                             if (f.IsDisposed) break;
-                            try { f.BeginInvoke((MethodInvoker)delegate { if (!f.IsDisposed) f.ShowFromTray(); }); } catch { break; }
+                            try { f.BeginInvoke((MethodInvoker)delegate { if (!f.IsDisposed) f.ShowFromTray(null); }); } catch { break; }
                         }
                     }
                     catch { }
@@ -230,7 +230,7 @@ namespace WinFwView
 
         private readonly HashSet<string> _incKnown       = new HashSet<string>();
         private DateTime _expireCheck  = DateTime.MinValue;
-        private readonly Dictionary<string, DateTime> _vpnLastLogons = new Dictionary<string, DateTime>(StringComparer.OrdinalIgnoreCase);
+        private Dictionary<string, DateTime> _vpnLastLogons = new Dictionary<string, DateTime>(StringComparer.OrdinalIgnoreCase);
         private readonly List<LoginFailure> _loginsSeen = new List<LoginFailure>();
         private readonly Dictionary<string, ListViewItem> _loginRows = new Dictionary<string, ListViewItem>();
         private readonly HashSet<ContextMenuStrip> _askWired = new HashSet<ContextMenuStrip>();
@@ -251,11 +251,11 @@ namespace WinFwView
         private int _fwDays                  = 1;                 // currently selected period in days
         private DateTime _fwAt               = DateTime.MinValue;
         private DateTime _uaAt               = DateTime.MinValue;
-        private readonly List<FwRow> _fwRows = new List<FwRow>();
-        private readonly List<UaRow> _uaRows = new List<UaRow>();
+        private List<FwRow> _fwRows = new List<FwRow>();
+        private List<UaRow> _uaRows = new List<UaRow>();
 
         private DateTime _pgAt = DateTime.MinValue;
-        private readonly List<ProgRow> _pgRows = new List<ProgRow>();
+        private List<ProgRow> _pgRows = new List<ProgRow>();
 
         private readonly Dictionary<string, string> _pubCache = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
@@ -278,7 +278,7 @@ namespace WinFwView
             Application.AddMessageFilter(clickFilter);
             FormClosed += delegate { try { Application.RemoveMessageFilter(clickFilter); } catch { } if (_loginHover != null) _loginHover.Stop(); if (_webHover != null) _webHover.Stop(); if (_hoverTimer != null) _hoverTimer.Stop(); };
             KeyPreview = true;
-            KeyDown += delegate(object s, KeyEventArgs e) { if (e.KeyCode == Keys.F1) { OpenHelp(); e.Handled = true; } };
+            KeyDown += delegate(object s, KeyEventArgs e) { if (e.KeyCode == Keys.F1) { OpenHelp(); e.Handled = true; } else if (e.KeyCode == Keys.Escape && _frozen && _logView.Visible) { TogglePause(); e.Handled = true; } };   // Esc: the paused log back to live
 
             _icons = MakeIcons();
             BuildMenu();
@@ -343,7 +343,7 @@ namespace WinFwView
                 strip.Controls.Add(new Label { Left = 8, Top = 7, AutoSize = true, Text = "Filter:" });
                 strip.Controls.Add(_scanFilter); strip.Controls.Add(_scanFilterCount);
                 Timer scanFilterDelay = new Timer { Interval = 300 };
-                scanFilterDelay.Tick += delegate { scanFilterDelay.Stop(); PopulateScans(); };
+                scanFilterDelay.Tick += delegate { scanFilterDelay.Stop(); ApplyScanFilter(); };
                 _scanFilter.TextChanged += delegate { scanFilterDelay.Stop(); scanFilterDelay.Start(); };
                 _scanPanel.Controls.Add(strip);
             }
@@ -377,7 +377,7 @@ namespace WinFwView
                 strip.Controls.Add(_loginFilter);
                 _ftpHead = new Label { Dock = DockStyle.Top, Height = 26, Padding = new Padding(6, 4, 6, 0), BackColor = Color.FromArgb(244, 248, 253), Visible = false, UseMnemonic = false };
                 Timer loginFilterDelay = new Timer { Interval = 300 };
-                loginFilterDelay.Tick += delegate { loginFilterDelay.Stop(); PopulateLogins(); };
+                loginFilterDelay.Tick += delegate { loginFilterDelay.Stop(); ApplyLoginFilter(); };
                 _loginFilter.TextChanged += delegate { loginFilterDelay.Stop(); loginFilterDelay.Start(); };
                 _loginView.Dock = DockStyle.Fill;
                 _loginView.Visible = true;
@@ -430,7 +430,7 @@ namespace WinFwView
                     SaveColumns();
                     SaveSettings();
                     Hide();
-                    if (RegInt("TrayHintShown", 0) == 0) { RegSet("TrayHintShown", 1); Notifier.Show("hint", "Quametix is still running", "Quametix keeps running here in the notification area. Double-click the icon to open it; right-click > Exit to close it." + (_clientMode ? " Protection continues in the background either way." : ""), ToolTipIcon.Info); }
+                    if (RegInt("TrayHintShown", 0) == 0) { RegSet("TrayHintShown", 1); Notifier.Show("hint", "Quametix is still running", "Quametix keeps running here in the notification area. Double-click the icon to open it; right-click > Exit to close it." + (_clientMode ? " Protection continues in the background either way." : ""), ToolTipIcon.Info, null); }
                 }
                 else
                 {
@@ -493,20 +493,23 @@ namespace WinFwView
             };
         }
 
+        // "list=..." lines of the saved column widths, by list (the first line of a list counts)
+        internal static Dictionary<string, string> ParseSavedColumns(string text)
+        {
+            string[] lines = (text ?? "").Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+            return lines.Select(delegate(string l)
+            {
+                int eq = l.IndexOf('=');
+                return eq > 0 ? new string[] { l.Substring(0, eq), l.Substring(eq + 1) } : null;
+            }).Where(x => x != null).GroupBy(x => x[0]).ToDictionary(g => g.Key, g => g.First()[1]);
+        }
+
         private void LoadColumns()
         {
             try
             {
                 _loadingColumns = true;
-                Func<string, Dictionary<string, string>> parseSaved = delegate(string text)
-                {
-                    string[] lines = (text ?? "").Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
-                    return lines.Select(delegate(string l)
-                    {
-                        int eq = l.IndexOf('=');
-                        return eq > 0 ? new string[] { l.Substring(0, eq), l.Substring(eq + 1) } : null;
-                    }).Where(x => x != null).GroupBy(x => x[0]).ToDictionary(g => g.Key, g => g.First()[1]);
-                };
+                Func<string, Dictionary<string, string>> parseSaved = ParseSavedColumns;
                 Dictionary<string, string> saved = parseSaved(RegStr("ColumnsByName", ""));
                 Dictionary<string, string> oldSaved = parseSaved(RegStr("Columns", ""));
                 foreach (ListView lv in AllLists())

@@ -23,8 +23,8 @@ namespace WinFwView
     {
       ListView lv = new DoubleBufferedListView { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, GridLines = true, Visible = false, Tag = tag };   // tag = column-layout key
       foreach (string c in cols) lv.Columns.Add(c, (c=="Process"||c=="Destination"||c=="Source"||c=="Reason"||c=="Remote"||c=="Local") ? 180 : 80);
-      lv.MouseEnter += delegate { _paused = true; };   // pause while hovering so tooltips/rows don't move
-      lv.MouseLeave += (s, e) => ResumeLog();
+      lv.MouseEnter += delegate { if (!_paused) _paused = _hoverPaused = true; };   // pause while hovering so tooltips/rows don't move
+      lv.MouseLeave += (s, e) => { if (_hoverPaused) _paused = _hoverPaused = false; ResumeLog(); };   // a pause from the Pause button stays
       lv.MouseDown += OnTabListMouseDown;
       EnableCopy(lv);
       return lv;
@@ -136,7 +136,7 @@ namespace WinFwView
       }
       m.Items.Add(new ToolStripMenuItem("Show log for this adapter only", null, (s, e) => SetLogIpFilter(ips.Length > 0 ? ips[0] : "")));
       string adCtx = details.ToString();   // name + MAC + profile + addressing - what AI sees about this adapter
-      m.Items.Add(new ToolStripMenuItem("Ask AI about this adapter", null, (s, e) => AskAi(m, "this network adapter \"" + node.Text + "\" (" + (node.Checked ? "shown in" : "hidden from") + " my traffic log)", adCtx)));
+      m.Items.Add(new ToolStripMenuItem("Ask AI about this adapter", null, (s, e) => AskAi("Is this network adapter \"" + node.Text + "\" (" + (node.Checked ? "shown in" : "hidden from") + " my traffic log) set up safely, and is anything unusual?", adCtx, null)));
       return m;
     }
 
@@ -162,7 +162,7 @@ namespace WinFwView
       {
         RegSet("ScanDone", 1);               // scan once per install, at startup
         var st = new Timer { Interval = 4000 };
-        st.Tick += delegate { st.Stop(); st.Dispose(); DoScan(false); };
+        st.Tick += delegate { st.Stop(); st.Dispose(); StartBackgroundCheck(false); };
         st.Start();
       }
       if (_elevated)

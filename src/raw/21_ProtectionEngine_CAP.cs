@@ -47,7 +47,7 @@ namespace WinFwView {
         private readonly List<ScanInfo> _recent = new List<ScanInfo>();
         private readonly object _scanFileLock = new object();
         private readonly Dictionary<string, Queue<DateTime>> _rate = new Dictionary<string, Queue<DateTime>>(StringComparer.OrdinalIgnoreCase);
-        private static readonly string ScanFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Quametix", "scans.tsv");
+        private static readonly string ScanFile = Path.Combine(EngineSettings.AppDir, "scans.tsv");
         private const int PeerMemoryMin = 30, ScanKeep = 20000, ScanDays = 30;
         private int _scanLines;
 
@@ -103,6 +103,7 @@ namespace WinFwView {
         /// <summary>Every scan we detected, oldest first, as a snapshot.</summary>
         public List<ScanInfo> RecentScans { get { lock (_lock) return _recent.ToList(); } }
 
+        public void ReloadData() { LoadScans(); }
         public void ForgetSessions() { lock (_lock) _sess.Clear(); }
         public void Forget(string ip) { lock (_lock) _sess.Remove(NetProfile.AttackKey(ip)); }
 

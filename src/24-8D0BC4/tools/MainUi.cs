@@ -383,8 +383,8 @@ private void BuildSimpleView()
     link("check", () => ShowCheckPage(false));
     link("firewall", ShowFwChangesPage);
     link("web", () => SelectTree("web"));
-    link("incidents", () => { if (License.Has("server")) ShowIncidentsPage(); else OpenUpgrade("server", this); });
-    link("report", () => proPage("report"));
+    link("incidents", () => { if (License.Has("server")) SelectTree("incidents"); else OpenUpgrade("server", this); });
+    link("report", () => proPage("reports"));
     _overview.NotifyLink.LinkClicked += (s, e) => ShowNotifySettings();
     LoadLastCheck();
     BuildSimplePages();
@@ -502,12 +502,12 @@ private void StartBackgroundCheck(bool manual)
         {
             _chkBusy = false;
             if (spin) Busy(false);
-            if (err != null) all = new List<Finding> { new Finding { Sev = 3, Title = "Scan error", Explain = err, Fix = null } };
+            if (err != null) all = new List<Finding> { new Finding(3, "Scan error", err, "") { Fix = null } };
             _chkList = all;
             _chkAt = DateTime.MinValue;
             var tbl = _chkPage == null ? null : _chkPage.Table;
             if (tbl != null) foreach (ListViewItem it in tbl.CheckedItems) it.Checked = false; // results arrived - leftover ticks are cleared
-            if (err == null) { RenderScanStatus(all); NoteScanResult(all); }
+            if (err == null) { RenderScanStatus(all); NoteScanResult(all); if (!_chkManual) try { NotifyCheck(); } catch { } }
             _stState.Text = _chkManual ? "Check finished" : "Checked";
             if (_chkManual || _simple) ApplyCheckPage();
             _chkManual = false;

@@ -324,7 +324,7 @@ namespace WinFwView
                 save.Click += delegate
                 {
                     foreach (string kind in NotifyKinds)
-                        if (!Notifier.IsAlways(kind)) RegSet("NotifyOn_" + kind, boxes[kind].Checked ? 1 : 0);
+                        if (!Notifier.IsAlways(kind)) RegSet("Notify_" + kind, boxes[kind].Checked ? 1 : 0);
                     RegSet("NotifySummary", sum.Checked ? 1 : 0);
                     RegSet("NotifySummaryAt", FormatHm(sumAt.Value));
                     RegSet("NotifyQuiet", quiet.Checked ? 1 : 0);
@@ -477,6 +477,17 @@ namespace WinFwView
                 // Only the change's own text is listed - the bans it triggers are
                 // already on the blocked-addresses page.
                 List<FwRow> rows = new List<FwRow>();
+                // The history holds the whole period; this window's memory only what came since it opened.
+                try
+                {
+                    if (EventStore.Available)
+                        foreach (Dictionary<string, object> ch in EventStore.Query(
+                            "SELECT t, detail, severity, service, user FROM events WHERE kind='fwchange' AND t>=? ORDER BY t DESC", EventStore.Stamp(fromUtc)))
+                            rows.Add(MakeFwRow(EventStore.When(ch["t"]), Str(ch["detail"]), (int)EventStore.Long(ch["severity"]), Str(ch["service"]), Str(ch["user"])));
+                }
+                catch { }
+                try { EventStore.CloseThread(); } catch { }
+                if (rows.Count == 0)
                 foreach (FirewallChange c in snapshot)
                     rows.Add(MakeFwRow(c.Time, c.Text, c.Alert ? 1 : 0, c.Program, c.Rule));
                 BeginInvoke(new Action(delegate() { _fwRows = rows; _fwBusy = false; ApplyFwPage(days); }));

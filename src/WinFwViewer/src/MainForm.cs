@@ -222,6 +222,7 @@ namespace WinFwView {
                         Extra = n.Sum(delegate(IGrouping<string, FwRule> g) { return g.Count() - 1; }), Dirs = string.Join("/", n.Select(delegate(IGrouping<string, FwRule> g) { return g.First().Dir; }).Distinct().ToArray()) }; })
                     .OrderByDescending(delegate(DupRow x) { return x.Extra; }).ToList();
                 BeginInvoke((Action)delegate {
+                    Busy(false);
                     ShowDuplicatesDialog(byName);
                 });
             }) { IsBackground = true }.Start();
@@ -246,6 +247,7 @@ namespace WinFwView {
                 }
                 rows = rows.OrderByDescending(delegate(OldVerRow x) { return x.RemoveCount; }).ToList();
                 BeginInvoke((Action)delegate {
+                    Busy(false);
                     ShowOldVersionsDialog(rows);
                 });
             }) { IsBackground = true }.Start();
@@ -320,7 +322,7 @@ namespace WinFwView {
                 foreach (var r in FirewallRules.List()) {
                     string key = FwApi.DupKey(r);
                     foreach (var n in names)
-                        if (string.Equals(FwApi.DupKey(new FwRule { Name = n }), key, StringComparison.Ordinal)) { removed += FirewallRules.DeleteExactDup(r); break; }
+                        if (string.Equals(r.Name, n, StringComparison.Ordinal)) { removed += FirewallRules.DeleteExactDup(r); break; }
                 }
                 _rules.Refresh();
                 BeginInvoke((Action)delegate { _stState.Text = "removed " + removed + " duplicate(s)"; Busy(false); RefreshAll(); });

@@ -323,6 +323,11 @@ namespace WinFwView {
       NotifyLink.LinkBehavior = LinkBehavior.HoverUnderline;
       Controls.Add(NotifyLink);
     }
+    /// <summary>A click on the card opens its page.</summary>
+    public void BindCard(string key, Action open) {
+      SimpleCard c;
+      if (Cards.TryGetValue(key, out c)) c.Clicked += open;
+    }
     protected override void OnResize(EventArgs e) { base.OnResize(e); DoLayout(); }
     /// <summary>A click on the page content takes the focus, so the wheel and keyboard scroll the page.</summary>
     protected override void OnMouseDown(MouseEventArgs e) { base.OnMouseDown(e); Focus(); }

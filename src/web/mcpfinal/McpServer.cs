@@ -133,7 +133,7 @@ namespace WinFwView
         // chunked-terminator bookkeeping to get wrong; only clients talking TO
         // us may use chunked bodies (RFC 9112 allows it and common HTTP
         // libraries really do send it), and that is decoded below.
-        void Serve(TcpClient c)
+        internal void Serve(TcpClient c)
         {
             c.ReceiveTimeout = 15000;
             c.SendTimeout = 15000;
@@ -301,7 +301,7 @@ namespace WinFwView
         // LAN model: a remote endpoint is a legitimate source when it is
         // loopback, RFC1918 (10/8, 172.16/12, 192.168/16), IPv4 link-local,
         // IPv6 ULA or IPv6 link-local. Everything else is refused.
-        static bool IsLanRemote(IPAddress ip)
+        internal static bool IsLanRemote(IPAddress ip)
         {
             if (IPAddress.IsLoopback(ip)) return true;
             byte[] x = ip.GetAddressBytes();

@@ -122,7 +122,7 @@ namespace WinFwView
                 lock (_queue) _queue.Add(ev);                     // the log is always saved; nobody can hide the change
                 lock (_recentLock) _recentLog.Add(c.Time.ToString("yyyy-MM-dd HH:mm:ss") + "  " + text);
                 if (!c.Alert) return;
-                try { if (IsHandleCreated) BeginInvoke(new Action(() => { if (_scanPanel.Visible) RefreshScan(); else ApplyStatus(); UpdateTitle(); })); }
+                try { if (IsHandleCreated) BeginInvoke(new Action(() => { if (_scanPanel.Visible) RefreshScanSummary(); else UpdateStatus(); OnFirewallChanged(c); })); }
                 catch { }
             }
             void OnScanDetected(ScanInfo h)
@@ -145,7 +145,8 @@ namespace WinFwView
                 try
                 {
                     if (!IsHandleCreated) return;
-                    BeginInvoke(new Action(() => { if (_scanPanel.Visible) RefreshScan(); else ApplyStatus(); }));
+                    AddScan(h, history);                         // the Port Scans page's row
+                    BeginInvoke(new Action(() => { if (_scanPanel.Visible) RefreshScanSummary(); else UpdateStatus(); }));
                 }
                 catch
                 {
@@ -157,8 +158,8 @@ namespace WinFwView
                 _stState.Text = "whois " + ip + " ...";
                 Busy(true);
                 new Thread(() => {
-                    try { string info = Ip.Whois(ip); try { ReverseDns.ThreadLookup(ip); } catch { } Post(() => { try { _stState.Text = info + (string.IsNullOrEmpty(ReverseDns.Lookup(ip)) ? "" : "   " + ReverseDns.Lookup(ip)); } catch { } Busy(false); UpdateTitle(); }); }
-                    catch { Post(() => { try { _stState.Text = "whois failed"; } catch { } Busy(false); UpdateTitle(); }); }
+                    try { string info = Whois.Lookup(ip).Replace("\n\n", ": ").Replace("\n", ", "); try { DnsCache.Host(ip); } catch { } Post(() => { try { _stState.Text = info + (string.IsNullOrEmpty(DnsCache.Host(ip)) ? "" : "   " + DnsCache.Host(ip)); } catch { } Busy(false); UpdateStatus(); }); }
+                    catch { Post(() => { try { _stState.Text = "whois failed"; } catch { } Busy(false); UpdateStatus(); }); }
                 }) { IsBackground = true }.Start();
             }
             bool ScanMatches(ListViewItem it)

@@ -24,6 +24,7 @@ namespace WinFwView
         private Timer _poll, _audit, _license, _tempAllow;
         private ProfileGuard _profiles;
         private bool _haltAlerted;
+        private bool _logReadable = true;     // false where the Security log cannot be read at all (Mono has no Eventing.Reader)
         private int _ticks;
 
         public QuametixService()
@@ -59,10 +60,10 @@ namespace WinFwView
                 }
                 try { File.WriteAllText(flag, UtcTime.Iso(DateTime.UtcNow)); } catch { }
                 try { FirewallLog.EnableAudit(); } catch (Exception e) { Log("audit: " + e.Message); }
-                _bans = new BanStore(loadRemote: true);
+                _bans = new BanStore(true);
                 _bans.OnError += m => Log("bans: " + m);
                 _bans.OnInfo += m => Log(m);
-                _engine = new ProtectionEngine(_bans, serviceMode: true);
+                _engine = new ProtectionEngine(_bans, canBan: true);
                 _engine.ScanDetected += s => Log(s.Line);
                 _engine.StartLogins(Log);
                 _engine.StartTamper(Log);
@@ -119,14 +120,15 @@ namespace WinFwView
                     catch { }
                 };
                 _log.OnError += m => Log("log: " + m);
-                _log.Start();
+                try { _log.Start(); }
+                catch (Exception e) { _logReadable = false; Log("log: the Security log cannot be read here - " + e.Message); }
                 TimerCallback poll = _ =>
                 {
                     try
                     {
-                        _log.PollSince();
+                        if (_logReadable) _log.PollSince();
                         if (++_ticks % 20 == 0) Alerts.CheckVpnCountries();
-                        if ((DateTime.UtcNow - _log.LastEventUtc).TotalSeconds > 90) { _log.Restart(); }
+                        if (_logReadable && (DateTime.UtcNow - _log.LastEventUtc).TotalSeconds > 90) { _log.Restart(); }
                     }
                     catch (Exception e) { Log("poll: " + e.Message); }
                 };
@@ -228,7 +230,7 @@ namespace WinFwView
             catch { }
             return Sc("delete QuametixProtection");
         }
-        private static int Sc(string args)
+        internal static int Sc(string args)
         {
             try
             {

@@ -205,7 +205,7 @@ namespace WinFwView
                     string dir;
                     try { dir = Path.GetDirectoryName(path); } catch { dir = null; }
                     if (string.IsNullOrEmpty(dir) || dir == @"\\") { SystemSounds.Exclamation.Play(); return; }    // nothing sensible to open (UNC root, bad path)
-                    try { Diag.LaunchHandoff("explorer.exe", "/select,\"" + path + "\""); }                                              // desktop's explorer.exe - never an elevated /select,
+                    try { OpenInExplorer(path); }                                              // desktop's explorer.exe - never an elevated /select,
                     catch { try { Process.Start(new ProcessStartInfo(dir)); } catch { SystemSounds.Exclamation.Play(); } }   // file vanished / no shell: "nothing here anymore"
                 };
                 open.Enabled = !string.IsNullOrEmpty(path) && path.IndexOf(@":\", StringComparison.Ordinal) >= 0;
@@ -249,7 +249,7 @@ namespace WinFwView
                 var forBox = new ComboBox { Left = 646, Top = 142, Width = 190, DropDownStyle = ComboBoxStyle.DropDownList };
                 forBox.Items.AddRange(ForTexts);
                 forBox.SelectedIndex = 0;
-                forBox.SelectedIndexChanged += (_, __) => desc2.Text = ""; // the duration is its own answer - the computed description is for the next click
+                forBox.SelectedIndexChanged += (_, __) => { desc2.Text = ""; _promptFor = ForKeys[Math.Max(0, forBox.SelectedIndex)]; }; // the duration is its own answer - the computed description is for the next click
                 Tips.SetToolTip(forBox, "For the Allow buttons (not 'all versions'): when the time is up, Quametix removes the allow and asks again at the next connection.");
                 f.Controls.Add(forBox);
 
@@ -271,16 +271,10 @@ namespace WinFwView
 
                 ask.Click += (_, __) =>
                 {
-                    string answer;
-                    using (var ai = new AiChatForm(
+                    AskAi(
                         "Why is " + Path.GetFileName(path) + " connecting to " + dst + (host == null ? "" : " (" + host + ")") + "? Is this normal - what would Block / Allow (LAN only) / a specific address do, and what do you recommend?",
                         ChatContext(fe, "Program: " + (kernel ? "System (the Windows kernel) - no file on disk" : Path.GetFileName(path)) + " (" + path + ")" + (sig == Signature.Status.Valid ? "  signed by " + signer : kernel ? "  (Windows itself)" : "  UNSIGNED") + (string.IsNullOrEmpty(desc) ? "" : "  -  " + desc) + "\nCurrent recommendation: " + recoAction + " - " + recoReason + (tunnel != null ? "\nIPv6 TUNNEL: Windows firewall rules are silently ignored for " + tunnel + " tunnel traffic; Quametix blocks it from the kernel." : "") + (certIssuer != null ? "\nCERTIFICATE REVOCATION CHECK (not a website): the host certificate's issuer " + (string.IsNullOrEmpty(certHost) ? "" : "(" + certHost + ") ") + "asks for its revocation status. The connection is normal; a program blocked here makes TLS/HTTPS connections fail ('revocation server offline') - 'Allow certificate checks' fixes that with one bounded rule (port 80, and 443 when asked here)." : "")),
-                        f))
-                    {
-                        ai.ShowDialog(this);
-                        answer = ai.Chat;
-                    }
-                    if (answer != null) chat = answer;
+                        f);
                     lock (_promptMark) _lastPrompt = DateTime.UtcNow;    // the user IS deciding: the think-over pause is not a connection race
                 };
 
@@ -373,7 +367,7 @@ namespace WinFwView
             })
             {
                 f.Controls.Add(new Label { Left = 14, Top = 12, Width = 532, Height = 34, Font = new Font(Font, FontStyle.Bold), Text = Path.GetFileName(path) + "\n" + path, UseMnemonic = false });
-                string sigLine = null; var s = File.Exists(path) ? Signature.Check(path, out sigLine) : Signature.Status.None;
+                string sigLine = null; var s = File.Exists(path) ? Signature.Check(path, out sigLine) : Signature.Status.Unsigned;
                 sigLine = (s == Signature.Status.Valid) ? sigLine : null;
                 f.Controls.Add(new Label { Left = 14, Top = 50, Width = 532, Height = 16, UseMnemonic = false,
                     Text = !File.Exists(path) ? "The file no longer exists." :

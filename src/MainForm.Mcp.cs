@@ -1,0 +1,218 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+
+namespace WinFwView
+{
+    // MainForm members that only the MCP / help / ban-edit / connections files use
+    // (Quametix.cs, WinFwView.4.cs, MainForm.2.cs, MainForm.4.cs, MainForm.7.cs).
+    public partial class MainForm
+    {
+        private bool _connBusy;                          // a connections / open-ports query is running
+        private string _connSig;                         // what the connections / ports list shows (skip refills when unchanged)
+        private List<ListViewItem> _connRows;            // rows of the last query ...
+        private ListView _connRowsView;                  // ... and the list they belong in
+        private System.Windows.Forms.Timer _ownerTimer;  // fills queued owner (whois) cells
+
+        // colours of the finding severities, indexed like SevName: info, low, medium, high
+        private static readonly Color[] SevColor = { Color.DimGray, Color.FromArgb(0, 90, 160), Color.FromArgb(200, 110, 0), Color.FromArgb(190, 0, 0) };
+
+        private string _connWhy;                         // why the socket table could not be read (null = it could)
+
+        // The socket table; a Windows API, so where it fails the list stays empty and the page says why
+        private List<Conn> ReadConns()
+        {
+            try { var l = Connections.List(); _connWhy = null; return l; }
+            catch (Exception ex) { _connWhy = "the connection table cannot be read here (" + ex.GetType().Name + ")"; return new List<Conn>(); }
+        }
+
+        // Open Ports rows: protocol, port, program, path (PortSorter sorts on the port)
+        private void PortItems(List<Conn> list)
+        {
+            var rows = new List<ListViewItem>();
+            foreach (Conn c in list)
+            {
+                if (c.State != "LISTEN") continue;
+                if (_hideLoopback && IsLoopback(IpOnly(c.Local))) continue;
+                rows.Add(new ListViewItem(new string[] { c.Proto, c.LocalPort.ToString(), ProcLabel(c), c.Path }) { Tag = c.Pid });
+            }
+            _connRows = rows; _connRowsView = _portsView;
+        }
+
+        // Connections rows: state, remote, host, owner, remote port, local port, protocol, program
+        private void ConnItems(List<Conn> list)
+        {
+            var rows = new List<ListViewItem>();
+            foreach (Conn c in list)
+            {
+                if (c.State == "LISTEN") continue;
+                string local = IpOnly(c.Local), remote = IpOnly(c.Remote);
+                if (_hideLoopback && (IsLoopback(local) || IsLoopback(remote))) continue;
+                lock (_untrackedIps) { if (_untrackedIps.Contains(local) || _untrackedIps.Contains(remote)) continue; }
+                var row = new ListViewItem(new string[] { c.State, remote, DnsCache.Host(remote), Whois.Owner(remote), PortOf(c.Remote), c.LocalPort.ToString(), c.Proto, ProcLabel(c) }) { Tag = c.Path };
+                if (c.State == "ESTABLISHED") row.ForeColor = FwColor.Allow;
+                else if (c.State == "SYN-SENT" || c.State == "CLOSE-WAIT" || c.State == "TIME-WAIT") row.ForeColor = Color.DimGray;
+                rows.Add(row);
+            }
+            _connRows = rows; _connRowsView = _connView;
+        }
+
+        // Shows the rows of the last query in their list, unless it already shows exactly them; keeps the scroll position
+        private void FillConns()
+        {
+            ListView view = _connRowsView;
+            if (view == null || _connRows == null) return;
+            string sig = (view == _portsView ? "ports" : "conns") + "|" + string.Join("\n", _connRows.Select(r => string.Join("|", r.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text).ToArray())).ToArray());
+            if (sig == _connSig) return;
+            _connSig = sig;
+            int top = SaveTop(view);
+            view.BeginUpdate();
+            view.Items.Clear();
+            view.Items.AddRange(_connRows.ToArray());
+            if (view == _portsView) { view.ListViewItemSorter = new PortSorter(); view.Sort(); }
+            RestoreTop(view, top);
+            view.EndUpdate();
+            var programs = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            if (view == _portsView)
+            {
+                int tcp = 0;
+                foreach (ListViewItem it in view.Items)
+                {
+                    if (it.SubItems[0].Text.StartsWith("TCP", StringComparison.OrdinalIgnoreCase)) tcp++;
+                    programs.Add(it.SubItems[3].Text.Length > 0 ? it.SubItems[3].Text : it.SubItems[2].Text);
+                }
+                SetViewCount("Ports", "Listening: " + view.Items.Count + " ports (TCP " + tcp + " · UDP " + (view.Items.Count - tcp) + ") · " + programs.Count + " programs");
+            }
+            else
+            {
+                int established = 0;
+                foreach (ListViewItem it in view.Items)
+                {
+                    if (it.SubItems[0].Text == "ESTABLISHED") established++;
+                    programs.Add(it.SubItems[7].Text);
+                    if (it.SubItems[3].Text.Length == 0) ResolveOwnerCell(it, it.SubItems[1].Text, 3);
+                }
+                int other = view.Items.Count - established;
+                SetViewCount("Conns", "Established: " + established + (other > 0 ? " · other " + other : "") + " · " + programs.Count + " programs");
+            }
+            if (_connWhy != null) SetViewCount(view == _portsView ? "Ports" : "Conns", "Not available: " + _connWhy);
+        }
+
+        // "Select columns" menu of a list: unticking a column hides it (width 0), ticking brings its width back
+        private static ContextMenuStrip ColumnsMenu(ListView lv, Action<ListView> changed)
+        {
+            var menu = new ContextMenuStrip();
+            foreach (ColumnHeader c in lv.Columns)
+            {
+                ColumnHeader col = c;
+                var mi = new ToolStripMenuItem(col.Text.Length > 0 ? col.Text : "(col)") { Checked = col.Width > 0, CheckOnClick = true };
+                mi.CheckedChanged += delegate
+                {
+                    if (!mi.Checked) { col.Tag = col.Width; col.Width = 0; }
+                    else col.Width = col.Tag is int && (int)col.Tag > 0 ? (int)col.Tag : 80;
+                    if (changed != null) changed(lv);
+                };
+                menu.Items.Add(mi);
+            }
+            return menu;
+        }
+
+        // A ban key (address, "a-b" range, subnet) in its shortest form: address, CIDR or "lo-hi"
+        private static string SpanText(string key)
+        {
+            byte[] lo, hi;
+            return ScanExceptions.ParseRange(key, out lo, out hi) ? Ipv6.RangeText(lo, hi) : key;
+        }
+
+        // Whether a rule's port list ("Any", "80,443", "5000-5010", ...) contains the port
+        private static bool PortListMatches(string ports, int port)
+        {
+            if (string.IsNullOrEmpty(ports)) return false;
+            foreach (string part in ports.Split(','))
+            {
+                string p = part.Trim();
+                if (p.Equals("Any", StringComparison.OrdinalIgnoreCase) || p == "*") return true;
+                int dash = p.IndexOf('-'), lo, hi;
+                if (dash > 0 ? int.TryParse(p.Substring(0, dash), out lo) && int.TryParse(p.Substring(dash + 1), out hi) && port >= lo && port <= hi
+                             : int.TryParse(p, out lo) && lo == port) return true;
+            }
+            return false;
+        }
+
+        // Changes made to bans by hand, with the state before, so they can be put back: ban-changes.log in the data folder
+        private static class UndoStore
+        {
+            static readonly object _lock = new object();
+            static string File { get { return Path.Combine(EngineSettings.AppDir, "ban-changes.log"); } }
+
+            static void Write(string ip, string text)
+            {
+                try { lock (_lock) System.IO.File.AppendAllText(File, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\t" + Environment.UserName + "\t" + ip + "\t" + text + Environment.NewLine); }
+                catch { }
+            }
+            // a ban edit: the reason and length code it had before, and what was changed
+            public static void LogBanEdit(string ip, string oldReason, string oldLength, string change)
+            { Write(ip, change + "; before: reason \"" + oldReason + "\", length " + (string.IsNullOrEmpty(oldLength) ? "custom" : oldLength)); }
+            public static void LogFact(string ip, string text) { Write(ip, text); }
+        }
+
+        // Help > Quick reference (text): rendered by RenderMarkdown
+        private const string QuickRefMd =
+@"# Quametix quick reference
+Quametix shows the Windows Firewall live, bans attackers automatically and checks this computer's security.
+
+## The window
+- **Simple view / Full view**: toolbar button or View menu. Full view has the tree on the left: Log, Ban List, Port Scans, Failed Logins, Open Ports, Connections, Network Adapters, Firewall rules, Incidents, Reports.
+- **Toolbar**: Pause stops the log view (everything is still recorded), Clear empties it, Allowed / Blocked / Dropped choose what the log shows, **Under Attack** closes the admin ports to the internet.
+- Closing the window keeps Quametix in the notification area; **File > Exit Quametix** ends it.
+
+## Log
+- Right-click a line: **Make a rule**, **Edit the matching rule**, **Ban this IP**, **Block this program**, **Who is**, **Process info**, filter to this program or address.
+- Right-click **Log** in the tree to filter by profile, adapter or LAN / internet.
+
+## Bans and protection
+- **Ban List > Add IP...** bans an address or a range; right-click a ban to edit, unban or whitelist it.
+- **Security > Port-scan detection / Failed-login protection / Web & flood protection** set when Quametix bans by itself.
+- **Whitelist (never ban)**: your offices, partners, monitoring.
+
+## Rules and programs
+- **Rules > New rule...**, double-click a rule to edit it; **IP address groups...** for named address lists.
+- **Outbound > Block outbound on ...** makes Quametix ask once per program; **Allowed programs...** lists the decisions.
+
+## Security
+- **Security > Run security scan...**: tick findings, **Fix selected**.
+- **Firewall changes...**: changes made outside Quametix. **Incident log (DORA)...** and **Reports...** for the records.
+- **Help > AI access (MCP server)...** lets an AI client read this data (read-only).
+
+## Keys
+- **F1** help, **F5** refresh the rules, **Esc** resume a paused log.
+";
+
+        // Minimal Markdown for the help texts: # / ## headings, "- " bullets and **bold**
+        private static void RenderMarkdown(RichTextBox box, string md)
+        {
+            box.Clear();
+            Font body = box.Font, bold = new Font(box.Font, FontStyle.Bold);
+            foreach (string raw in (md ?? "").Replace("\r", "").Split('\n'))
+            {
+                string line = raw;
+                Font lineFont = body; float size = body.Size;
+                if (line.StartsWith("## ")) { line = line.Substring(3); lineFont = new Font(body.FontFamily, size + 2, FontStyle.Bold); box.AppendText("\n"); }
+                else if (line.StartsWith("# ")) { line = line.Substring(2); lineFont = new Font(body.FontFamily, size + 6, FontStyle.Bold); }
+                else if (line.StartsWith("- ")) line = "  •  " + line.Substring(2);
+                string[] parts = line.Split(new[] { "**" }, StringSplitOptions.None);
+                for (int i = 0; i < parts.Length; i++)
+                {
+                    box.SelectionStart = box.TextLength;
+                    box.SelectionFont = i % 2 == 1 && lineFont == body ? bold : lineFont;
+                    box.AppendText(parts[i]);
+                }
+                box.AppendText("\n");
+            }
+            box.Select(0, 0);
+        }
+    }
+}
