@@ -61,7 +61,7 @@ namespace WinFwView {
         }
 
         // The titles shown right now, oldest first.
-        public List<string> Shown {
+        public List<string> Titles {
             get { List<string> l = new List<string>(); foreach (Toast_ t in _toasts) l.Add(t.Title); return l; }
         }
 

@@ -325,7 +325,8 @@ namespace WinFwView
 
                         StringBuilder napkin = new StringBuilder();
                         napkin.AppendLine("Quametix MCP server - setup commands");
-                        napkin.AppendLine("(the token is part of the address - keep the address secret; \"New token\" makes the old one stop working)");
+                        napkin.AppendLine("(the token is part of the address - keep the address secret;");
+                        napkin.AppendLine(" \"New token\" makes the old address stop working)");
                         napkin.AppendLine();
                         napkin.AppendLine("USE THE ADDRESS THE OTHER MACHINE CAN REACH - not 127.0.0.1 on another machine");
                         napkin.AppendLine("unless the AI client (or an SSH remote port-forward) is running ON THIS PC.");

@@ -202,6 +202,7 @@ namespace WinFwView
                         UaRow r;
                         if (!map.TryGetValue(m.Ip + "|" + p, out r)) map[m.Ip + "|" + p] = r = new UaRow { Ip = m.Ip, Port = p, N = 4 };
                         if (first.Year >= 2000) r.Last = last;
+                        else if (r.Last.Year < 2000) r.Last = m.Time;
                         if (string.IsNullOrEmpty(r.Country)) r.Country = Whois.Country(m.Ip);
                     }
                     else

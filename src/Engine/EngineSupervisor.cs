@@ -12,9 +12,17 @@ namespace WinFwView
     {
         public const string SelfExe = "Quametix.exe";
 
-        public static bool ServiceInstalled() { return EngineIpc.ServiceStatus().HasValue; }
+        // the service manager's word; where there is none (Mono has no ServiceController), a service that
+        // answers on its pipe is installed and running
+        public static bool ServiceInstalled() { return EngineIpc.ServiceStatus().HasValue || Answers(); }
 
-        public static bool ServiceRunning() { return EngineIpc.ServiceStatus() == ServiceControllerStatus.Running; }
+        public static bool ServiceRunning()
+        {
+            ServiceControllerStatus? st = EngineIpc.ServiceStatus();
+            return st.HasValue ? st == ServiceControllerStatus.Running : Answers();
+        }
+
+        static bool Answers() { return EngineIpc.Call("status", null, 500) != null; }
 
         // where setup installed Quametix (or would install it)
         public static string InstallDir() { return Setup.InstalledDir() ?? Setup.DefaultDir; }

@@ -49,7 +49,7 @@ namespace WinFwView
                     long n = Long(Query("SELECT COUNT(*) AS n FROM events").Select(r => r["n"]).FirstOrDefault());
                     string first = Query("SELECT MIN(t) AS f FROM events").Select(r => r["f"] as string).FirstOrDefault();
                     long size = 0; try { size = new FileInfo(DbFile).Length; } catch { }
-                    return n.ToString("N0") + " events" + (string.IsNullOrEmpty(first) ? "" : " since " + Shown(first).Substring(0, 10))
+                    return n.ToString("N0") + " events" + (string.IsNullOrEmpty(first) ? "" : " since " + Shown(first).Split(' ')[0])
                         + ", kept " + HistoryMonths + " months, " + (size / 1024).ToString("N0") + " KB - " + DbFile;
                 }
                 catch (Exception ex) { return "error: " + ex.Message; }

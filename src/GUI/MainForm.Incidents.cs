@@ -104,10 +104,12 @@ public partial class MainForm
             f.Controls.AddRange(new Control[] { send, save, close });
             f.CancelButton = close;
 
-            Action savecfg = () =>
+            Func<bool> savecfg = () =>
             {
+                if (NeedAdmin()) return false;         // the settings are machine-wide
                 IncidentForward.ApplyConfig(url.Text, hdr.Text, sec.Text,
                     kind.SelectedIndex == 1 ? "sqlserver" : kind.SelectedIndex == 2 ? "odbc" : "none", conn.Text, mto.Text);
+                return true;
             };
             Action<string, string> show = (a, b) =>
                 MessageBox.Show(this, a + "\n\n" + b,
@@ -115,13 +117,13 @@ public partial class MainForm
                     MessageBoxButtons.OK,
                     a == "Incident forwarding" ? MessageBoxIcon.Warning : MessageBoxIcon.Information);
 
-            save.Click += (_, _) => { savecfg(); show("Incident forwarding", "Saved.\n\n" + IncidentForward.Status()); };
-            wtest.Click += async (_, _) => { savecfg(); show("Test - REST API", await IncidentForward.TestWebAsync()); };
-            mtest.Click += async (_, _) => { savecfg(); show("Test - e-mail", await IncidentForward.TestMailAsync()); };
-            dtest.Click += (_, _) => { savecfg(); show("Test - database", IncidentForward.TestDb()); };
+            save.Click += (_, _) => { if (!savecfg()) return; show("Incident forwarding", "Saved.\n\n" + IncidentForward.Status()); };
+            wtest.Click += async (_, _) => { if (!savecfg()) return; show("Test - REST API", await IncidentForward.TestWebAsync()); };
+            mtest.Click += async (_, _) => { if (!savecfg()) return; show("Test - e-mail", await IncidentForward.TestMailAsync()); };
+            dtest.Click += (_, _) => { if (!savecfg()) return; show("Test - database", IncidentForward.TestDb()); };
             send.Click += (_, _) =>
             {
-                savecfg();
+                if (!savecfg()) return;
                 IncidentForward.EnqueueAll();
                 IncidentForward.Flush();
                 show("Incident forwarding", "Queued " + Incidents.All().Count + " incident(s).\n\n" + IncidentForward.Status());

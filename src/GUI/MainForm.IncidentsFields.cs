@@ -48,13 +48,14 @@ namespace WinFwView
                 var head = new Label { Dock = DockStyle.Top, Height = 34, Padding = new Padding(8, 8, 8, 0), Text = caption, UseMnemonic = false };
                 var box = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical,
                     Text = (text ?? "").Replace("\r\n", "\n").Replace("\n", "\r\n"), BackColor = Color.White };
-                var bar = new Panel { Dock = DockStyle.Bottom, Height = 40 };
+                var bar = new Panel { Dock = DockStyle.Bottom, Height = 40, Width = 720 };
                 var copy = new Button { Text = "Copy", Left = 8, Top = 6, Width = 90, Height = 28 };
                 var close = new Button { Text = "Close", Left = 622, Top = 6, Width = 90, Height = 28, DialogResult = DialogResult.Cancel, Anchor = AnchorStyles.Top | AnchorStyles.Right };
                 copy.Click += delegate { try { Clipboard.SetText(box.Text); } catch { } };
                 bar.Controls.AddRange(new Control[] { copy, close });
                 f.Controls.AddRange(new Control[] { box, bar, head });
                 f.CancelButton = close;
+                f.ActiveControl = copy;
                 f.ShowDialog(this);
             }
         }

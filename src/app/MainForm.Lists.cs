@@ -75,6 +75,7 @@ namespace WinFwView
 
             // ---- Open Ports ----
             _portsView = MakeList("ports", "Protocol", "Port", "Process", "Path");
+            _portsView.Columns[2].Width = 200; _portsView.Columns[3].Width = 420;
             ContextMenuStrip portMenu = ListMenu(_portsView);
             MenuItem(portMenu, "Allow this port (new rule)...", delegate { MakeRuleFromPort(false); });
             MenuItem(portMenu, "Block this port (new rule)...", delegate { MakeRuleFromPort(true); });
@@ -91,6 +92,7 @@ namespace WinFwView
 
             // ---- Connections ----
             _connView = MakeList("conns", "State", "Remote", "Host", "Owner", "Remote port", "Local port", "Protocol", "Process");
+            _connView.Columns[2].Width = 200; _connView.Columns[3].Width = 160; _connView.Columns[7].Width = 200;
             ContextMenuStrip connMenu = ListMenu(_connView);
             MenuItem(connMenu, "Ban this IP", delegate { DoBan(SelIp(_connView, 1), _defaultBanExpiry); });
             MenuItem(connMenu, "Who is this?", delegate { DoWhois(SelIp(_connView, 1)); });
@@ -103,6 +105,7 @@ namespace WinFwView
             // ---- Firewall rules ----
             _rulesView = MakeList("rules", "Action", "#", "Name", "Definition", "Enabled", "Profiles", "Program");
             _rulesView.SmallImageList = _icons;
+            _rulesView.Columns[1].Width = 50; _rulesView.Columns[2].Width = 280; _rulesView.Columns[3].Width = 260; _rulesView.Columns[5].Width = 140; _rulesView.Columns[6].Width = 300;
             _rulesView.Dock = DockStyle.Fill; _rulesView.Visible = true;
             ContextMenuStrip ruleMenu = ListMenu(_rulesView);
             MenuItem(ruleMenu, "New rule...", NewBlankRule);

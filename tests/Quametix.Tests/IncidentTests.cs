@@ -111,7 +111,7 @@ namespace WinFwView.Tests
         }
 
         [Fact]
-        public void ForwardPostsTheIncidentAsJson_AndQueuesItWhenTheEndpointFails()
+        public async Task ForwardPostsTheIncidentAsJson_AndQueuesItWhenTheEndpointFails()
         {
             int port = FreePort();
             string url = "http://127.0.0.1:" + port + "/incidents/";
@@ -134,7 +134,7 @@ namespace WinFwView.Tests
                     });
                     var inc = Incidents.Create("manual", "Other", "Forwarded one", "test", "alice", null);
                     Assert.True(IncidentForward.Run());
-                    Assert.True(served.Wait(10000));
+                    Assert.Same(served, await Task.WhenAny(served, Task.Delay(10000)));
                     Assert.Equal("POST", method);
                     Assert.Equal("s3cret", key);
                     Assert.StartsWith("application/json", type);

@@ -59,7 +59,7 @@ namespace WinFwView.Tests
             s.SpoolerRunning = true; s.Printers = false;
             s.Listeners.Add(new Conn { Proto = "TCP", Local = "0.0.0.0:3389", LocalPort = 3389, State = "LISTEN", Process = "svchost.exe" });
             s.Rules.Add(Rule("Remote Desktop - User Mode (TCP-In)", "In", "3389", "Any"));
-            s.Rules.Add(Rule("Quametix Allow out lsass", "Out", "Any", "Any", @"C:\Windows\System32\lsass.exe"));
+            s.Rules.Add(Rule("Quametix Allow out lsass", "Out", "Any", "Any", "C:/Windows/System32/lsass.exe"));   // '/': Path.GetFileName splits on it under Mono too
             s.Rules.Add(Rule("Game server", "In", "27015", "Any"));
             s.Rules.Add(Rule("Game server", "In", "27015", "Any"));
             s.Rules.Add(Rule("Chat", "In", "Any", "Any", @"C:\Users\bob\AppData\Local\Chat\chat.exe"));
@@ -93,7 +93,7 @@ namespace WinFwView.Tests
             s.Listeners.Add(new Conn { Proto = "TCP", Local = "127.0.0.1:22", LocalPort = 22, State = "LISTEN" });
             s.Rules.Add(Rule("Remote Desktop (LAN)", "In", "3389", "LocalSubnet"));     // LAN only
             s.Rules.Add(Rule("SSH", "In", "22", "Any"));                               // open, but sshd listens on loopback only
-            s.Rules.Add(Rule("Quametix Allow out lsass", "Out", "Any", "LocalSubnet", @"C:\Windows\System32\lsass.exe"));
+            s.Rules.Add(Rule("Quametix Allow out lsass", "Out", "Any", "LocalSubnet", "C:/Windows/System32/lsass.exe"));
             s.SpoolerRunning = true;                                                   // a printer is installed
 
             Assert.Empty(Check(s));
@@ -122,7 +122,7 @@ namespace WinFwView.Tests
             Notifier.SetToastMinGap(0);      // no pause between two toasts: what may show, shows at once
         }
 
-        static List<string> Shown() { return Notifier.Current.Shown; }
+        static List<string> Shown() { return Notifier.Current.Titles; }
 
         static void WithSettings(Action body, params object[] nameValues)
         {
