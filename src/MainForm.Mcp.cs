@@ -194,6 +194,7 @@ Quametix shows the Windows Firewall live, bans attackers automatically and check
         // Minimal Markdown for the help texts: # / ## headings, "- " bullets and **bold**
         private static void RenderMarkdown(RichTextBox box, string md)
         {
+            IntPtr handle = box.Handle;   // the fonts only stick once the box has its window (Mono)
             box.Clear();
             Font body = box.Font, bold = new Font(box.Font, FontStyle.Bold);
             foreach (string raw in (md ?? "").Replace("\r", "").Split('\n'))
@@ -206,7 +207,7 @@ Quametix shows the Windows Firewall live, bans attackers automatically and check
                 string[] parts = line.Split(new[] { "**" }, StringSplitOptions.None);
                 for (int i = 0; i < parts.Length; i++)
                 {
-                    box.SelectionStart = box.TextLength;
+                    box.SelectionStart = box.TextLength; box.SelectionLength = 0;
                     box.SelectionFont = i % 2 == 1 && lineFont == body ? bold : lineFont;
                     box.AppendText(parts[i]);
                 }

@@ -91,6 +91,8 @@ namespace WinFwView.Tests
         {
             Assert.True(EventStore.Available, EventStore.Error);
             DateTime before = DateTime.UtcNow.AddSeconds(-1);
+            string today = DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+            long counted = EventStore.Query("SELECT n FROM counters WHERE name='inbound_blocked' AND day=?", today).Select(r => EventStore.Long(r["n"])).Sum();   // the store may already hold today's counts of other tests
             EventStore.Add("scan", "198.51.100.99", 0, null, null, "Port scan, 4 ports: 22 SSH, 23 Telnet", "detected", false, 0);
             EventStore.Count("inbound_blocked", 3);
             EventStore.Count("inbound_blocked", 2);
@@ -102,8 +104,8 @@ namespace WinFwView.Tests
             Assert.Equal(0L, EventStore.Long(row["banned"]));
             Assert.Equal(DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), row["day"]);
             Assert.InRange(EventStore.When(row["t"]), DateTime.Now.AddMinutes(-1), DateTime.Now.AddMinutes(1));
-            var n = EventStore.Query("SELECT n FROM counters WHERE name='inbound_blocked' AND day=?", DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
-            Assert.Equal(5L, EventStore.Long(Assert.Single(n)["n"]));
+            var n = EventStore.Query("SELECT n FROM counters WHERE name='inbound_blocked' AND day=?", today);
+            Assert.Equal(counted + 5L, EventStore.Long(Assert.Single(n)["n"]));
         }
 
         [Fact]

@@ -33,10 +33,10 @@ namespace WinFwView.Tests
         public void LogFilter_KeepsOnlyTheChosenAddressAndProgram()
         {
             var f = Bare("_logIpFilter", "203.0.113.7", "_logProcFilter", "sshd.exe");
-            Assert.True(Matches(f, Ev("203.0.113.7", "10.0.0.5", @"C:\Program Files\OpenSSH\sshd.exe")));
-            Assert.True(Matches(f, Ev("10.0.0.5", "203.0.113.7", @"C:\Program Files\OpenSSH\SSHD.EXE")));   // either end, any case
-            Assert.False(Matches(f, Ev("203.0.113.8", "10.0.0.5", @"C:\Program Files\OpenSSH\sshd.exe")));
-            Assert.False(Matches(f, Ev("203.0.113.7", "10.0.0.5", @"C:\Windows\System32\svchost.exe")));
+            Assert.True(Matches(f, Ev("203.0.113.7", "10.0.0.5", "sshd.exe")));
+            Assert.True(Matches(f, Ev("10.0.0.5", "203.0.113.7", "SSHD.EXE")));   // either end, any case
+            Assert.False(Matches(f, Ev("203.0.113.8", "10.0.0.5", "sshd.exe")));
+            Assert.False(Matches(f, Ev("203.0.113.7", "10.0.0.5", "svchost.exe")));
             Assert.True(Matches(Bare(), Ev("198.51.100.1", "10.0.0.5", "-")));                               // no filter: everything
         }
 
