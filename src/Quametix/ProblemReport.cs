@@ -529,7 +529,7 @@ namespace WinFwView
                     using (EventRecord rec = rd.ReadEvent())
                     {
                         if (rec == null) break;
-                        List<string> ev = rec.Properties.Select(p => p == null || p.Value == null ? "" : Convert.ToString(p.Value, CultureInfo.InvariantCulture)).ToList();
+                        List<string> ev = new List<string>(); foreach (EventProperty p in rec.Properties) ev.Add(p == null || p.Value == null ? "" : Convert.ToString(p.Value, CultureInfo.InvariantCulture));   // a loop, not a lambda: Mono cannot load a closure class typed over EventProperty
                         if (!ev.Any(IsOwnApp)) continue;
                         DateTime wt = rec.TimeCreated.HasValue ? rec.TimeCreated.Value.ToUniversalTime() : DateTime.UtcNow;
                         if (wt <= sinceUtc) continue; // seconds not covered by the milliseconds query above

@@ -178,8 +178,10 @@ namespace WinFwView
         }
         void CheckSecurityLog(bool quiet)   // runs only on a background thread - the event-log query can take seconds
         {
-            bool problem;
-            string status = FirewallLog.SecurityLogStatus(out problem);
+            bool problem = false;
+            string status;
+            try { status = FirewallLog.SecurityLogStatus(out problem); }
+            catch (Exception ex) { status = "log status unknown: " + ex.Message; }   // no event-log API here (TypeLoadException): not available, like SecurityLogStatus' own failures
             BeginInvoke(new Action(delegate { ShowSecurityLogStatus(status, problem, quiet); }));
         }
 
