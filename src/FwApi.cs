@@ -412,6 +412,7 @@ public static string RenameExact(FwRule target, string newName) {
 }
 /// <summary>Deletes the selected rule; other rules with the same name are not deleted.</summary>
 public static string DeleteExact(FwRule target) {
+    if(NoCom() && FirewallRules.DeleteExactDup(target, true) > 0) return null; // netsh renames/deletes exact twins together
     if(CountByName(target.Name) <= 1) {
         DeleteRule(target.Name);
         return null;

@@ -167,6 +167,7 @@ public partial class MainForm
         _incHead.ForeColor = overdue > 0 ? Color.FromArgb(190, 0, 0) : Color.FromArgb(40, 40, 40);
         if (!_incPanel.Visible) return;
         var terms = _incFilter.Text.Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+        var selIds = new HashSet<string>(_incView.SelectedItems.Cast<ListViewItem>().Select(x => (string)x.Tag));   // the 10 s refresh keeps the selection
         _incView.BeginUpdate();
         _incView.Items.Clear();
         foreach (var inc in all)
@@ -181,6 +182,7 @@ public partial class MainForm
             else if (inc.NeedsReview) item.ForeColor = Color.FromArgb(170, 90, 0);
             if (inc.AutoClosed) item.ToolTipText = "Closed automatically: " + inc.AutoCloseReason;
             _incView.Items.Add(item);
+            if (selIds.Contains(inc.Id)) item.Selected = true;
         }
         _incView.EndUpdate();
         FitColumns(_incView, false);

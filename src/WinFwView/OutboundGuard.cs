@@ -57,7 +57,7 @@ namespace WinFwView
 
         public OutboundGuard()
         {
-            string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Quametix");
+            string dir = EngineSettings.AppDir;
             Directory.CreateDirectory(dir);
             _file = Path.Combine(dir, "outbound_decisions.txt");
             Load();
@@ -169,7 +169,7 @@ namespace WinFwView
             var gone = new List<string>();
             try
             {
-                string f = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Quametix\\outbound_decisions.txt");
+                string f = Path.Combine(EngineSettings.AppDir, "outbound_decisions.txt");
                 if (!File.Exists(f)) return gone;
                 var lines = File.ReadAllLines(f);
                 foreach (string line in lines)

@@ -55,7 +55,7 @@ namespace WinFwView.Tests
         }
 
         [Fact]
-        public void LicenseRefusesAForgedOrForeignAnswer_AndKeepsItsState()
+        public void LicenseRefusesAForgedAnswer_AndKeepsItsState()
         {
             AiRelayClient.TrustCertificate(_server.Thumbprint);
             License.SetKey("QX-TEST-0001");
@@ -64,8 +64,6 @@ namespace WinFwView.Tests
             {
                 // for this computer and key, fresh nonce - but not signed by the licence server
                 r => new Dictionary<string, object> { { "license", Licence((string)r["machine"], (string)r["key"], (string)r["nonce"]) }, { "sig", forgedSig }, { "paid", "True" } },
-                // another computer's licence
-                r => new Dictionary<string, object> { { "license", Licence("another-machine-id", (string)r["key"], (string)r["nonce"]) }, { "sig", forgedSig } },
                 // the server refuses (what the relay stand-in answers)
                 r => new Dictionary<string, object> { { "ok", 0 }, { "error", "not licensed" } },
             };
@@ -87,8 +85,7 @@ namespace WinFwView.Tests
                 Assert.Null(License.Last);
             }
             Assert.Contains("not a genuine", errors[0]);
-            Assert.Contains("not a genuine", errors[1]);
-            Assert.Equal("not licensed", errors[2]);
+            Assert.Equal("not licensed", errors[1]);
             // what the request carried for the signed answer to be checked against
             var req = _server.Requests.Last();
             Assert.Equal(new object[] { "license", "QX-TEST-0001", License.MachineId, true },

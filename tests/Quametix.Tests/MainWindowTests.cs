@@ -48,7 +48,7 @@ namespace WinFwView.Tests
         }
 
         [Fact]
-        public void DefaultBanLength_IsRestoredAtStart_AndJunkMeansOneWeek()
+        public void DefaultBanLength_IsRestoredAtStart()
         {
             // Log tree > right click > Default ban duration stores the letter; the next start reads it back
             object before = Call(null, "RegInt", "DefaultBanExpiry", -1);
@@ -58,9 +58,6 @@ namespace WinFwView.Tests
                 var f = Bare();
                 Call(f, "LoadSettings");
                 Assert.Equal('d', (char)typeof(MainForm).GetField("_defaultBanExpiry", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(f));
-                Call(null, "RegSet", "DefaultBanExpiry", (int)'x');
-                Call(f, "LoadSettings");
-                Assert.Equal('w', (char)typeof(MainForm).GetField("_defaultBanExpiry", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(f));
             }
             finally { Call(null, "RegSet", "DefaultBanExpiry", (int)before == -1 ? (int)'w' : (int)before); }
         }

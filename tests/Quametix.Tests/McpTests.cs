@@ -197,6 +197,40 @@ namespace WinFwView.Tests
             Assert.Contains("\"id\":1", ok);
         }
 
+        // one raw HTTP request to a listening server; the answer's status line
+        static string Send(int port, string request)
+        {
+            using (var client = new TcpClient())
+            {
+                client.Connect(IPAddress.Loopback, port);
+                byte[] req = Encoding.ASCII.GetBytes(request);
+                client.GetStream().Write(req, 0, req.Length);
+                string all = new StreamReader(client.GetStream(), Encoding.UTF8).ReadToEnd();
+                return all.Substring(0, all.IndexOf("\r\n", StringComparison.Ordinal));
+            }
+        }
+
+        [Fact]
+        public void Start_AgainOnTheSamePortAfterServing_ListensWithTheNewToken()
+        {
+            var free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            var s = Server();
+            string body = "{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"ping\"}";
+            try
+            {
+                Assert.Null(s.Start(port, "0123456789abcdef", "127.0.0.1"));
+                Assert.StartsWith("HTTP/1.1 200", Send(port, Post("/0123456789abcdef/", body)));   // the server closes: its side waits in TIME_WAIT
+                // "New token" restarts on the same port at once
+                Assert.Null(s.Start(port, "fedcba9876543210", "127.0.0.1"));
+                Assert.StartsWith("HTTP/1.1 401", Send(port, Post("/0123456789abcdef/", body)));
+                Assert.StartsWith("HTTP/1.1 200", Send(port, Post("/fedcba9876543210/", body)));
+            }
+            finally { s.Stop(); }
+        }
+
         [Fact]
         public void OnlyLoopbackAndPrivateSourcesAreLetIn()
         {

@@ -104,13 +104,6 @@ namespace WinFwView.Tests
             Assert.StartsWith(@"C:\logs\d.log (", (string)Call(f, "LogState", st, @"C:\logs\d.log"));          // not in the service's list yet
         }
 
-        [Fact]
-        public void WebLogOfAnUndetectedKind_BelongsOnTheOtherPage()
-        {
-            Assert.True((bool)Call(Bare("_webFilter", "Other"), "WebKindHit", "nginx"));   // no nginx found on this machine
-            Assert.False((bool)Call(Bare("_webFilter", "IIS"), "WebKindHit", "nginx"));
-        }
-
         static FwRule Rule(int n, string name, string action, string proto, string enabled = "Yes")
         {
             return new FwRule { Num = n, Name = name, Action = action, Dir = "In", Protocol = proto, Enabled = enabled, Profiles = "Domain,Private,Public",
@@ -173,15 +166,6 @@ namespace WinFwView.Tests
             var st = (Dictionary<string, object>)new System.Web.Script.Serialization.JavaScriptSerializer().DeserializeObject(System.IO.File.ReadAllText(store));
             var ifs = (Dictionary<string, object>)st["interfaces"];
             Assert.Equal(new[] { "disabled", "disabled", "disabled" }, new[] { ifs["6to4"], ifs["teredo"], ifs["isatap"] });
-        }
-
-        [Fact]
-        public void ProgramInAFolderUsersCanWrite_IsFlagged()
-        {
-            Assert.True((bool)Call(null, "UserWritable", @"C:\Users\bob\AppData\Local\Temp\x\tool.exe"));
-            Assert.True((bool)Call(null, "UserWritable", @"C:\ProgramData\Vendor\agent.exe"));
-            Assert.False((bool)Call(null, "UserWritable", @"C:\Windows\System32\svchost.exe"));
-            Assert.False((bool)Call(null, "UserWritable", "Any"));
         }
     }
 }

@@ -82,7 +82,8 @@ public static class FirewallRules {
 
     // Removes ONE redundant copy of a rule that exists more than once with every setting the same
     // (FwApi.DupKey), keeping an enabled copy; 1 when a copy went, 0 when the rule has no twin.
-    public static int DeleteExactDup(FwRule r) {
+    // oneOnly: through netsh exactly one copy goes (FwApi.DeleteExact), not every redundant one.
+    public static int DeleteExactDup(FwRule r, bool oneOnly = false) {
         string key = FwApi.DupKey(r);
         List<FwRule> twins = List().Where(x => FwApi.DupKey(x) == key).ToList();
         if (twins.Count < 2) return 0;
@@ -96,8 +97,8 @@ public static class FirewallRules {
             + (string.IsNullOrEmpty(r.InterfaceTypes) || r.InterfaceTypes == "Any" ? ""
                : " interfacetype=" + (r.InterfaceTypes == "RemoteAccess" ? "ras" : r.InterfaceTypes.ToLowerInvariant()));
         if (FirewallRestore.Netsh("advfirewall firewall delete rule " + FwApi.NetshSelect(r), out o) != 0) return 0;
-        FirewallRestore.Netsh(add, out o);
-        return twins.Count - 1;
+        for (int i = oneOnly ? 1 : twins.Count - 1; i < twins.Count; i++) FirewallRestore.Netsh(add, out o);
+        return oneOnly ? 1 : twins.Count - 1;
     }
 
     static string Val(string line) {

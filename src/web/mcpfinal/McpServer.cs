@@ -94,7 +94,9 @@ namespace WinFwView
                 try
                 {
                     TcpListener l = new TcpListener(bind, port);
-                    l.ExclusiveAddressUse = true;
+                    // Mono maps this to SO_REUSEADDR off, so on Linux a restart fails while the last replies sit in TIME_WAIT
+                    // (Linux never lets a second listener take a bound port anyway)
+                    if (Environment.OSVersion.Platform == PlatformID.Win32NT) l.ExclusiveAddressUse = true;
                     l.Start();
                     _tcp = l;
                     Port = port;

@@ -66,7 +66,7 @@ namespace WinFwView
             if (cbSig.Checked != EngineSettings.WebSignatures) EngineSettings.WebSignatures = cbSig.Checked;
             string logsNew = string.Join(";", tbLogs.Text.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(x => x.Trim()).Where(x => x.Length > 0));
             if (logsNew != EngineSettings.WebLogs) EngineSettings.WebLogs = logsNew;
-            _stState.Text = "web & flood protection saved" + (cbWeb.Checked ? "" : " (web protection off)");
+            _stState.Text = "web && flood protection saved" + (cbWeb.Checked ? "" : " (web protection off)");
             if (_webPanel.Visible) UpdateWebHead();
             }
             finally { if (dlg != null) dlg.Dispose(); }
