@@ -162,7 +162,6 @@ public static string ProfileNames(int mask) {
 /// <summary>All rules from FwPolicy2 in the order the API returns them, numbered from 1,
 /// or null if COM is not available.</summary>
 public static List<FwRule> Rules() {
-    if(NoCom()) return FirewallRules.ListViaNetshText();
     object policy = null, rules = null;
     try {
         policy = Policy();
@@ -190,7 +189,6 @@ public static List<FwRule> Rules() {
 /// <summary>The rule stored under the given name, or null if not found.</summary>
 public static FwRule Find(string name) {
     if(string.IsNullOrEmpty(name)) return null;
-    if(NoCom()) return Rules().FirstOrDefault(x => string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase));
     object policy = null, rules = null, r = null;
     try {
         policy = Policy();
@@ -215,12 +213,6 @@ public static bool Exists(string name) { return Find(name) != null; }
 /// for cleanup compares.</summary>
 public static Dictionary<string,string> RulesWithPrefix(string prefix) {
     var d = new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase);
-    if(NoCom()) {
-        foreach(var r in Rules())
-            if((r.Name ?? "").StartsWith(prefix, StringComparison.OrdinalIgnoreCase) && !d.ContainsKey(r.Name))
-                d[r.Name] = r.RemoteIp == "Any" ? "*" : r.RemoteIp;
-        return d;
-    }
     object policy = null, rules = null;
     try {
         policy = Policy();
@@ -249,15 +241,6 @@ public static bool SetBlockRule(string name, bool inbound, string remoteAddresse
     if(string.IsNullOrEmpty(name) || string.IsNullOrEmpty(remoteAddresses)
             || remoteAddresses == "*") { LastError = "no address list"; return false; }
     OwnChanges.Note(name);
-    if(NoCom()) {   // netsh: the rule of that name is updated, or added
-        string o, what = " remoteip=" + remoteAddresses + " enable=yes description=\"" + (description ?? "").Replace("\"", "'") + "\"";
-        if(FirewallRestore.Netsh("advfirewall firewall set rule name=\"" + name + "\" new" + what, out o) == 0
-                || FirewallRestore.Netsh("advfirewall firewall add rule name=\"" + name + "\" dir=" + (inbound ? "in" : "out")
-                    + " action=block profile=any" + what, out o) == 0)
-            return true;
-        LastError = o.Trim();
-        return false;
-    }
     object policy = null, rules = null, rule = null;
     bool created = false;
     try {
@@ -401,18 +384,15 @@ Release(policy);
 
 public static string SetEnabledExact(FwRule target, bool on) {
     OwnChanges.Note(target.Name);
-    if(NoCom()) return NetshChange(target, "enable=" + (on ? "yes" : "no"));
     return OnExact(target, r => Set(r, "Enabled", on));
 }
 public static string RenameExact(FwRule target, string newName) {
     OwnChanges.Note(target.Name);
     OwnChanges.Note(newName);
-    if(NoCom()) return NetshChange(target, "name=\"" + newName + "\"");
     return OnExact(target, r => Set(r, "Name", newName));
 }
 /// <summary>Deletes the selected rule; other rules with the same name are not deleted.</summary>
 public static string DeleteExact(FwRule target) {
-    if(NoCom() && FirewallRules.DeleteExactDup(target, true) > 0) return null; // netsh renames/deletes exact twins together
     if(CountByName(target.Name) <= 1) {
         DeleteRule(target.Name);
         return null;
@@ -482,8 +462,6 @@ public static int RemoveDuplicates(string name, out string error) {
 /// <summary>Removes the rules with the given name (at most 20 of them).</summary>
 public static void DeleteRule(string name) {
     OwnChanges.Note(name);
-    string o;
-    if(NoCom()) { FirewallRestore.Netsh("advfirewall firewall delete rule name=\"" + name + "\"", out o); return; }
     object policy = null, rules = null;
     try {
         policy = Policy();
@@ -553,34 +531,6 @@ private static string Addresses(string s) {
         parts[i] = p;
     }
     return string.Join(",", parts);
-}
-
-// ---------------------------------------------------------------- without COM ---------------------------------------------
-
-/// <summary>True where the firewall COM API does not exist (Mono, where netsh is the stand-in in stubs/): rules
-/// are then read and changed through netsh, as FirewallRules.List reads them.</summary>
-internal static bool NoCom() {
-    try { return Type.GetTypeFromProgID("HNetCfg.FwPolicy2", false) == null; } catch { return true; }
-}
-/// <summary>netsh's selection of this rule: its name and the settings netsh selects by (rules that
-/// match in all of them are one rule to netsh).</summary>
-internal static string NetshSelect(FwRule r) {
-    return "name=\"" + r.Name + "\" dir=" + (r.Dir == "Out" ? "out" : "in") + NetshSettings(r);
-}
-/// <summary>The rule's protocol, ports, addresses and program as netsh arguments.</summary>
-internal static string NetshSettings(FwRule r) {
-    string s = "";
-    if(!string.IsNullOrEmpty(r.Protocol) && r.Protocol != "Any") s += " protocol=" + r.Protocol.ToLowerInvariant();
-    if(!string.IsNullOrEmpty(r.LocalPort) && r.LocalPort != "Any") s += " localport=" + r.LocalPort;
-    if(!string.IsNullOrEmpty(r.RemotePort) && r.RemotePort != "Any") s += " remoteport=" + r.RemotePort;
-    if(!string.IsNullOrEmpty(r.LocalIp) && r.LocalIp != "Any") s += " localip=" + r.LocalIp;
-    if(!string.IsNullOrEmpty(r.RemoteIp) && r.RemoteIp != "Any") s += " remoteip=" + r.RemoteIp;
-    if(!string.IsNullOrEmpty(r.Program)) s += " program=\"" + r.Program + "\"";
-    return s;
-}
-private static string NetshChange(FwRule target, string change) {
-    string o;
-    return FirewallRestore.Netsh("advfirewall firewall set rule " + NetshSelect(target) + " new " + change, out o) == 0 ? null : o.Trim();
 }
 
 // ---------------------------------------------------------------- utilities ---------------------------------------------

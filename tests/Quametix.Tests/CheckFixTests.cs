@@ -10,8 +10,8 @@ using Xunit;
 
 namespace WinFwView.Tests
 {
-    // Faults found by running the window: the security check's duplicate-rule fix through netsh, the
-    // expiry of outbound decisions in the data folder, and the incident list's 10-second refresh.
+    // Faults found by running the window: the expiry of outbound decisions in the data folder, and the
+    // incident list's 10-second refresh.
     [Collection("Incidents")]
     public class CheckFixTests
     {
@@ -24,22 +24,6 @@ namespace WinFwView.Tests
         }
 
         static void Set(object o, string field, object value) { typeof(MainForm).GetField(field, Any).SetValue(o, value); }
-
-        [Fact]
-        public void DuplicateRuleFix_DeletesTheExtraCopiesAndKeepsOne()
-        {
-            string name = "Dup " + Guid.NewGuid().ToString("N").Substring(0, 8);
-            for (int i = 0; i < 3; i++) NetshStub.Run("advfirewall firewall add rule name=\"" + name + "\" dir=in action=allow protocol=TCP localport=9000 enable=yes");
-            var s = new MainForm.ScanState { ActiveProfiles = 4, PublicOutboundBlocked = true, Printers = true };
-            s.Rules = NetshStub.Named(name);
-            var form = (MainForm)FormatterServices.GetUninitializedObject(typeof(MainForm));
-            var findings = (IList)typeof(MainForm).GetMethod("BuildFindings", Any, null, new[] { typeof(MainForm.ScanState) }, null).Invoke(form, new object[] { s });
-            object dup = findings.Cast<object>().Single(f => ((string)f.GetType().GetField("Title").GetValue(f)).Contains("more than once"));
-
-            ((Action)dup.GetType().GetField("Fix").GetValue(dup))();
-
-            Assert.Single(NetshStub.Named(name));                  // netsh deletes twins together: the fix must not take all of them
-        }
 
         [Fact]
         public void ExpiredOutboundDecision_IsDroppedFromTheDataFolder()

@@ -82,23 +82,11 @@ public static class FirewallRules {
 
     // Removes ONE redundant copy of a rule that exists more than once with every setting the same
     // (FwApi.DupKey), keeping an enabled copy; 1 when a copy went, 0 when the rule has no twin.
-    // oneOnly: through netsh exactly one copy goes (FwApi.DeleteExact), not every redundant one.
-    public static int DeleteExactDup(FwRule r, bool oneOnly = false) {
+    public static int DeleteExactDup(FwRule r) {
         string key = FwApi.DupKey(r);
         List<FwRule> twins = List().Where(x => FwApi.DupKey(x) == key).ToList();
         if (twins.Count < 2) return 0;
-        if (!FwApi.NoCom())
-            return FwApi.DeleteExact(twins.FirstOrDefault(x => x.Enabled != "Yes") ?? twins[twins.Count - 1]) == null ? 1 : 0;
-        // netsh cannot tell identical rules apart: all copies go, and one is added back
-        string o, add = "advfirewall firewall add rule name=\"" + r.Name + "\" dir=" + (r.Dir == "Out" ? "out" : "in")
-            + " action=" + (r.Action == "Block" ? "block" : "allow") + " enable=" + (twins.Any(x => x.Enabled == "Yes") ? "yes" : "no")
-            + " profile=" + (string.IsNullOrEmpty(r.Profiles) ? "any" : r.Profiles.ToLowerInvariant())
-            + FwApi.NetshSettings(r)
-            + (string.IsNullOrEmpty(r.InterfaceTypes) || r.InterfaceTypes == "Any" ? ""
-               : " interfacetype=" + (r.InterfaceTypes == "RemoteAccess" ? "ras" : r.InterfaceTypes.ToLowerInvariant()));
-        if (FirewallRestore.Netsh("advfirewall firewall delete rule " + FwApi.NetshSelect(r), out o) != 0) return 0;
-        for (int i = oneOnly ? 1 : twins.Count - 1; i < twins.Count; i++) FirewallRestore.Netsh(add, out o);
-        return oneOnly ? 1 : twins.Count - 1;
+        return FwApi.DeleteExact(twins.FirstOrDefault(x => x.Enabled != "Yes") ?? twins[twins.Count - 1]) == null ? 1 : 0;
     }
 
     static string Val(string line) {
