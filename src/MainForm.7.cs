@@ -354,7 +354,11 @@ namespace WinFwView
             {
                 if (e.Button != MouseButtons.Right) return;
                 if (e.Y > 22) return;
+                Menu().Show(lv, e.Location);
+            }
 
+            public ContextMenuStrip Menu()
+            {
                 ContextMenuStrip menu = new ContextMenuStrip();
                 foreach (ColumnHeader c in lv.Columns)
                 {
@@ -367,7 +371,7 @@ namespace WinFwView
                     };
                     menu.Items.Add(mi);
                 }
-                menu.Show(lv, e.Location);
+                return menu;
             }
         }
 

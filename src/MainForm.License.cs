@@ -8,15 +8,12 @@ namespace WinFwView
     // and the problem reports.
     internal static class MainFormReg
     {
-        public static string Get(string name, string def) { return MainForm.RegGetText(name, def); }
-        public static void Set(string name, string value) { MainForm.RegSetText(name, value); }
+        public static string Get(string name, string def) { return MainForm.RegStr(name, def); }
+        public static void Set(string name, string value) { MainForm.RegSet(name, value); }
     }
 
     public partial class MainForm
     {
-        internal static string RegGetText(string name, string def) { return RegStr(name, def); }
-        internal static void RegSetText(string name, string value) { RegSet(name, value); }
-
         Form _changePlan;              // the open Change plan dialog
         bool licenseNotice;            // the licence dialog shows NoticeText once instead of the state
         string _notice = "";

@@ -12,9 +12,8 @@ namespace WinFwView
     public partial class MainForm
     {
         private bool _connBusy;                          // a connections / open-ports query is running
-        private string _connSig;                         // what the connections / ports list shows (skip refills when unchanged)
-        private List<ListViewItem> _connRows;            // rows of the last query ...
-        private ListView _connRowsView;                  // ... and the list they belong in
+        private Action _connFill;                        // fills a list with the last query (PortsFill / ConnsFill) ...
+        private ListView _connRowsView;                  // ... and the list it fills
         private System.Windows.Forms.Timer _ownerTimer;  // fills queued owner (whois) cells
 
         // colours of the finding severities, indexed like SevName: info, low, medium, high
@@ -29,94 +28,36 @@ namespace WinFwView
             catch (Exception ex) { _connWhy = "the connection table cannot be read here (" + ex.GetType().Name + ")"; return new List<Conn>(); }
         }
 
-        // Open Ports rows: protocol, port, program, path (PortSorter sorts on the port)
+        // Open Ports: the last query, shown by FillConns through PortsFill (protocol, port, program, path)
         private void PortItems(List<Conn> list)
         {
-            var rows = new List<ListViewItem>();
-            foreach (Conn c in list)
-            {
-                if (c.State != "LISTEN") continue;
-                if (_hideLoopback && IsLoopback(IpOnly(c.Local))) continue;
-                rows.Add(new ListViewItem(new string[] { c.Proto, c.LocalPort.ToString(), ProcLabel(c), c.Path }) { Tag = c.Pid });
-            }
-            _connRows = rows; _connRowsView = _portsView;
+            _connFill = new PortsFill { list = list, owner = this }.Apply; _connRowsView = _portsView;
         }
 
-        // Connections rows: state, remote, host, owner, remote port, local port, protocol, program
+        // Connections: the last query, shown by FillConns through ConnsFill (state, remote, host, owner, ports, protocol, program)
         private void ConnItems(List<Conn> list)
         {
-            var rows = new List<ListViewItem>();
-            foreach (Conn c in list)
-            {
-                if (c.State == "LISTEN") continue;
-                string local = IpOnly(c.Local), remote = IpOnly(c.Remote);
-                if (_hideLoopback && (IsLoopback(local) || IsLoopback(remote))) continue;
-                lock (_untrackedIps) { if (_untrackedIps.Contains(local) || _untrackedIps.Contains(remote)) continue; }
-                var row = new ListViewItem(new string[] { c.State, remote, DnsCache.Host(remote), Whois.Owner(remote), PortOf(c.Remote), c.LocalPort.ToString(), c.Proto, ProcLabel(c) }) { Tag = c.Path };
-                if (c.State == "ESTABLISHED") row.ForeColor = FwColor.Allow;
-                else if (c.State == "SYN-SENT" || c.State == "CLOSE-WAIT" || c.State == "TIME-WAIT") row.ForeColor = Color.DimGray;
-                rows.Add(row);
-            }
-            _connRows = rows; _connRowsView = _connView;
+            _connFill = new ConnsFill { list = list, owner = this }.Apply; _connRowsView = _connView;
         }
 
-        // Shows the rows of the last query in their list, unless it already shows exactly them; keeps the scroll position
+        // Shows the last query in its list (the fill keeps the scroll position, counts, and ends the query: _connBusy, Busy)
         private void FillConns()
         {
+            if (_connFill == null) return;
+            _connFill();
             ListView view = _connRowsView;
-            if (view == null || _connRows == null) return;
-            string sig = (view == _portsView ? "ports" : "conns") + "|" + string.Join("\n", _connRows.Select(r => string.Join("|", r.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text).ToArray())).ToArray());
-            if (sig == _connSig) return;
-            _connSig = sig;
-            int top = SaveTop(view);
-            view.BeginUpdate();
-            view.Items.Clear();
-            view.Items.AddRange(_connRows.ToArray());
-            if (view == _portsView) { view.ListViewItemSorter = new PortSorter(); view.Sort(); }
-            RestoreTop(view, top);
-            view.EndUpdate();
-            var programs = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            if (view == _portsView)
-            {
-                int tcp = 0;
+            if (view == _connView)
                 foreach (ListViewItem it in view.Items)
-                {
-                    if (it.SubItems[0].Text.StartsWith("TCP", StringComparison.OrdinalIgnoreCase)) tcp++;
-                    programs.Add(it.SubItems[3].Text.Length > 0 ? it.SubItems[3].Text : it.SubItems[2].Text);
-                }
-                SetViewCount("Ports", "Listening: " + view.Items.Count + " ports (TCP " + tcp + " · UDP " + (view.Items.Count - tcp) + ") · " + programs.Count + " programs");
-            }
-            else
-            {
-                int established = 0;
-                foreach (ListViewItem it in view.Items)
-                {
-                    if (it.SubItems[0].Text == "ESTABLISHED") established++;
-                    programs.Add(it.SubItems[7].Text);
                     if (it.SubItems[3].Text.Length == 0) ResolveOwnerCell(it, it.SubItems[1].Text, 3);
-                }
-                int other = view.Items.Count - established;
-                SetViewCount("Conns", "Established: " + established + (other > 0 ? " · other " + other : "") + " · " + programs.Count + " programs");
-            }
             if (_connWhy != null) SetViewCount(view == _portsView ? "Ports" : "Conns", "Not available: " + _connWhy);
         }
 
-        // "Select columns" menu of a list: unticking a column hides it (width 0), ticking brings its width back
+        // "Select columns" menu of a list (ColumnMenu): unticking a column hides it (width 0), ticking brings its width back
         private static ContextMenuStrip ColumnsMenu(ListView lv, Action<ListView> changed)
         {
-            var menu = new ContextMenuStrip();
-            foreach (ColumnHeader c in lv.Columns)
-            {
-                ColumnHeader col = c;
-                var mi = new ToolStripMenuItem(col.Text.Length > 0 ? col.Text : "(col)") { Checked = col.Width > 0, CheckOnClick = true };
-                mi.CheckedChanged += delegate
-                {
-                    if (!mi.Checked) { col.Tag = col.Width; col.Width = 0; }
-                    else col.Width = col.Tag is int && (int)col.Tag > 0 ? (int)col.Tag : 80;
-                    if (changed != null) changed(lv);
-                };
-                menu.Items.Add(mi);
-            }
+            ContextMenuStrip menu = new ColumnMenu { lv = lv }.Menu();
+            if (changed != null)
+                foreach (ToolStripMenuItem mi in menu.Items) mi.CheckedChanged += delegate { changed(lv); };
             return menu;
         }
 
@@ -188,7 +129,7 @@ Quametix shows the Windows Firewall live, bans attackers automatically and check
 - **Help > AI access (MCP server)...** lets an AI client read this data (read-only).
 
 ## Keys
-- **F1** help, **F5** refresh the rules, **Esc** resume a paused log.
+- **F1** help, **F5** refresh the rules.
 ";
 
         // Minimal Markdown for the help texts: # / ## headings, "- " bullets and **bold**

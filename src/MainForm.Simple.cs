@@ -106,11 +106,8 @@ namespace WinFwView
             // The serious firewall changes other programs made since fromUtc.
             public static int CountFwChanges(DateTime fromUtc)
             {
-                int n = 0;
                 if (!EventStore.Available) return 0;
-                foreach (var ch in EventStore.Query("SELECT t, detail, severity, service, user FROM events WHERE kind='fwchange' AND t>=?", EventStore.Stamp(fromUtc)))
-                    if (MakeFwRow(EventStore.When(ch["t"]), S(ch["detail"]), (int)EventStore.Long(ch["severity"]), S(ch["service"]), S(ch["user"])).Serious) n++;
-                return n;
+                return FwRowsSince(fromUtc).Count(r => r.Serious);
             }
 
             // One line per time the protection service was off since fromUtc (a stop for an update does not count).
@@ -224,7 +221,7 @@ namespace WinFwView
             {
                 Conn c = g.First();
                 var open = s.Rules.Where(r => r.Enabled == "Yes" && r.Dir == "In" && r.Action == "Allow"
-                    && (r.Protocol == "TCP" || r.Protocol == "Any") && PortIn(r.LocalPort, c.LocalPort)
+                    && (r.Protocol == "TCP" || r.Protocol == "Any") && (string.IsNullOrEmpty(r.LocalPort) || PortListMatches(r.LocalPort, c.LocalPort))
                     && (string.IsNullOrEmpty(r.RemoteIp) || r.RemoteIp == "Any" || !OutboundGuard.LanScopeOnly(r.RemoteIp))
                     && FwProfiles.Any(p => (string.IsNullOrEmpty(r.Profiles) || r.Profiles == "Any" || r.Profiles == "All" || r.Profiles.IndexOf(p, StringComparison.OrdinalIgnoreCase) >= 0) && ProfileActive(p))
                     && ProgramMatches(r.Program, c.Path)).ToList();
@@ -288,19 +285,6 @@ namespace WinFwView
 
             l.Sort(BySeverity);
             return l;
-        }
-
-        // "Any", "3389", "80,443", "5000-5010" contains the port?
-        private static bool PortIn(string spec, int port)
-        {
-            if (string.IsNullOrEmpty(spec) || spec == "*" || spec.Equals("Any", StringComparison.OrdinalIgnoreCase)) return true;
-            foreach (string part in spec.Split(','))
-            {
-                string t = part.Trim(); int lo, hi, dash = t.IndexOf('-');
-                if (dash > 0 && int.TryParse(t.Substring(0, dash), out lo) && int.TryParse(t.Substring(dash + 1), out hi)) { if (port >= lo && port <= hi) return true; }
-                else if (int.TryParse(t, out lo) && lo == port) return true;
-            }
-            return false;
         }
 
         // A rule for any program, or for the one that listens.

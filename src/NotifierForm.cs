@@ -60,11 +60,6 @@ namespace WinFwView {
             }
         }
 
-        // The titles shown right now, oldest first.
-        public List<string> Titles {
-            get { List<string> l = new List<string>(); foreach (Toast_ t in _toasts) l.Add(t.Title); return l; }
-        }
-
         public void Toast(string title, string text, ToolTipIcon icon, Action click) {
             _toasts.Add(new Toast_ { Title = title ?? "", Text = text ?? "", Icon = icon, Click = click, Until = DateTime.UtcNow.AddSeconds(Seconds) });
             Arrange();

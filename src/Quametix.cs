@@ -126,7 +126,7 @@ namespace WinFwView
         private void RefreshPorts()
         {
             if (_connBusy) return; _connBusy = true; Busy(true);
-            new Thread(delegate() { var list = ReadConns(); BeginInvoke(new Action(delegate() { PortItems(list); _connSig = "x"; FillConns(); Busy(false); _connBusy = false; })); }) { IsBackground = true }.Start();
+            new Thread(delegate() { var list = ReadConns(); BeginInvoke(new Action(delegate() { PortItems(list); FillConns(); })); }) { IsBackground = true }.Start();
         }
         // Column header clicks are accepted without action; right-click near the header = "Select columns"
         private void AddColumnChooser(ListView lv)
@@ -139,7 +139,7 @@ namespace WinFwView
         {
             if (_connBusy) return; _connBusy = true; Busy(true);
             new Thread(delegate() { var list = ReadConns(); DnsCache.Host("");       // prime the name cache right away
-                BeginInvoke(new Action(delegate() { ConnItems(list); _connSig = "x"; FillConns(); Busy(false); _connBusy = false; })); }) { IsBackground = true }.Start();
+                BeginInvoke(new Action(delegate() { ConnItems(list); FillConns(); })); }) { IsBackground = true }.Start();
         }
         // Queues an owner (whois) lookup for a list cell; a timer fills it in later so the UI never stalls
         private void ResolveOwnerCell(ListViewItem item, string ip, int col, int countryCol = -1)

@@ -49,8 +49,6 @@ namespace WinFwView
 
         // ---- reading ----
 
-        // every ban in the store that is not removed, expired ones included (kept for KeepDays)
-        public List<Ban> All() { lock (_lock) return _list.Where(b => !b.Removed).ToList(); }
         // the bans in force
         public List<Ban> Active { get { lock (_lock) return _list.Where(b => !b.Removed && !b.Expired).ToList(); } }
         // every record, removed ones waiting for the next Flush included

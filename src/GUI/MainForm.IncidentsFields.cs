@@ -72,8 +72,7 @@ namespace WinFwView
                 return Task.Run(() =>
                 {
                     string err;
-                    string a = ReportBuilder.AskAi("Write the text for the " + (i.InitialSent == DateTime.MinValue ? "initial notification" : i.IntermediateSent == DateTime.MinValue ? "intermediate report" : "final report")
-                        + " of this ICT incident under DORA to the competent authority: what happened, impact, root cause, measures - plain, factual, only from the record below; mark what is missing.\n\nINCIDENT:\n" + ctx, out err);
+                    string a = ReportBuilder.AskAi(ReportBuilder.IncidentPrompt(i, ctx), out err);
                     return a ?? "AI not available: " + err;
                 });
             }

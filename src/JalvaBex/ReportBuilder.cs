@@ -348,12 +348,17 @@ namespace WinFwView {
             return file;
         }
 
+        /// <summary>The AI prompt for the draft of the incident's next notification to the authority (DORA), from its record as text.</summary>
+        public static string IncidentPrompt(Incident i, string record) {
+            return "Draft the " + (i.InitialSent == DateTime.MinValue ? "initial notification" : i.IntermediateSent == DateTime.MinValue ? "intermediate report" : "final report")
+                + " of this ICT incident under DORA (what happened, impact, classification, root cause, measures) in plain, factual language, only from the record below; list what is missing.\n\n"
+                + record;
+        }
+
         /// <summary>The AI's draft of the incident's notification to the authority, from its record.</summary>
         public static string CreateIncidentAi(Incident i, Action<string> open, out string msg) {
             string record = Regex.Replace(Regex.Replace(Incidents.ReportHtml(i), @"<style.*?</style>|</(tr|h1|h2|p)>|<br>", "\n"), "<[^>]+>", " ");
-            string err, a = AskAi("Draft the " + (i.InitialSent == DateTime.MinValue ? "initial notification" : i.IntermediateSent == DateTime.MinValue ? "intermediate report" : "final report")
-                + " of this ICT incident under DORA (what happened, impact, classification, root cause, measures) in plain, factual language, only from the record below; list what is missing.\n\n"
-                + System.Net.WebUtility.HtmlDecode(record), out err);
+            string err, a = AskAi(IncidentPrompt(i, System.Net.WebUtility.HtmlDecode(record)), out err);
             if (a == null) { msg = "Incident report assistant not available: " + err; return null; }
             string file = SaveAi(i.Id + " - draft for the authority", a, i.Id + "-ai-draft-" + DateTime.Now.ToString("yyyy-MM-dd-HHmm") + ".html", open);
             msg = "AI draft created: " + file;

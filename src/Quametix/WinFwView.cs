@@ -226,13 +226,13 @@ namespace WinFwView
             try { using (var k = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(RegKey)) { if (k != null && k.GetValue(name) is int) return (int)k.GetValue(name); } } catch { }
             return def;
         }
-        static string RegStr(string name, string def)
+        internal static string RegStr(string name, string def)
         {
             try { using (var k = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(RegKey)) { var v = k != null ? k.GetValue(name) as string : null; if (v != null) return v; } } catch { }
             return def;
         }
         static void RegSet(string name, int v) { try { using (var k = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(RegKey)) k.SetValue(name, v, Microsoft.Win32.RegistryValueKind.DWord); } catch { } }
-        static void RegSet(string name, string v) { try { using (var k = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(RegKey)) k.SetValue(name, v ?? "", Microsoft.Win32.RegistryValueKind.String); } catch { } }
+        internal static void RegSet(string name, string v) { try { using (var k = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(RegKey)) k.SetValue(name, v ?? "", Microsoft.Win32.RegistryValueKind.String); } catch { } }
         static Size LoadLogDlgSize()
         {
             try

@@ -278,7 +278,7 @@ namespace WinFwView
             Application.AddMessageFilter(clickFilter);
             FormClosed += delegate { try { Application.RemoveMessageFilter(clickFilter); } catch { } if (_loginHover != null) _loginHover.Stop(); if (_webHover != null) _webHover.Stop(); if (_hoverTimer != null) _hoverTimer.Stop(); };
             KeyPreview = true;
-            KeyDown += delegate(object s, KeyEventArgs e) { if (e.KeyCode == Keys.F1) { OpenHelp(); e.Handled = true; } else if (e.KeyCode == Keys.Escape && _frozen && _logView.Visible) { TogglePause(); e.Handled = true; } };   // Esc: the paused log back to live
+            KeyDown += delegate(object s, KeyEventArgs e) { if (e.KeyCode == Keys.F1) { OpenHelp(); e.Handled = true; } };
 
             _icons = MakeIcons();
             BuildMenu();

@@ -122,7 +122,12 @@ namespace WinFwView.Tests
             Notifier.SetToastMinGap(0);      // no pause between two toasts: what may show, shows at once
         }
 
-        static List<string> Shown() { return Notifier.Current.Titles; }
+        // The titles the notification window shows right now, oldest first: its own list of toasts
+        static List<string> Shown()
+        {
+            var toasts = (IEnumerable)typeof(NotifierForm).GetField("_toasts", Any).GetValue(Notifier.Current);
+            return toasts.Cast<object>().Select(t => (string)t.GetType().GetField("Title").GetValue(t)).ToList();
+        }
 
         static void WithSettings(Action body, params object[] nameValues)
         {

@@ -360,6 +360,15 @@ namespace WinFwView
             return row;
         }
         private static string Str(object o) { return o == null ? "" : o.ToString(); }
+        // The firewall changes the history holds since fromUtc, newest first (read as MainForm.5.cs reads the day's)
+        private static List<FwRow> FwRowsSince(DateTime fromUtc)
+        {
+            List<FwRow> rows = new List<FwRow>();
+            foreach (Dictionary<string, object> ch in EventStore.Query(
+                "SELECT t, detail, severity, service, user FROM events WHERE kind='fwchange' AND t>=? ORDER BY t DESC", EventStore.Stamp(fromUtc)))
+                rows.Add(MakeFwRow(EventStore.When(ch["t"]), Str(ch["detail"]), (int)EventStore.Long(ch["severity"]), Str(ch["service"]), Str(ch["user"])));
+            return rows;
+        }
         // The leaf of a program path for the list (the full path stays a tooltip).
         private static string FileOf(string path)
         {
@@ -480,10 +489,7 @@ namespace WinFwView
                 // The history holds the whole period; this window's memory only what came since it opened.
                 try
                 {
-                    if (EventStore.Available)
-                        foreach (Dictionary<string, object> ch in EventStore.Query(
-                            "SELECT t, detail, severity, service, user FROM events WHERE kind='fwchange' AND t>=? ORDER BY t DESC", EventStore.Stamp(fromUtc)))
-                            rows.Add(MakeFwRow(EventStore.When(ch["t"]), Str(ch["detail"]), (int)EventStore.Long(ch["severity"]), Str(ch["service"]), Str(ch["user"])));
+                    if (EventStore.Available) rows = FwRowsSince(fromUtc);
                 }
                 catch { }
                 try { EventStore.CloseThread(); } catch { }
