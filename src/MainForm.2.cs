@@ -76,7 +76,7 @@ namespace WinFwView {
                 sb.AppendLine("Failed logins from it: " + lf.Count + " (" + string.Join(", ", lf.Select(x => x.Service + (x.User.Length > 0 ? " user " + x.User : "")).Distinct().Take(5).ToArray()) + ")");
             List<FwEvent> hist;
             lock (_logHistory)
-                hist = _logHistory.Where(x => x.SrcIp == ip).ToList();
+                hist = _logHistory.Where(new IpMatch { ip = ip }.MatchesEvent).ToList();
             if (hist.Count > 0) {
                 sb.AppendLine("Its last " + Math.Min(WaveLogins, hist.Count) + " log lines (of " + hist.Count + " this session):");
                 foreach (var x in hist.Skip(Math.Max(0, hist.Count - WaveLogins)))
@@ -164,6 +164,7 @@ namespace WinFwView {
             f.Controls.Add(cancel);
             f.CancelButton = cancel;
             f.AcceptButton = go;
+            var signup = new NewsletterSignup { holder = new NewsletterFormHolder { f = f }, mail = mail, ok = ok, msg = msg, go = go };
             go.Click += (s, e) => {
                 msg.ForeColor = Color.Firebrick; msg.Text = "";
                 if (!ok.Checked) { msg.Text = "Tick the box if you want to receive the newsletter."; return; }
@@ -171,11 +172,7 @@ namespace WinFwView {
                     msg.ForeColor = Color.Firebrick; msg.Text = "Please give a reachable work or personal e-mail address.";
                     return;
                 }
-                RegSet("HideNewsletter", "1");
-                RegSet("NewsletterEmail", mail.Text.Trim().ToLowerInvariant());
-                msg.ForeColor = Color.DarkGreen;
-                msg.Text = "Thanks, you are subscribed. New items go out about once a month.";
-                go.Enabled = false; cancel.Text = "Close";
+                signup.OnSendClick(s, e);
             };
             f.ShowDialog(this);
             } finally {

@@ -344,9 +344,9 @@ namespace WinFwView
                     RunNetsh("advfirewall firewall add rule name=\"" + name + "\" dir=" + dir + " action=" + act
                         + " interfacetype=" + typ + rem + " enable=yes profile=any description=\"Quametix interface-scoped rule\"");
             }
-            _stState.Text = typ + ": " + (mode == "filter" ? "filter (rules decide)" : mode);
             new Thread(() => _rules.Refresh()) { IsBackground = true }.Start();
             ReloadRulesSync();
+            _stState.Text = typ + ": " + (mode == "filter" ? "filter (rules decide)" : mode);
         }
         static string IfaceTypeArg(string ift)
         {

@@ -6,6 +6,7 @@ Speaks the protocol of src/AiRelayClient.cs: TLS with its own self-signed certif
   license / trial / plan / status / extension-*  -> refused, always (no licence, no trial, no key is ever made)
   feedback  -> {"ok":1,"ticket":"QX-..."}: the ticket number is made from what was received; the report
                is kept in <dir>/reports/<ticket>.json
+  newsletter -> {"ok":1}: the address is added to <dir>/newsletter.txt; an address without "@" is refused
   stats     -> {"ok":1}
   ask       -> {"answer": a plain answer made from the prompt, "session": ...}; with "mcp":"tunnel" it first
                asks the client for its tool list through the tunnel ({"mcp_call":...} / {"mcp_result":...})
@@ -90,6 +91,14 @@ class Handler(socketserver.StreamRequestHandler):
                 with open(os.path.join(folder, ticket + ".json"), "w", encoding="utf-8") as f:
                     json.dump(req, f, indent=1)
                 self.send({"ok": 1, "ticket": ticket})
+            elif cmd == "newsletter":
+                email = str(req.get("email", "")).strip()
+                if "@" not in email:
+                    self.send({"ok": 0, "error": "This is not an e-mail address: " + email})
+                else:
+                    with open(os.path.join(self.server.folder, "newsletter.txt"), "a", encoding="utf-8") as f:
+                        f.write(email + "\n")
+                    self.send({"ok": 1})
             elif cmd == "stats":
                 self.send({"ok": 1})
             elif cmd == "ask":

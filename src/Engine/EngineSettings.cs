@@ -176,14 +176,14 @@ namespace WinFwView
         }
 
         // ---- failed logins ----
-        public static bool LoginBan { get { return Bool("LoginBan", true); } set { SetBool("LoginBan", value); } }
+        public static bool LoginBan { get { return Bool("LoginBan", false); } set { SetBool("LoginBan", value); } }
         public static int LoginFailures { get { return Math.Max(1, Int("LoginFailures", 10)); } set { Set("LoginFailures", value); } }
         public static int LoginWindowHours { get { return Math.Max(1, Int("LoginWindowHours", 24)); } set { Set("LoginWindowHours", value); } }
         public static bool LoginIpsec { get { return Bool("LoginIpsec", false); } set { SetBool("LoginIpsec", value); } }
 
         // ---- web server and connection flood ----
-        public static bool WebBan { get { return Bool("WebBan", true); } set { SetBool("WebBan", value); } }
-        public static int WebFailures { get { return Math.Max(1, Int("WebFailures", 20)); } set { Set("WebFailures", value); } }
+        public static bool WebBan { get { return Bool("WebBan", false); } set { SetBool("WebBan", value); } }
+        public static int WebFailures { get { return Math.Max(1, Int("WebFailures", 30)); } set { Set("WebFailures", value); } }
         public static int WebWindowMin { get { return Math.Max(1, Int("WebWindowMin", 10)); } set { Set("WebWindowMin", value); } }
         public static bool WebSignatures { get { return Bool("WebSignatures", true); } set { SetBool("WebSignatures", value); } }
         // extra web/FTP/mail log files, ';'-separated (LoginGuard.WebLogList reads them)

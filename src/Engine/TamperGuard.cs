@@ -24,6 +24,7 @@ namespace WinFwView
         readonly List<FirewallChange> _recent = new List<FirewallChange>();
         Dictionary<string, bool?[]> _profiles;          // profile -> enabled, inbound allowed, outbound blocked
         Dictionary<string, FwRule> _rules;               // rule key -> rule
+        DateTime _rulesRead;                             // when _rules was read (UTC)
         Timer _timer;
         int _busy;
 
@@ -44,13 +45,14 @@ namespace WinFwView
             try
             {
                 var profiles = ReadProfiles();
+                DateTime read = DateTime.UtcNow;
                 List<FwRule> list = null;
                 try { list = FirewallRules.List(); } catch { }
                 Dictionary<string, FwRule> rules = list == null ? null : Index(list);
                 if (On && _profiles != null) CompareProfiles(_profiles, profiles);
                 if (On && _rules != null && rules != null) CompareRules(_rules, rules);
                 _profiles = profiles;
-                if (rules != null) _rules = rules;
+                if (rules != null) { _rules = rules; _rulesRead = read; }
             }
             catch (Exception ex) { _log("firewall watch: " + ex.Message); }
             finally { Interlocked.Exchange(ref _busy, 0); }
@@ -110,7 +112,7 @@ namespace WinFwView
         void CompareRules(Dictionary<string, FwRule> was, Dictionary<string, FwRule> now)
         {
             var own = OwnChanges.Recent(TimeSpan.FromMinutes(2));
-            if (own.Contains("*")) return;
+            if (OwnChanges.Recent(DateTime.UtcNow - _rulesRead).Contains("*")) return;     // an own import / reset since the last poll
             Func<FwRule, bool> mine = r => !string.IsNullOrEmpty(r.Name) && own.Any(o => o.Length > 0 && o != "policy"
                 && ((r.Name).IndexOf(o, StringComparison.OrdinalIgnoreCase) >= 0 || o.IndexOf(r.Name, StringComparison.OrdinalIgnoreCase) >= 0));
             var added = now.Where(kv => !was.ContainsKey(kv.Key)).Select(kv => kv.Value).Where(r => !mine(r)).ToList();

@@ -117,7 +117,7 @@ public partial class MainForm
                     MessageBoxButtons.OK,
                     a == "Incident forwarding" ? MessageBoxIcon.Warning : MessageBoxIcon.Information);
 
-            save.Click += (_, _) => { if (!savecfg()) return; show("Incident forwarding", "Saved.\n\n" + IncidentForward.Status()); };
+            save.Click += (_, _) => { if (!savecfg()) return; MessageBox.Show(this, "Saved.\n\n" + IncidentForward.Status(), "Incident forwarding", MessageBoxButtons.OK, MessageBoxIcon.Information); };
             wtest.Click += async (_, _) => { if (!savecfg()) return; show("Test - REST API", await IncidentForward.TestWebAsync()); };
             mtest.Click += async (_, _) => { if (!savecfg()) return; show("Test - e-mail", await IncidentForward.TestMailAsync()); };
             dtest.Click += (_, _) => { if (!savecfg()) return; show("Test - database", IncidentForward.TestDb()); };

@@ -18,6 +18,7 @@ namespace WinFwView
             _ruleSortAsc = RegInt("SortAsc", 1) != 0;
             _ruleFilter = RegInt("RuleFilter", _ruleFilter);
             _hideLoopback = RegInt("HideLoopback", _hideLoopback ? 1 : 0) != 0;
+            _hideLan = RegInt("HideLan", _hideLan ? 1 : 0) != 0;
             _defaultBanExpiry = BanExpiryOf(RegInt("DefaultBanExpiry", _defaultBanExpiry));   // the Ban tab's default length, as last chosen
 
             // First run with the service: if nobody has chosen settings for this machine yet,

@@ -258,6 +258,7 @@ namespace WinFwView
             var mm = new ContextMenuStrip();
             var mReg = mm.Items.Add("Incident register (CSV)...");
             var mFwd = mm.Items.Add("Forwarding (REST API, database, e-mail)...");
+            var mAi = mm.Items.Add("Ask AI to review");
             mm.Items.Add(new ToolStripSeparator());
             var autoClose = new ToolStripMenuItem("Close Quametix's own incidents automatically when resolved")
             {
@@ -285,6 +286,12 @@ namespace WinFwView
             Func<Incident> sel = () => _incView.SelectedItems.Count == 0 ? null : Incidents.Get((string)_incView.SelectedItems[0].Tag);
 
             btnNew.Click += (s2, e2) => NewIncident();
+            mAi.Click += (s2, e2) =>
+            {
+                Incident inc = sel();
+                if (inc != null) AskAiIncident(inc, null);
+                else AskAi("Review this computer's ICT incident register for DORA: is anything misclassified, overdue or missing?", IncidentsText(WaveLogins), null);
+            };
             btnOpen.Click += (s2, e2) => { Incident inc = sel(); if (inc != null) EditIncident(inc); };
             _incView.DoubleClick += (s2, e2) => { Incident inc = sel(); if (inc != null) EditIncident(inc); };
             btnRep.Click += (s2, e2) =>

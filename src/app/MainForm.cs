@@ -493,23 +493,20 @@ namespace WinFwView
             };
         }
 
-        // "list=..." lines of the saved column widths, by list (the first line of a list counts)
-        internal static Dictionary<string, string> ParseSavedColumns(string text)
-        {
-            string[] lines = (text ?? "").Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
-            return lines.Select(delegate(string l)
-            {
-                int eq = l.IndexOf('=');
-                return eq > 0 ? new string[] { l.Substring(0, eq), l.Substring(eq + 1) } : null;
-            }).Where(x => x != null).GroupBy(x => x[0]).ToDictionary(g => g.Key, g => g.First()[1]);
-        }
-
         private void LoadColumns()
         {
             try
             {
                 _loadingColumns = true;
-                Func<string, Dictionary<string, string>> parseSaved = ParseSavedColumns;
+                Func<string, Dictionary<string, string>> parseSaved = delegate(string text)
+                {
+                    string[] lines = (text ?? "").Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+                    return lines.Select(delegate(string l)
+                    {
+                        int eq = l.IndexOf('=');
+                        return eq > 0 ? new string[] { l.Substring(0, eq), l.Substring(eq + 1) } : null;
+                    }).Where(x => x != null).GroupBy(x => x[0]).ToDictionary(g => g.Key, g => g.First()[1]);
+                };
                 Dictionary<string, string> saved = parseSaved(RegStr("ColumnsByName", ""));
                 Dictionary<string, string> oldSaved = parseSaved(RegStr("Columns", ""));
                 foreach (ListView lv in AllLists())

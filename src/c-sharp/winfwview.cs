@@ -58,7 +58,7 @@ namespace WinFwView
     {
       ContextMenuStrip m = new ContextMenuStrip();
       var loop = new ToolStripMenuItem("Hide loopback (127.0.0.1 / ::1)") { Checked = _hideLoopback, CheckOnClick = true };
-      loop.CheckedChanged += (s, e) => { _hideLoopback = loop.Checked; RegSet("HideLoop", _hideLoopback ? 1 : 0); RebuildLogView(); };
+      loop.CheckedChanged += (s, e) => { _hideLoopback = loop.Checked; RegSet("HideLoopback", _hideLoopback ? 1 : 0); RebuildLogView(); };
       var lan = new ToolStripMenuItem("Hide LAN-to-LAN traffic") { Checked = _hideLan, CheckOnClick = true };
       lan.CheckedChanged += (s, e) => { _hideLan = lan.Checked; RegSet("HideLan", _hideLan ? 1 : 0); RebuildLogView(); };
       m.Items.Add(loop); m.Items.Add(lan);

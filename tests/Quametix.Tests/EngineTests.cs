@@ -113,27 +113,31 @@ namespace WinFwView.Tests
         {
             string log = Path.Combine(EngineSettings.AppDir, "nginx-access.log");
             File.WriteAllText(log, "198.51.100.50 - - [22/Oct/2026:09:59:00 +0200] \"GET /old HTTP/1.1\" 404 10 \"-\" \"x\"\n");   // history: not counted
-            EngineSettings.WebBan = true;
-            EngineSettings.WebFailures = 4;
+            EngineSettings.Remove("WebBan");                                   // a new installation: the dialog's Default, web banning off
+            EngineSettings.Remove("WebFailures");                              // ... and 30 errors
             EngineSettings.WebWindowMin = 10;
             EngineSettings.WebLogs = log;
             var bans = new BanStore(true);
             var guard = new LoginGuard(bans, true, null);
             var seen = new List<LoginFailure>();
             guard.Failed += f => seen.Add(f);
-            guard.PollWeb();                                                   // starts watching at the end of the file
             Action<string, int> hit = (path, status) => File.AppendAllText(log,
                 "198.51.100.50 - - [22/Oct/2026:10:00:00 +0200] \"POST " + path + " HTTP/1.1\" " + status + " 162 \"-\" \"python-requests\"\n");
+            guard.PollWeb(); hit("/login", 401); guard.PollWeb();
+            Assert.Empty(seen);                                                // off: the log is not read
 
+            EngineSettings.WebBan = true;
+            guard.PollWeb();                                                   // starts watching at the end of the file
             hit("/login", 401); hit("/login", 401); hit("/admin", 403);
             hit("/", 200);                                                     // a page visit is no failure
             guard.PollWeb();
             Assert.Equal(new[] { 1, 2, 3 }, seen.Select(f => f.Count).ToArray());
             Assert.False(bans.IsBanned("198.51.100.50"));
 
-            hit("/wp-login.php", 404);
+            for (int i = 3; i < 30; i++) hit("/wp-login.php", 404);
             guard.PollWeb();
-            Assert.Equal(4, seen.Last().Count);
+            Assert.False(seen[seen.Count - 2].Banned);
+            Assert.Equal(30, seen.Last().Count);
             Assert.True(seen.Last().Banned);
             Assert.True(bans.IsBanned("198.51.100.50"));
         }

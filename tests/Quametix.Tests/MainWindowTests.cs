@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Runtime.Serialization;
+using System.Windows.Forms;
+using Microsoft.Win32;
 using WinFwView;
 using Xunit;
 
@@ -40,6 +42,19 @@ namespace WinFwView.Tests
             Assert.True(Matches(Bare(), Ev("198.51.100.1", "10.0.0.5", "-")));                               // no filter: everything
         }
 
+        [Fact]
+        public void AiContextOfAnAddress_ListsItsLogLinesAtEitherEnd()
+        {
+            // Ask AI from the outbound prompt passes the destination: the lines from this computer to it belong to it
+            var owners = (Dictionary<string, string>)typeof(Whois).GetField("_owner", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            lock (owners) owners["198.51.100.20"] = "?";                                                      // no look-up on the network
+            var f = Bare("_logHistory", new List<FwEvent> { Ev("10.0.0.5", "198.51.100.20", "app.exe", "Allowed"), Ev("10.0.0.5", "198.51.100.21", "app.exe") },
+                "_loginsSeen", new List<LoginFailure>(), "_bans", new BanStore(false));
+            string text = (string)Call(f, "IpContext", "198.51.100.20");
+            Assert.Contains("Its last 1 log lines (of 1 this session)", text);
+            Assert.Contains("dst=198.51.100.20", text);
+        }
+
         static object Call(MainForm f, string method, params object[] args)
         {
             MethodInfo m = typeof(MainForm).GetMethod(method, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic, null,
@@ -48,27 +63,36 @@ namespace WinFwView.Tests
         }
 
         [Fact]
-        public void DefaultBanLength_IsRestoredAtStart()
+        public void LogTreeMenuChoices_AreRestoredAtStart()
         {
-            // Log tree > right click > Default ban duration stores the letter; the next start reads it back
-            object before = Call(null, "RegInt", "DefaultBanExpiry", -1);
+            // Log tree > right click: Hide loopback, Hide LAN-to-LAN and Default ban duration are stored; the next start reads them back
+            string[] names = { "HideLoopback", "HideLan", "DefaultBanExpiry" };
+            var before = new Dictionary<string, KeyValuePair<object, RegistryValueKind>>();
+            using (RegistryKey k = Registry.CurrentUser.CreateSubKey(MainForm.RegKey))
+                foreach (string n in names)
+                {
+                    object v = k.GetValue(n);
+                    if (v != null) before[n] = new KeyValuePair<object, RegistryValueKind>(v, k.GetValueKind(n));
+                    k.DeleteValue(n, false);
+                }
             try
             {
-                Call(null, "RegSet", "DefaultBanExpiry", (int)'d');
-                var f = Bare();
-                Call(f, "LoadSettings");
-                Assert.Equal('d', (char)typeof(MainForm).GetField("_defaultBanExpiry", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(f));
+                var f = Bare("_hideLoopback", true, "_logHistory", new List<FwEvent>(), "_queue", new List<FwEvent>(), "_logView", new DoubleBufferedListView());
+                var menu = (ContextMenuStrip)Call(f, "ServerMenu");
+                ((ToolStripMenuItem)menu.Items[0]).Checked = false;                                   // Hide loopback
+                ((ToolStripMenuItem)menu.Items[1]).Checked = true;                                    // Hide LAN-to-LAN traffic
+                ((ToolStripMenuItem)menu.Items[2]).DropDownItems[0].PerformClick();                   // Default ban duration > One Day
+                var g = Bare("_hideLoopback", true);
+                Call(g, "LoadSettings");
+                Func<string, object> field = n => typeof(MainForm).GetField(n, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(g);
+                Assert.Equal(new object[] { false, true, 'd' }, new[] { field("_hideLoopback"), field("_hideLan"), field("_defaultBanExpiry") });
             }
-            finally { Call(null, "RegSet", "DefaultBanExpiry", (int)before == -1 ? (int)'w' : (int)before); }
-        }
-
-        [Fact]
-        public void SavedColumnWidths_AreReadPerList_FirstLineWins()
-        {
-            var d = MainForm.ParseSavedColumns("log=Event:600|Time:140\r\nbans=IP address:120\r\nbroken line\r\n=nolist\r\nlog=Event:90\r\n");
-            Assert.Equal(new[] { "bans", "log" }, new SortedSet<string>(d.Keys));
-            Assert.Equal("Event:600|Time:140", d["log"]);
-            Assert.Empty(MainForm.ParseSavedColumns(null));
+            finally
+            {
+                using (RegistryKey k = Registry.CurrentUser.CreateSubKey(MainForm.RegKey))
+                    foreach (string n in names)
+                        if (before.ContainsKey(n)) k.SetValue(n, before[n].Key, before[n].Value); else k.DeleteValue(n, false);
+            }
         }
     }
 }

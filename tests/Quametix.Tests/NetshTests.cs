@@ -167,5 +167,18 @@ namespace WinFwView.Tests
             }
             finally { guard.Forget(lsass); }
         }
+
+        [Fact]
+        public void OwnImport_SkipsOnePoll_AnOutsideRuleAfterItIsReported()
+        {
+            var watch = new TamperGuard(null);
+            watch.Poll();                                                      // the rules as they are
+            OwnChanges.Note("*");                                              // Rules > Import...
+            NetshStub.Run("advfirewall firewall add rule name=\"T imported\" dir=in action=block protocol=tcp localport=8081");
+            watch.Poll();
+            NetshStub.Run("advfirewall firewall add rule name=\"T outside\" dir=in action=block protocol=tcp localport=8082");
+            watch.Poll();
+            Assert.Equal(new[] { "T outside" }, watch.Recent.Select(c => c.Rule).ToArray());
+        }
     }
 }

@@ -148,7 +148,7 @@ namespace WinFwView {
             if (MessageBox.Show("Import replaces ALL current firewall rules with the file. Continue?", "Import rules",
                     MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
             OwnChanges.Note("*");
-            try { using (var p = Process.Start(new ProcessStartInfo("netsh", "advfirewall import \"" + d.FileName + "\"") { UseShellExecute = false, CreateNoWindow = true })) p.WaitForExit(); _stState.Text = "imported"; ReloadRulesSync(); }
+            try { using (var p = Process.Start(new ProcessStartInfo("netsh", "advfirewall import \"" + d.FileName + "\"") { UseShellExecute = false, CreateNoWindow = true })) p.WaitForExit(); ReloadRulesSync(); _stState.Text = "imported"; }
             catch (Exception ex) { _stState.Text = "import failed: " + ex.Message; }
             } finally { d.Dispose(); }
         }
@@ -164,7 +164,7 @@ namespace WinFwView {
             if (NeedAdmin()) return;
             var r = SelectedRule(); if (r == null) return;
             using (var dlg = new RuleDialog(r, delegate(string ip, char exp, string reason) { _bans.Add(ip, exp, reason); })) {
-                if (dlg.ShowDialog(this) == DialogResult.OK) { var e = dlg.Apply(); _stState.Text = e == null ? "rule updated" : "update failed: " + e; ReloadRulesSync(); }
+                if (dlg.ShowDialog(this) == DialogResult.OK) { var e = dlg.Apply(); ReloadRulesSync(); _stState.Text = e == null ? "rule updated" : "update failed: " + e; }
             }
         }
 
@@ -181,8 +181,8 @@ namespace WinFwView {
             // Toggle EXACTLY this rule: other rules can share its NAME (e.g. Teams' TCP and UDP
             // rules) - enabling by Name alone would switch on more than the selected one.
             var err = FwApi.SetEnabledExact(r, on);
-            _stState.Text = err == null ? "rule \"" + r.Name + "\" (" + r.Protocol + ", " + r.Dir + ") " + (on ? "enabled" : "disabled") : "could not change the rule: " + err;
             ReloadRulesSync();
+            _stState.Text = err == null ? "rule \"" + r.Name + "\" (" + r.Protocol + ", " + r.Dir + ") " + (on ? "enabled" : "disabled") : "could not change the rule: " + err;
         }
 
         void DeleteSelectedRule() {
@@ -194,8 +194,8 @@ namespace WinFwView {
                     (sameName > 1 ? "\n\n" + (sameName - 1) + " other rule(s) with the same name are kept." : ""),
                     "Delete rule", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
             var err = FwApi.DeleteExact(r);
-            _stState.Text = err == null ? "rule deleted" : "could not delete the rule: " + err;
             ReloadRulesSync();
+            _stState.Text = err == null ? "rule deleted" : "could not delete the rule: " + err;
         }
 
         void RunNetsh(string args) {
