@@ -363,7 +363,7 @@ namespace WinFwView
                     {
                         cmdBox.Text = "(Start the server to see the endpoint and commands.)";
                         lblStatus.Text = lastErr != null ? "The server is not running: " + lastErr
-                            : "Tick \"Enable server\" and choose an address in the \"Listen on\" box; the endpoint and the setup commands are then shown here.";
+                            : "Tick \"Enable server\" to start it on the address in the \"Listen on\" box; the endpoint and the setup commands are then shown here.";
                     }
                 };
                 // (Re)starts the server with the saved token; what it refuses (licence, port in use) is shown and the switch goes off.
