@@ -19,8 +19,7 @@ namespace WinFwView.Tests
 
         static CheckFixTests()
         {
-            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("QUAMETIX_DATA")))
-                Environment.SetEnvironmentVariable("QUAMETIX_DATA", Path.Combine(Path.GetTempPath(), "quametix-tests-" + Guid.NewGuid().ToString("N")));
+            TestData.Use();
         }
 
         static void Set(object o, string field, object value) { typeof(MainForm).GetField(field, Any).SetValue(o, value); }

@@ -15,8 +15,7 @@ namespace WinFwView.Tests
     {
         static EngineTests()
         {
-            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("QUAMETIX_DATA")))
-                Environment.SetEnvironmentVariable("QUAMETIX_DATA", Path.Combine(Path.GetTempPath(), "quametix-tests-" + Guid.NewGuid().ToString("N")));
+            TestData.Use();
         }
 
         static FwEvent Probe(string ip, int port)

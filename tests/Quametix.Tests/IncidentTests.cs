@@ -17,8 +17,7 @@ namespace WinFwView.Tests
     {
         static IncidentTests()
         {
-            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("QUAMETIX_DATA")))
-                Environment.SetEnvironmentVariable("QUAMETIX_DATA", Path.Combine(Path.GetTempPath(), "quametix-tests-" + Guid.NewGuid().ToString("N")));
+            TestData.Use();
         }
 
         static readonly DateTime T0 = new DateTime(2026, 3, 2, 8, 0, 0, DateTimeKind.Utc);

@@ -23,8 +23,7 @@ namespace WinFwView.Tests
     {
         static LicenseTests()
         {
-            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("QUAMETIX_DATA")))
-                Environment.SetEnvironmentVariable("QUAMETIX_DATA", Path.Combine(Path.GetTempPath(), "quametix-tests-" + Guid.NewGuid().ToString("N")));
+            TestData.Use();
         }
 
         readonly TlsListener _server = new TlsListener();
