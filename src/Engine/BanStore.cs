@@ -80,7 +80,7 @@ namespace WinFwView
             lock (_lock)
             {
                 Ban old = Find(key);
-                if (old != null && !old.Expired)
+                if (old != null && !old.Removed && !old.Expired)
                 {
                     old.Expires = hours == 0 ? (DateTime?)null : DateTime.UtcNow.AddHours(hours);
                     if (!string.IsNullOrEmpty(reason)) old.Reason = reason;

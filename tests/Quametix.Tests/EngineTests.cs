@@ -69,6 +69,8 @@ namespace WinFwView.Tests
             Assert.False(bans.IsBanned("203.0.113.200"));
             Assert.Null(bans.Remove("203.0.113.0-203.0.113.127"));
             Assert.False(bans.IsBanned("203.0.113.77"));
+            Assert.Null(bans.Add("203.0.113.0/25", 'd', "banned again before the removal is written"));
+            Assert.True(bans.IsBanned("203.0.113.77"));
         }
 
         [Fact]
