@@ -395,13 +395,13 @@ public static string RenameExact(FwRule target, string newName) {
 public static string DeleteExact(FwRule target) {
     if(CountByName(target.Name) <= 1) {
         DeleteRule(target.Name);
-        return null;
+        return LastError;
     }
     string temp = "Quametix-delete-" + Guid.NewGuid().ToString("N");
     string err = RenameExact(target, temp);
     if(err != null) return err;
     DeleteRule(temp); // removes the temporary name; duplicates keep their own name
-    return null;
+    return LastError;
 }
 
 public static string DupKey(FwRule r) {
@@ -461,15 +461,17 @@ public static int RemoveDuplicates(string name, out string error) {
 
 /// <summary>Removes the rules with the given name (at most 20 of them).</summary>
 public static void DeleteRule(string name) {
+    LastError = null;
     OwnChanges.Note(name);
     object policy = null, rules = null;
     try {
         policy = Policy();
-        if(policy == null) return;
+        if(policy == null) { LastError = "the firewall API is not available"; return; }
         rules = Prop(policy, "Rules");
         for(int i = 0; i < 20 && Exists(name); i++) // Remove takes one rule per call
             rules.GetType().InvokeMember("Remove", BindingFlags.InvokeMethod, null, rules, new object[] { name });
-} catch {
+} catch(Exception e) {
+    LastError = (e.InnerException ?? e).Message;
 } finally { Release(rules); Release(policy); }
 }
 

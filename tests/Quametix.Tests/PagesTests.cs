@@ -127,6 +127,7 @@ namespace WinFwView.Tests
             Assert.Equal("Rules: 1 of 3 (allow 0 · block 1)", ViewCount(f, "Rules"));
             Set(f, "_ruleFilter", 2); Call(f, "FillRules");
             Assert.Equal(new[] { "Remote Desktop", "Core ICMP" }, names());
+            Assert.NotNull(FwApi.DeleteExact(rules[0]));        // no firewall COM API here: the rule stays, so no "rule deleted"
         }
 
         [Fact]
