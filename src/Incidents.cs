@@ -138,13 +138,11 @@ namespace WinFwView {
 
     public static void Save(Incident i) {
       lock (_lock) {
-        try {
-          Directory.CreateDirectory(Folder);
-          string path = FileOf(i.Id), tmp = path + ".tmp";
-          File.WriteAllText(tmp, ToJson(i), Encoding.UTF8);
-          if (File.Exists(path)) File.Replace(tmp, path, null);
-          else File.Move(tmp, path);              // atomic – a viewer never reads a half-written file
-        } catch { }
+        Directory.CreateDirectory(Folder);
+        string path = FileOf(i.Id), tmp = path + ".tmp";
+        File.WriteAllText(tmp, ToJson(i), Encoding.UTF8);
+        if (File.Exists(path)) File.Replace(tmp, path, null);
+        else File.Move(tmp, path);              // atomic – a viewer never reads a half-written file
         IncidentForward.Enqueue(i.Id);
       }
     }
