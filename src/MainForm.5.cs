@@ -37,8 +37,8 @@ public partial class MainForm : Form {
         } catch { }
         var today = UtcTime.ToUtc(DateTime.Today);
         var bans = _bans.Active;
-        List<LoginFailure> mem; lock (_loginsSeen) mem = _loginsSeen.Where(x => x.Time >= _opened.AddMinutes(-2)).ToList();
-        List<FirewallChange> fwMem; lock (_fwChanges) fwMem = _fwChanges.Where(x => x.Time >= _opened.AddMinutes(-2)).ToList();
+        List<LoginFailure> mem; lock (_loginsSeen) mem = _loginsSeen.Where(x => x.Utc >= _opened.AddMinutes(-2) && x.Utc >= today).ToList();
+        List<FirewallChange> fwMem; lock (_fwChanges) fwMem = _fwChanges.Where(x => x.Utc >= _opened.AddMinutes(-2) && x.Utc >= today).ToList();
         // Direct Win32 lookups can briefly block - never on the UI thread
         new Thread(delegate () {
             try { GatherOverview(d, bans, mem, fwMem); } catch { }
