@@ -263,8 +263,14 @@ namespace WinFwView
 
             void LookUpWhois()
             {
-                string r = Whois.Lookup(prompt.fe.DstIp).Replace("\n\n", "  ").Replace("\n", "  ");
-                f.BeginInvoke(new Action(() => who.Text = r));
+                try
+                {
+                    string r = Whois.Lookup(prompt.fe.DstIp).Replace("\n\n", "  ").Replace("\n", "  ");
+                    f.BeginInvoke(new Action(() => who.Text = r));
+                }
+                catch
+                {
+                }
             }
         }
 
