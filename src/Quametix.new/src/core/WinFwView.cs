@@ -169,7 +169,6 @@ namespace WinFwView
                 try { stamp = File.Exists(_file) ? File.GetLastWriteTimeUtc(_file) : DateTime.MinValue; }
                 catch { return; }
                 if (stamp == _stamp && _stamp != DateTime.MinValue) return;
-                _stamp = stamp;
                 var entries = new List<string>();
                 var ranges = new List<byte[][]>();
                 try
@@ -192,8 +191,8 @@ namespace WinFwView
                         else AddRange(ranges, t);
                     }
                 }
-                catch { }
-                _entries = entries; _ranges = ranges;
+                catch { return; }
+                _entries = entries; _ranges = ranges; _stamp = stamp;
             }
         }
 
