@@ -244,8 +244,9 @@ namespace WinFwView
 
         private static string Quote(string s)
         {
-            s = (s ?? "").Replace("\"", "'");
-            return s.Length == 0 ? "\"\"" : s.IndexOfAny(new char[] { ' ', '\t', '&', '|', '<', '>', '^' }) >= 0 ? "\"" + s + "\"" : s;
+            s = (s ?? "").Replace("\"", "'").Replace("%", "").Replace("\r", " ").Replace("\n", " ");
+            int bs = s.Length - s.TrimEnd('\\').Length;
+            return s.Length == 0 ? "\"\"" : s.IndexOfAny(new char[] { ' ', '\t', '&', '|', '<', '>', '^', '(', ')', ',', ';', '=', '!' }) >= 0 ? "\"" + s + new string('\\', bs) + "\"" : s;
         }
 
         private static HashSet<string> _watched = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
