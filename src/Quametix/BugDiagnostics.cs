@@ -235,7 +235,7 @@ namespace WinFwView
                 string line = line0.TrimEnd();
                 if (line.Length == 0) continue;
                 int eq = line.IndexOf('=');
-                if (eq <= 0 || line.StartsWith("#")) { sb.AppendLine(line); continue; }
+                if (eq <= 0) { sb.AppendLine(line); continue; }
                 string name = line.Substring(0, eq).Trim();
                 string low = name.ToLowerInvariant();
                 string val = line.Substring(eq + 1).Trim();
