@@ -37,7 +37,7 @@ namespace WinFwView
             ToolStripMenuItem anyDest = null;
             Action sync = delegate {
                 all.Checked = _logNetFilter == null;
-                foreach (var it in netItems) it.Checked = _logNetFilter != null && (" " + _logNetFilter + " ").IndexOf(" " + it.Tag + " ") >= 0;
+                foreach (var it in netItems) it.Checked = _logNetFilter != null && ("|" + _logNetFilter + "|").IndexOf("|" + it.Tag + "|") >= 0;
                 if (anyDest != null) anyDest.Checked = (_logDestFilter ?? "") == "";
                 foreach (var it in destItems) it.Checked = (" " + (_logDestFilter ?? "") + " ").IndexOf(" " + it.Tag + " ") >= 0;
             };
