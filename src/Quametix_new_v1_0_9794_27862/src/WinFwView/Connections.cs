@@ -35,7 +35,8 @@ namespace WinFwView
             if (!p.StartsWith(@"\device", StringComparison.OrdinalIgnoreCase)) return p;
             if (_map == null) Build();
             foreach (var kv in _map)
-                if (p.StartsWith(kv.Value, StringComparison.OrdinalIgnoreCase))
+                if (p.StartsWith(kv.Value, StringComparison.OrdinalIgnoreCase)
+                    && (p.Length == kv.Value.Length || p[kv.Value.Length] == '\\'))
                     return kv.Key + p.Substring(kv.Value.Length);
             return p;
         }
@@ -154,6 +155,7 @@ namespace WinFwView
             int size = 0;
             if (tcp) GetExtendedTcpTable(IntPtr.Zero, ref size, true, AF_INET, TCP_OWNER_PID, 0);
             else GetExtendedUdpTable(IntPtr.Zero, ref size, true, AF_INET, UDP_OWNER_PID, 0);
+            size += 4096;
             IntPtr buf = Marshal.AllocHGlobal(size);
             try
             {
