@@ -40,7 +40,8 @@ namespace WinFwView
                     if (t.StartsWith("[") && t.EndsWith("]"))
                     {
                         cur = t.Substring(1, t.Length - 2).Trim();
-                        if (cur.Length > 0 && !_g.ContainsKey(cur)) _g[cur] = new List<string>();
+                        if (cur.Length == 0) cur = null;
+                        else if (!_g.ContainsKey(cur)) _g[cur] = new List<string>();
                     }
                     else if (cur != null)
                         _g[cur].Add(t);
@@ -133,7 +134,8 @@ namespace WinFwView
                     if (t.StartsWith("[") && t.EndsWith("]"))
                     {
                         cur = t.Substring(1, t.Length - 2).Trim();
-                        if (cur.Length > 0) add[cur] = new List<string>();
+                        if (cur.Length == 0) cur = null;
+                        else add[cur] = new List<string>();
                     }
                     else if (cur != null) add[cur].Add(t);
                 }
