@@ -240,7 +240,9 @@ namespace WinFwView
                     {
                         d.Title = "Import IP groups"; d.Filter = "Text files|*.txt|All files|*.*";
                         if (d.ShowDialog(f) != DialogResult.OK) return;
-                        IpGroups.ImportFrom(d.FileName); saveCurrent(); reload();
+                        saveCurrent(); IpGroups.ImportFrom(d.FileName);
+                        if (current != null) entries.Text = string.Join(Environment.NewLine, IpGroups.Get(current));
+                        reload();
                     }
                 });
                 btn("Export...", 80, delegate
