@@ -71,6 +71,7 @@ namespace WinFwView
             if (_healed.Contains(win)) return true;  // self-heal rule already created
             if (_decided.ContainsKey(win)) return true;
             if (_lanAllow.Contains(win)) return true;
+            if (_certAllow.ContainsKey(win)) return true;
             HashSet<string> ips; return _ipAllow.TryGetValue(win, out ips) && !string.IsNullOrEmpty(ip) && ips.Contains(ip);
         }
 

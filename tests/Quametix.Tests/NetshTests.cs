@@ -130,7 +130,7 @@ namespace WinFwView.Tests
         [Fact]
         public void OutboundDecisionsBecomeTheirAllowRules()
         {
-            const string path = "/opt/quametix-test/netsh-tool.exe";
+            const string path = "/opt/quametix-test/netsh-tool.exe", certs = "/opt/quametix-test/cert-tool.exe";
             var guard = new OutboundGuard();
             try
             {
@@ -150,8 +150,12 @@ namespace WinFwView.Tests
 
                 guard.Block(path);
                 Assert.Empty(mine());
+
+                // certificate checks only: decided, not asked again
+                Assert.True(guard.AllowCerts(certs, false));
+                Assert.True(guard.IsDecided(certs, "203.0.113.9"));
             }
-            finally { guard.Forget(path); }
+            finally { guard.Forget(path); guard.Forget(certs); }
         }
 
         [Fact]
