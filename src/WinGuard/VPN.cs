@@ -38,7 +38,7 @@ namespace WinFwView
         private struct PPP_IPXCP_INFO
         {
             public uint dwError;
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 16)] public string wszAddress;
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 23)] public string wszAddress;
         }
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         private struct PPP_ATCP_INFO
