@@ -663,6 +663,7 @@ namespace WinFwView
 			public IDisposable Watcher;		// an EventLogWatcher, an EventBookmark: typed loosely, Mono has no Eventing.Reader
 			public object Bookmark;
 			public long LastId;
+			public DateTime LastTime;
 		}
 
 		static string InstallDir(params string[] keys)
@@ -1132,7 +1133,7 @@ namespace WinFwView
 				// own tail first, then listen only for what arrives after.
 				using (var seed = new EventLogReader(new EventLogQuery(log, PathType.LogName) { ReverseDirection = true }))
 				using (var newest = seed.ReadEvent())
-					if (newest != null) { src.LastId = newest.RecordId ?? 0; src.Bookmark = newest.Bookmark; }
+					if (newest != null) { src.LastId = newest.RecordId ?? 0; src.LastTime = newest.TimeCreated ?? DateTime.MinValue; src.Bookmark = newest.Bookmark; }
 				var watcher = new EventLogWatcher(new EventLogQuery(log, PathType.LogName, query));
 				src.Watcher = watcher;
 				watcher.EventRecordWritten += (s, e) => { if (e.EventRecord != null) using (e.EventRecord) Handle(src, e.EventRecord); };
@@ -1163,10 +1164,12 @@ namespace WinFwView
 		void Handle(Source s, EventRecord rec)
 		{
 			var id = rec.RecordId ?? 0;
+			var time = rec.TimeCreated ?? DateTime.MinValue;
 			lock (s)
 			{
-				if (id != 0 && id <= s.LastId) return;
+				if (id != 0 && id <= s.LastId && time <= s.LastTime) return;
 				s.LastId = id;
+				s.LastTime = time;
 				try { s.Bookmark = rec.Bookmark; } catch { }
 			}
 			try
