@@ -92,7 +92,7 @@ public partial class MainForm : Form {
                 _webRows[key] = it;
                 if (NetProfile.IsPrivate(f.Ip)) it.ForeColor = Color.DimGray;
                 if (_webRows.Count > 3000) {
-                    foreach (var k in _webRows.OrderBy(x => (DateTime)x.Value.Tag).Take(500).Select(x => x.Key).ToList()) _webRows.Remove(k);
+                    foreach (var k in _webRows.OrderBy(x => (DateTime)x.Value.Tag).Take(500).Select(x => x.Key).ToList()) { var old = _webRows[k]; if (old.ListView != null) _webView.Items.Remove(old); _webRows.Remove(k); }
                 }
             }
             it.Tag = f.Time;
