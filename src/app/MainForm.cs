@@ -152,9 +152,10 @@ namespace WinFwView
                     else
                     {
                         // both exist: copy the old files across without overwriting, then drop the old folder
-                        foreach (string f in Directory.GetFiles(oldDir))
+                        foreach (string f in Directory.GetFiles(oldDir, "*", SearchOption.AllDirectories))
                         {
-                            string dest = Path.Combine(newDir, Path.GetFileName(f));
+                            string dest = Path.Combine(newDir, f.Substring(oldDir.Length).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
+                            Directory.CreateDirectory(Path.GetDirectoryName(dest));
                             if (!File.Exists(dest)) File.Copy(f, dest);
                         }
                         try { Directory.Delete(oldDir, true); } catch { }
