@@ -438,6 +438,7 @@ namespace WinFwView
                 ok.Click += (_, __) =>
                 {
                     list = new List<string>();
+                    if (cIps.Checked)
                     foreach (var p in tIps.Text.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
                     {
                         var a = p.Trim();
