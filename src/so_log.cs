@@ -184,6 +184,7 @@ namespace WinFwView
         {
             long lastRid;
             EventBookmark bm;
+            ResetIfCleared();
             lock (_ridLock) { lastRid = _lastRecordId; bm = _bookmark as EventBookmark; }
             int delivered = 0;
             try
@@ -229,6 +230,22 @@ namespace WinFwView
                     OnError("reading the Security log failed " + _pollFailures + " times: " + ex.Message);
             }
             return delivered;
+        }
+
+        // the Security log was cleared: record IDs restarted below the high-water mark
+        void ResetIfCleared()
+        {
+            try
+            {
+                using (EventLogSession ses = new EventLogSession())
+                {
+                    EventLogInformation li = ses.GetLogInformation("Security", PathType.LogName);
+                    long newest = (li.OldestRecordNumber ?? 0) + (li.RecordCount ?? 0) - 1;
+                    lock (_ridLock)
+                        if (li.OldestRecordNumber.HasValue && newest < _lastRecordId) { _lastRecordId = 0; _bookmark = null; }
+                }
+            }
+            catch { }
         }
 
         public void Stop()
