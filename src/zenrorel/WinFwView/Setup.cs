@@ -552,10 +552,10 @@ namespace WinFwView {
 
                 Mark(step, 0); Shortcuts(false); Mark(step++, 1);
 
+                string dir = Setup.TargetDir;   // resolved while the uninstall entry with InstallLocation still exists
                 Mark(step, 0); try { Registry.LocalMachine.DeleteSubKeyTree(UninstallKey); } catch { } Mark(step++, 1);
 
                 Mark(step, 0);
-                string dir = Setup.TargetDir;
                 if (Directory.Exists(dir)) {
                     Setup.RemoveOwnFiles(dir, true);
                     string exe = Path.Combine(dir, "Quametix.exe");
