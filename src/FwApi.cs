@@ -171,7 +171,7 @@ public static List<FwRule> Rules() {
         int n = 0;
         foreach(object r in (System.Collections.IEnumerable)rules) {
             try {
-                var rule = Convert(r);
+                var rule = ToFwRule(r);
                 rule.Num = ++n;
                 list.Add(rule);
             } catch {
@@ -196,7 +196,7 @@ public static FwRule Find(string name) {
         rules = Prop(policy, "Rules");
         r = rules.GetType().InvokeMember("Item", BindingFlags.InvokeMethod, null,
             rules, new object[] { name });
-        return r == null ? null : Convert(r);
+        return r == null ? null : ToFwRule(r);
     } catch {
         return null;
     } finally {
@@ -367,7 +367,7 @@ private static string OnExact(FwRule target, Action<object> act) {
         rules = Prop(policy, "Rules");
         foreach(object r in (System.Collections.IEnumerable)rules) {
             try {
-                if(Same(Convert(r), target)) {
+                if(Same(ToFwRule(r), target)) {
                     act(r);
                     return null;
                 }
@@ -422,7 +422,7 @@ public static int RemoveDuplicates(string name, out string error) {
         rules = Prop(policy, "Rules");
         var all = new List<FwRule>();
         foreach(object r in (System.Collections.IEnumerable)rules) {
-            try { var f = Convert(r); if(f.Name == name) all.Add(f); }
+            try { var f = ToFwRule(r); if(f.Name == name) all.Add(f); }
             finally { Release(r); }
         }
         var kill = new HashSet<int>();
@@ -479,7 +479,7 @@ private static void Set(object o, string name, object value) {
     o.GetType().InvokeMember(name, BindingFlags.SetProperty, null, o, new[] { value });
 }
 
-private static FwRule Convert(object r) {
+private static FwRule ToFwRule(object r) {
     int proto = Int(Prop(r, "Protocol")) ?? 256;  // 256: any protocol
     int dir = Int(Prop(r, "Direction")) ?? 1;     // 1 in, 2 out
     int act = Int(Prop(r, "Action")) ?? 1;        // 0 block, 1 allow

@@ -35,11 +35,11 @@ namespace WinFwView
         public static string WebHeader { get { return EngineSettings.Text("IncFwdHeader", "Authorization"); } }
         public static string WebSecret { get { return Unprotect("IncFwdSecret"); } }
         public static string DbKind { get { return EngineSettings.Text("IncFwdDbKind", "none"); } }
-        public static string DbConnection { get { return Unprotect("IncFwdDbConn"); } }
+        public static string DbConnectionString { get { return Unprotect("IncFwdDbConn"); } }
         public static string MailTo { get { return EngineSettings.Text("IncFwdMailTo", ""); } }
 
         static bool WebOn { get { return WebUrl.Length > 0; } }
-        static bool DbOn { get { return (DbKind == "sqlserver" || DbKind == "odbc") && DbConnection.Length > 0; } }
+        static bool DbOn { get { return (DbKind == "sqlserver" || DbKind == "odbc") && DbConnectionString.Length > 0; } }
         static bool MailOn { get { return MailTo.Length > 0; } }
         public static bool Configured { get { return WebOn || DbOn || MailOn; } }
 
@@ -153,7 +153,7 @@ namespace WinFwView
                         _log("incident forwarding: " + id + " (" + target + "): " + err);
                         continue;
                     }
-                    lock (_lock) { var now = ReadQueue(); now.Remove(line); WriteQueue(now); }
+                    lock (_lock) { var queue = ReadQueue(); queue.Remove(line); WriteQueue(queue); }
                     if (inc != null)
                     {
                         EngineSettings.SetText("IncFwdLastOk", DateTime.Now.ToString("yyyy-MM-dd HH:mm") + " " + id + " (" + target + ")");
@@ -234,7 +234,7 @@ namespace WinFwView
 
         static DbConnection OpenDb()
         {
-            DbConnection c = DbKind == "sqlserver" ? (DbConnection)new SqlConnection(DbConnection) : new OdbcConnection(DbConnection);
+            DbConnection c = DbKind == "sqlserver" ? (DbConnection)new SqlConnection(DbConnectionString) : new OdbcConnection(DbConnectionString);
             c.Open();
             return c;
         }
@@ -347,7 +347,7 @@ namespace WinFwView
         public static string TestDb()
         {
             if (DbKind != "sqlserver" && DbKind != "odbc") return "Choose the type first.";
-            if (DbConnection.Length == 0) return "Enter the connection string first.";
+            if (DbConnectionString.Length == 0) return "Enter the connection string first.";
             try
             {
                 using (var c = OpenDb()) EnsureTables(c);

@@ -16,11 +16,11 @@ namespace WinFwView {
             var sb = new System.Text.StringBuilder();
             sb.AppendLine(rows.Count + " failed logins in the last " + hours + " h from " + rows.Select(x => x.Ip).Distinct().Count() + " addresses; " + rows.Count(x => x.Banned) + " bans. Rule: ban after " + EngineSettings.LoginFailures + " failures in " + EngineSettings.LoginWindowHours + " h; LAN addresses are shown, never banned.");
             sb.AppendLine("By service: " + string.Join(", ", rows.GroupBy(x => x.Service).OrderByDescending(g => g.Count()).Select(g => g.Key + " " + g.Count()).ToArray()));
-            foreach (var ip in rows.GroupBy(x => string.IsNullOrEmpty(x.Ip) ? "(computer " + x.Workstation + ", no address recorded)" : x.Ip).OrderByDescending(g => g.Count()).Take(25)) {
-                var last = ip.OrderBy(x => x.Time).Last();
-                bool isIp = !ip.Key.StartsWith("(");
-                string owner = isIp ? Whois.Owner(ip.Key) : "", country = isIp ? Whois.Country(ip.Key) : "";
-                sb.AppendLine("  " + ip.Key + (owner.Length > 0 ? " " + owner : "") + (country.Length > 0 ? ", " + country : "") + (!(isIp && !NetProfile.IsPrivate(ip.Key)) ? " [LAN]" : "") + ": " + ip.Count() + "x " + string.Join("/", ip.Select(x => x.Service).Distinct().ToArray()) + (ip.Any(x => x.User.Length > 0) ? ", users " + string.Join(", ", ip.Where(x => x.User.Length > 0).Select(x => x.User).Distinct().Take(5).ToArray()) : "") + ", last " + last.Time.ToString("MM-dd HH:mm") + (last.Action.Length > 0 ? " -> " + last.Action : ""));
+            foreach (var group in rows.GroupBy(x => string.IsNullOrEmpty(x.Ip) ? "(computer " + x.Workstation + ", no address recorded)" : x.Ip).OrderByDescending(g => g.Count()).Take(25)) {
+                var last = group.OrderBy(x => x.Time).Last();
+                bool isIp = !group.Key.StartsWith("(");
+                string owner = isIp ? Whois.Owner(group.Key) : "", country = isIp ? Whois.Country(group.Key) : "";
+                sb.AppendLine("  " + group.Key + (owner.Length > 0 ? " " + owner : "") + (country.Length > 0 ? ", " + country : "") + (!(isIp && !NetProfile.IsPrivate(group.Key)) ? " [LAN]" : "") + ": " + group.Count() + "x " + string.Join("/", group.Select(x => x.Service).Distinct().ToArray()) + (group.Any(x => x.User.Length > 0) ? ", users " + string.Join(", ", group.Where(x => x.User.Length > 0).Select(x => x.User).Distinct().Take(5).ToArray()) : "") + ", last " + last.Time.ToString("MM-dd HH:mm") + (last.Action.Length > 0 ? " -> " + last.Action : ""));
             }
             return sb.ToString();
         }

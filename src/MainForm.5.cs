@@ -70,15 +70,15 @@ public partial class MainForm : Form {
         // Live memory first, so the card is never empty and a lost or locked
         // database cannot blank it. The database replaces this when it holds the
         // day - either as strings (IPC) or directly (the in-engine service)
-        var lin = new Dictionary<string, bool>();
+        var loginIps = new Dictionary<string, bool>();
         int loginEvents = 0;
         foreach (var f in mem) {
             if ((f.Service ?? "").StartsWith("Web (")) { d.Web++; if (f.Banned) d.WebBanned++; continue; }
             loginEvents++;
             string ip = f.Ip ?? "";
             bool b0;
-            lin.TryGetValue(ip, out b0);
-            lin[ip] = b0 || f.Banned;
+            loginIps.TryGetValue(ip, out b0);
+            loginIps[ip] = b0 || f.Banned;
         }
         // Firewall changes made by other programs - live memory first, the
         // database replaces it below when it holds the day
@@ -119,11 +119,11 @@ public partial class MainForm : Form {
                 bannedToday = EventStore.Query("SELECT DISTINCT ip FROM events WHERE kind='ban' AND t>=?", today)
                     .Select(r => S.Invoke(r["ip"])).Where(x => x.Length > 0).ToList();
                 d.BannedToday = bannedToday.Count;
-                lin.Clear(); loginEvents = 0;
+                loginIps.Clear(); loginEvents = 0;
                 foreach (var r in EventStore.Query(
                     "SELECT ip, COUNT(*) AS n, MAX(banned) AS b FROM events WHERE kind='login' AND t>=? GROUP BY ip", today)) {
                     loginEvents += (int)EventStore.Long(r["n"]);
-                    lin[S.Invoke(r["ip"])] = EventStore.Long(r["b"]) > 0;
+                    loginIps[S.Invoke(r["ip"])] = EventStore.Long(r["b"]) > 0;
                 }
                 foreach (var r in EventStore.Query(
                     "SELECT COUNT(*) AS n, SUM(banned) AS b FROM events WHERE kind='web' AND t>=?", today)) {
@@ -168,7 +168,7 @@ public partial class MainForm : Form {
             } catch { }
         }
         d.Logins = loginEvents;
-        foreach (var kv in lin) {
+        foreach (var kv in loginIps) {
             string ip = kv.Key;
             if (ip.Length == 0 || ip == "-") continue;
             if (NetProfile.IsPrivate(ip)) { d.LoginLan++; continue; }

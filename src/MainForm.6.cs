@@ -112,7 +112,7 @@ namespace WinFwView
 
             ToolStripItem miReset = banMenu.Items.Add("Reset attempts count");
             ToolStripItem miRemove = banMenu.Items.Add("Remove (unban)");
-            ToolStripItem miUnWl = banMenu.Items.Add("Whitelist (unban + never ban again)");
+            ToolStripItem miWhitelist = banMenu.Items.Add("Whitelist (unban + never ban again)");
             miReset.Click += delegate {
                 List<string> ips = selBans();
                 if (ips.Count == 0 || NeedAdmin()) return;
@@ -130,7 +130,7 @@ namespace WinFwView
                 RefreshBans();
                 _stState.Text = ips.Count + " address" + (ips.Count == 1 ? "" : "es") + " unbanned";
             };
-            miUnWl.Click += delegate {
+            miWhitelist.Click += delegate {
                 List<string> ips = selBans();
                 if (ips.Count == 0 || NeedAdmin()) return;
                 if (ips.Count > 1 && MessageBox.Show("Unban and whitelist " + ips.Count + " addresses? They will never be banned automatically again.", "Whitelist", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
@@ -148,7 +148,7 @@ namespace WinFwView
                 string suffix = n > 1 ? "  (" + n + " selected)" : "";
                 miReset.Text = "Reset attempts count" + suffix;
                 miRemove.Text = "Remove (unban)" + suffix;
-                miUnWl.Text = "Whitelist (unban + never ban again)" + suffix;
+                miWhitelist.Text = "Whitelist (unban + never ban again)" + suffix;
             };
             _banView.KeyDown += delegate (object s, KeyEventArgs e) {
                 if (e.Control && e.KeyCode == Keys.A)

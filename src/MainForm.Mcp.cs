@@ -87,11 +87,11 @@ namespace WinFwView
         private static class UndoStore
         {
             static readonly object _lock = new object();
-            static string File { get { return Path.Combine(EngineSettings.AppDir, "ban-changes.log"); } }
+            static string LogPath { get { return Path.Combine(EngineSettings.AppDir, "ban-changes.log"); } }
 
             static void Write(string ip, string text)
             {
-                try { lock (_lock) System.IO.File.AppendAllText(File, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\t" + Environment.UserName + "\t" + ip + "\t" + text + Environment.NewLine); }
+                try { lock (_lock) File.AppendAllText(LogPath, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\t" + Environment.UserName + "\t" + ip + "\t" + text + Environment.NewLine); }
                 catch { }
             }
             // a ban edit: the reason and length code it had before, and what was changed

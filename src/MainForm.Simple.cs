@@ -56,7 +56,7 @@ namespace WinFwView
         private static string FormatHm(DateTime t) { return t.ToString("HH:mm", CultureInfo.InvariantCulture); }
 
         // string.Format with the counts grouped ("1,250").
-        private static string FormatIt(string format, params object[] args)
+        private static string FormatCounts(string format, params object[] args)
         {
             object[] a = args.Select(x => x is int || x is long ? (object)Convert.ToInt64(x).ToString("N0") : x).ToArray();
             return string.Format(CultureInfo.CurrentCulture, format, a);

@@ -78,11 +78,11 @@ namespace WinFwView
             Controls.Add(_body);
             y += 188;
 
-            var lblName = new Label { Left = M, Top = y + 3, AutoSize = true, Text = "Your e-mail (optional, for questions back):" };
-            Controls.Add(lblName);
-            int gap = M + TextRenderer.MeasureText(lblName.Text, Font).Width + 10;
+            var lblContact = new Label { Left = M, Top = y + 3, AutoSize = true, Text = "Your e-mail (optional, for questions back):" };
+            Controls.Add(lblContact);
+            int contactLeft = M + TextRenderer.MeasureText(lblContact.Text, Font).Width + 10;
             _contact = new TextBox();
-            _contact.SetBounds(gap, y, M + W - gap, 23);
+            _contact.SetBounds(contactLeft, y, M + W - contactLeft, 23);
             Controls.Add(_contact);
             y += 34;
 

@@ -165,10 +165,10 @@ namespace WinFwView {
       uint v;
       if (!TryIp(ip, out v)) return null;
       Iface best = null;
-      uint bestPrefix = 0;
+      uint bestMask = 0;
       foreach (Iface f in ifaces) {
         foreach (uint[] n in f.Nets) {
-          if ((v & n[1]) == n[0] && (best == null || n[1] >= bestPrefix)) { best = f; bestPrefix = n[1]; }
+          if ((v & n[1]) == n[0] && (best == null || n[1] >= bestMask)) { best = f; bestMask = n[1]; }
         }
       }
       return best;

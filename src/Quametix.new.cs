@@ -170,19 +170,19 @@ namespace WinFwView
                 if (!ProtoMatch(tab, r.Protocol)) continue;
                 if (_ifaceSpecificOnly && !string.IsNullOrEmpty(_rulesIfType))
                 {
-                    string it = string.IsNullOrEmpty(r.InterfaceTypes) ? "Any" : r.InterfaceTypes;
-                    if (it.IndexOf("Any", StringComparison.OrdinalIgnoreCase) >= 0) continue;
+                    string ifTypes = string.IsNullOrEmpty(r.InterfaceTypes) ? "Any" : r.InterfaceTypes;
+                    if (ifTypes.IndexOf("Any", StringComparison.OrdinalIgnoreCase) >= 0) continue;
                 }
                 bool ismine = (r.Name ?? "").StartsWith("Quametix", StringComparison.OrdinalIgnoreCase);
                 if (_ruleFilter == 1 && !ismine) continue;     // Quametix rules only
                 if (_ruleFilter == 2 && ismine) continue;      // Windows rules only
                 bool block = string.Equals(r.Action, "Block", StringComparison.OrdinalIgnoreCase);
                 bool disabled = string.Equals(r.Enabled, "No", StringComparison.OrdinalIgnoreCase);
-                var it2 = new ListViewItem(new[] { block ? "Block" : "Allow", r.Num.ToString(), AppName.Resolve(r.Name), Definition(r), r.Enabled, r.Profiles, r.Program });
-                it2.UseItemStyleForSubItems = true;
-                it2.ForeColor = disabled ? FwColor.Disabled : block ? FwColor.Deny : FwColor.Allow;
-                it2.ImageIndex = disabled ? (block ? 3 : 2) : (block ? 1 : 0);
-                _rulesView.Items.Add(it2);
+                var item = new ListViewItem(new[] { block ? "Block" : "Allow", r.Num.ToString(), AppName.Resolve(r.Name), Definition(r), r.Enabled, r.Profiles, r.Program });
+                item.UseItemStyleForSubItems = true;
+                item.ForeColor = disabled ? FwColor.Disabled : block ? FwColor.Deny : FwColor.Allow;
+                item.ImageIndex = disabled ? (block ? 3 : 2) : (block ? 1 : 0);
+                _rulesView.Items.Add(item);
             }
             RestoreTop(_rulesView, topIdx);
             _rulesView.EndUpdate();
@@ -244,10 +244,10 @@ namespace WinFwView
                 var lblNow = mk("Network profile:", aprof + (aprof == "Public"  ? "   (strictest - untrusted network)"
                                      :  aprof == "Domain"  ? "   (authenticated to your domain)" : "   (trusted network)"), 105);
                 lblNow.Width = 290;
-                string aid = NetProfile.AdapterId(adapterName);
-                if (aid != null)
+                string adapterId = NetProfile.AdapterId(adapterName);
+                if (adapterId != null)
                 {
-                    string held = ProfileGuard.LockOf(aid);
+                    string held = ProfileGuard.LockOf(adapterId);
                     var lockBox = new CheckBox { Left = 450, Top = 102, Width = 300,
                         Checked = held != null,
                         Text = held != null && held != aprof
@@ -263,10 +263,10 @@ namespace WinFwView
                         if (lockBox.Checked)
                         {
                             string prof = NetProfile.ProfileOf(adapterName);
-                            string alias = NetProfile.AdapterId(adapterName);
-                            if (alias != null && prof.Length > 0)
+                            string currentId = NetProfile.AdapterId(adapterName);
+                            if (currentId != null && prof.Length > 0)
                             {
-                                ProfileGuard.SetLock(alias, prof, adapterName);
+                                ProfileGuard.SetLock(currentId, prof, adapterName);
                                 _stState.Text = adapterName + ": " + prof + " (locked)";
                                 ShowConfig(spec);     // refresh lock state
                             }
@@ -274,7 +274,7 @@ namespace WinFwView
                         }
                         else
                         {
-                            ProfileGuard.SetLock(aid, null, adapterName);
+                            ProfileGuard.SetLock(adapterId, null, adapterName);
                             _stState.Text = adapterName + ": profile lock off";
                             ShowConfig(spec);
                         }
@@ -282,8 +282,8 @@ namespace WinFwView
                     _configPanel.Controls.Add(lockBox);
                 }
                 string profArg = profLow;
-                string diBlockAll = FwApi.BlockAllInbound(profArg) == true ? "Block all (even allowed programs)" : (FwApi.DefaultInbound(profArg) == 1 ? "Allow  - every port open unless a rule blocks it!" : "Block (unless a rule allows it)");
-                mk("Default inbound:", diBlockAll, 130);
+                string defaultInboundText = FwApi.BlockAllInbound(profArg) == true ? "Block all (even allowed programs)" : (FwApi.DefaultInbound(profArg) == 1 ? "Allow  - every port open unless a rule blocks it!" : "Block (unless a rule allows it)");
+                mk("Default inbound:", defaultInboundText, 130);
                 mk("Default outbound:", FwApi.DefaultOutbound(profArg) == 0 ? "Block - Quametix asks per program" : "Allow (any program may connect out)", 155);
             }
             else

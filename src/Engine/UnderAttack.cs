@@ -286,13 +286,13 @@ namespace WinFwView
                 _fails.Add(new KeyValuePair<DateTime, string[]>(now, new[] { NetProfile.AttackKey(ip), (user ?? "").Trim().ToLowerInvariant() }));
                 _fails.RemoveAll(delegate (KeyValuePair<DateTime, string[]> x) { return (now - x.Key).TotalMinutes > 10; });
                 if (!AutoOn || !License.Has("server") || Active) return;
-                int widePairs = _fails.Select(delegate (KeyValuePair<DateTime, string[]> x) { return x.Value[0]; }).Distinct().Count();
+                int distinctAddresses = _fails.Select(delegate (KeyValuePair<DateTime, string[]> x) { return x.Value[0]; }).Distinct().Count();
                 // the account name attacked from the most different addresses
                 var byUser = _fails.Where(delegate (KeyValuePair<DateTime, string[]> x) { return x.Value[1].Length > 0; })
                     .GroupBy(delegate (KeyValuePair<DateTime, string[]> x) { return x.Value[1]; })
                     .Select(delegate (IGrouping<string, KeyValuePair<DateTime, string[]>> g) { return new { u = g.Key, n = g.Select(delegate (KeyValuePair<DateTime, string[]> x) { return x.Value[0]; }).Distinct().Count() }; })
                     .OrderByDescending(g => g.n).FirstOrDefault();
-                if (widePairs >= AutoAddresses) reason = "automatic: failed logins from " + widePairs + " different internet addresses within 10 minutes (password spraying)";
+                if (distinctAddresses >= AutoAddresses) reason = "automatic: failed logins from " + distinctAddresses + " different internet addresses within 10 minutes (password spraying)";
                 else if (byUser != null && byUser.n >= AutoUserAddresses) reason = "automatic: user '" + byUser.u + "' attacked from " + byUser.n + " different addresses within 10 minutes";
             }
             if (reason != null) Start(TimeSpan.FromHours(4), reason, null, true);

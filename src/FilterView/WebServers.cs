@@ -46,21 +46,21 @@ namespace WinFwView
                 {
                     foreach (var name in root.GetSubKeyNames())
                     {
-                        string svc = name, ip;
-                        using (var k = root.OpenSubKey(svc)) ip = k != null ? k.GetValue("ImagePath") as string : null;
-                        if (string.IsNullOrEmpty(ip)) continue;
-                        var m = Regex.Match(Environment.ExpandEnvironmentVariables(ip),
+                        string imagePath;
+                        using (var k = root.OpenSubKey(name)) imagePath = k != null ? k.GetValue("ImagePath") as string : null;
+                        if (string.IsNullOrEmpty(imagePath)) continue;
+                        var m = Regex.Match(Environment.ExpandEnvironmentVariables(imagePath),
                             @"^""?([^""]*?\\(caddy[^\\""]*|nginx|httpd)\.exe)""?", RegexOptions.IgnoreCase);
-                        if (m.Success) cand.Add(new KeyValuePair<string, string>(m.Groups[1].Value, svc));
-                        else if (Regex.IsMatch(ip, @"nssm|winsw", RegexOptions.IgnoreCase))
+                        if (m.Success) cand.Add(new KeyValuePair<string, string>(m.Groups[1].Value, name));
+                        else if (Regex.IsMatch(imagePath, @"nssm|winsw", RegexOptions.IgnoreCase))
                         {
                             try
                             {
-                                using (var ps = root.OpenSubKey(svc + @"\Parameters"))
+                                using (var ps = root.OpenSubKey(name + @"\Parameters"))
                                 {
                                     var app = ps != null ? ps.GetValue("Application") as string : null;
                                     if (app != null && Regex.IsMatch(app, @"(caddy[^\\]*|nginx|httpd)\.exe$", RegexOptions.IgnoreCase))
-                                        cand.Add(new KeyValuePair<string, string>(app, svc));
+                                        cand.Add(new KeyValuePair<string, string>(app, name));
                                 }
                             }
                             catch { }

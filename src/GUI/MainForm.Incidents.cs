@@ -64,7 +64,7 @@ public partial class MainForm
             db.Controls.Add(new Label { Left = 10, Top = 56, Width = 90, Text = "Connection:" });
             var conn = new TextBox { Left = 104, Top = 52, Width = 500, UseSystemPasswordChar = true };
             db.Controls.Add(conn);
-            Tips.SetToolTip(conn, IncidentForward.DbConnection.Length > 0
+            Tips.SetToolTip(conn, IncidentForward.DbConnectionString.Length > 0
                 ? "A connection string is stored (encrypted). Leave empty to keep it."
                 : "The connection string - stored encrypted");
             var hint = new Label { Left = 104, Top = 78, Width = 500, Height = 36, ForeColor = Color.DimGray };

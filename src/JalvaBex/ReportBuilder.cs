@@ -58,11 +58,11 @@ namespace WinFwView {
         private long Counter(string name) { return N("SELECT IFNULL(SUM(n),0) FROM counters WHERE name=? AND day>=? AND day<?", name, DF, DT); }
 
         /// <summary>Every day of the period with its value, gaps filled with zero (the trend chart).</summary>
-        private List<KeyValuePair<string, long>> PerDay(string sqlValue, string kind) {
+        private List<KeyValuePair<string, long>> PerDay(string counterName, string kind) {
             var map = new Dictionary<string, long>();
             List<Dictionary<string, object>> rows;
             if (kind != null) rows = Q("SELECT day, COUNT(*) AS v FROM events WHERE kind=? AND t>=? AND t<? GROUP BY day", kind, F, T);
-            else rows = Q("SELECT day, SUM(n) AS v FROM counters WHERE name=? AND day>=? AND day<? GROUP BY day", sqlValue, DF, DT);
+            else rows = Q("SELECT day, SUM(n) AS v FROM counters WHERE name=? AND day>=? AND day<? GROUP BY day", counterName, DF, DT);
             foreach (var r in rows) map[S(r, "day")] = EventStore.Long(r["v"]);
             var days = new List<KeyValuePair<string, long>>();
             for (DateTime d = _from; d < _to; d = d.AddDays(1)) {

@@ -80,10 +80,10 @@ namespace WinFwView {
 
                 // --- PowerShell versions: the classic edition and anything installed
                 var ps = new List<string>();
-                string psv = Reg(@"SOFTWARE\Microsoft\PowerShell\1\PowerShellEngine", "PowerShellVersion");
-                string piv = Reg(@"SOFTWARE\Microsoft\PowerShell\3\PowerShellEngine", "PowerShellVersion");
-                if (piv != null) ps.Add("Windows PowerShell " + piv + " (powershell.exe)");
-                else if (psv != null) ps.Add("Windows PowerShell " + psv + " (powershell.exe)");
+                string ps1Version = Reg(@"SOFTWARE\Microsoft\PowerShell\1\PowerShellEngine", "PowerShellVersion");
+                string ps3Version = Reg(@"SOFTWARE\Microsoft\PowerShell\3\PowerShellEngine", "PowerShellVersion");
+                if (ps3Version != null) ps.Add("Windows PowerShell " + ps3Version + " (powershell.exe)");
+                else if (ps1Version != null) ps.Add("Windows PowerShell " + ps1Version + " (powershell.exe)");
                 try {
                     foreach (string root in new[] { Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
                         Environment.GetEnvironmentVariable("ProgramW6432") ?? "" }.Distinct()) {

@@ -73,7 +73,7 @@ namespace WinFwView
         {
             fragment = Regex.Replace(fragment, "<div class='bar'>.*?</div>", "", RegexOptions.Singleline);
             fragment = Regex.Replace(fragment, "<div class='acopy'>.*?</div>", "", RegexOptions.Singleline);
-            const string htmlTag =
+            const string htmlPrefix =
                 "<html><head><meta charset='utf-8'><style>"
                 + "body{font-family:'Segoe UI',Arial,sans-serif;font-size:10.5pt}"
                 + "code{font-family:Consolas,monospace;background:#eef0f3}"
@@ -85,14 +85,13 @@ namespace WinFwView
             Encoding enc = Encoding.UTF8;
             int start = string.Format("Version:0.9\r\nStartHTML:{0:D10}\r\nEndHTML:{1:D10}\r\nStartFragment:{2:D10}\r\nEndFragment:{3:D10}\r\n",
                 0, 0, 0, 0).Length;
-            int startFrag = start;
-            int endFrag = start + enc.GetByteCount(htmlTag);
-            int endHtml = endFrag + enc.GetByteCount(fragment);
-            int totalHtml = endHtml + enc.GetByteCount("<!--EndFragment--></body></html>");
+            int startFragment = start + enc.GetByteCount(htmlPrefix);
+            int endFragment = startFragment + enc.GetByteCount(fragment);
+            int endHtml = endFragment + enc.GetByteCount("<!--EndFragment--></body></html>");
             return enc.GetBytes(string.Format(
                 "Version:0.9\r\nStartHTML:{0:D10}\r\nEndHTML:{1:D10}\r\nStartFragment:{2:D10}\r\nEndFragment:{3:D10}\r\n",
-                startFrag, totalHtml, endFrag, endHtml)
-                + htmlTag + fragment + "<!--EndFragment--></body></html>");
+                start, endHtml, startFragment, endFragment)
+                + htmlPrefix + fragment + "<!--EndFragment--></body></html>");
         }
 
         public AiChatForm(string question, string context, bool local, bool relay, string relayName,

@@ -180,15 +180,15 @@ namespace WinFwView
             try
             {
                 if (string.IsNullOrEmpty(host)) return "no SMTP server set";
-                var to2 = (to ?? "").Split(new char[] { ';', ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
-                if (to2.Length == 0) return "no recipient set";
+                var recipients = (to ?? "").Split(new char[] { ';', ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                if (recipients.Length == 0) return "no recipient set";
                 if (string.IsNullOrEmpty(from)) from = "quametix@" + Environment.MachineName.ToLowerInvariant();
                 using (var msg = new MailMessage { From = new MailAddress(from, "Quametix " + Environment.MachineName),
                     Subject = "[Quametix " + Environment.MachineName + "] " + subject, Body = body,
                     BodyEncoding = Encoding.UTF8, SubjectEncoding = Encoding.UTF8 })
                 using (var client = new SmtpClient(host, port) { EnableSsl = tls, Timeout = 30000, DeliveryMethod = SmtpDeliveryMethod.Network })
                 {
-                    foreach (string to2e in to2) msg.To.Add(to2e);
+                    foreach (string recipient in recipients) msg.To.Add(recipient);
                     if (attachment != null) msg.Attachments.Add(new Attachment(new MemoryStream(Encoding.UTF8.GetBytes(attachment)), fileName ?? "report.html", "text/html"));
                     if (!string.IsNullOrEmpty(user)) client.Credentials = new NetworkCredential(user, pass); else client.UseDefaultCredentials = false;
                     if (tls) System.Net.ServicePointManager.SecurityProtocol |= System.Net.SecurityProtocolType.Tls12;

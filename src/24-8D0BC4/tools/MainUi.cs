@@ -133,11 +133,11 @@ private void UpdateCheckButtons()
 {
     if (_ckFix == null) return;
     var sel = SelFindings();
-    bool busy = !_chkBusy;
+    bool idle = !_chkBusy;
     bool any = ShownFindings().Count > 0;
-    _ckNow.Enabled = busy;
-    _ckFix.Enabled = busy && sel.Any(x => x.Fix != null);
-    _ckIgnore.Enabled = busy && sel.Count > 0;
+    _ckNow.Enabled = idle;
+    _ckFix.Enabled = idle && sel.Any(x => x.Fix != null);
+    _ckIgnore.Enabled = idle && sel.Count > 0;
     _ckCopy.Enabled = any;
     _ckAi.Enabled = any;
 }

@@ -183,7 +183,7 @@ namespace WinFwView
                 int blocked = 0, attempts = 0, serious = 0;
                 try { OverviewPage.ReadLogCounts(t0.AddHours(-FwLogTailHours), out blocked, out attempts); } catch { }
                 try { serious = OverviewPage.CountFwChanges(t0.AddHours(-FwLogTailHours)); } catch { }
-                string body = FormatIt("In the last 24 hours: {0} attacks Windows blocked, {1} attackers banned by Quametix{2}.",
+                string body = FormatCounts("In the last 24 hours: {0} attacks Windows blocked, {1} attackers banned by Quametix{2}.",
                     blocked, bans.Count,
                     (d.Pro && mem.Count + attempts > 0 ? ", " + (mem.Count + attempts) + " failed logins" : "") +
                     (serious > 0 ? ", " + serious + " serious firewall changes" : ""));
