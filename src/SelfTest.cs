@@ -36,8 +36,8 @@ namespace WinFwView
             Func<bool, string, string> must = delegate(bool ok, string why) { if (!ok) throw new Exception(why); return null; };
             bool admin = MainForm.IsElevated();
 
-            string sid = "";
-            try { sid = WindowsIdentity.GetCurrent().Name; } catch { }
+            string account = "";
+            try { account = WindowsIdentity.GetCurrent().Name; } catch { }
             string os = "";
             try {
                 using (var k = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion"))
@@ -222,9 +222,9 @@ namespace WinFwView
             });
 
             var sb = new System.Text.StringBuilder();
-            var asm = typeof(SelfTest).Assembly.GetName().Version;
-            sb.AppendLine("Quametix self-test   " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "   Quametix " + asm);
-            sb.AppendLine("Computer:  " + Environment.MachineName + "   account " + sid + (admin ? "   (administrator)" : "   (NOT administrator - some checks skipped)"));
+            var version = typeof(SelfTest).Assembly.GetName().Version;
+            sb.AppendLine("Quametix self-test   " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "   Quametix " + version);
+            sb.AppendLine("Computer:  " + Environment.MachineName + "   account " + account + (admin ? "   (administrator)" : "   (NOT administrator - some checks skipped)"));
             sb.AppendLine("Windows:   " + os.Trim() + "   " + (Environment.Is64BitOperatingSystem ? "64-bit" : "32-bit") + "   .NET " + Environment.Version);
             sb.AppendLine("Language:  UI " + System.Globalization.CultureInfo.InstalledUICulture.Name + ", format " + System.Globalization.CultureInfo.CurrentCulture.Name);
             sb.AppendLine();

@@ -325,37 +325,37 @@ namespace WinFwView
                         List<string> urls = new List<string>();
                         urls.Add(url);
 
-                        StringBuilder napkin = new StringBuilder();
-                        napkin.AppendLine("Quametix MCP server - setup commands");
-                        napkin.AppendLine("(the token is part of the address - keep the address secret;");
-                        napkin.AppendLine(" \"New token\" makes the old address stop working)");
-                        napkin.AppendLine();
-                        napkin.AppendLine("USE THE ADDRESS THE OTHER MACHINE CAN REACH - not 127.0.0.1 on another machine");
-                        napkin.AppendLine("unless the AI client (or an SSH remote port-forward) is running ON THIS PC.");
-                        foreach (string u in urls) napkin.AppendLine("  endpoint: " + u);
-                        napkin.AppendLine();
-                        napkin.AppendLine("ANY MCP CLIENT - Streamable HTTP (JSON-RPC 2.0 by POST), the URL is all it needs (no header):");
+                        StringBuilder setupText = new StringBuilder();
+                        setupText.AppendLine("Quametix MCP server - setup commands");
+                        setupText.AppendLine("(the token is part of the address - keep the address secret;");
+                        setupText.AppendLine(" \"New token\" makes the old address stop working)");
+                        setupText.AppendLine();
+                        setupText.AppendLine("USE THE ADDRESS THE OTHER MACHINE CAN REACH - not 127.0.0.1 on another machine");
+                        setupText.AppendLine("unless the AI client (or an SSH remote port-forward) is running ON THIS PC.");
+                        foreach (string u in urls) setupText.AppendLine("  endpoint: " + u);
+                        setupText.AppendLine();
+                        setupText.AppendLine("ANY MCP CLIENT - Streamable HTTP (JSON-RPC 2.0 by POST), the URL is all it needs (no header):");
                         foreach (string u in urls)
-                            napkin.AppendLine("    " + u);
-                        napkin.AppendLine();
-                        napkin.AppendLine("CLAUDE CODE - one command:");
+                            setupText.AppendLine("    " + u);
+                        setupText.AppendLine();
+                        setupText.AppendLine("CLAUDE CODE - one command:");
                         foreach (string u in urls)
-                            napkin.AppendLine(@"  claude mcp add --transport http quametix " + u);
-                        napkin.AppendLine();
-                        napkin.AppendLine("CLAUDE DESKTOP - add to claude_desktop_config.json (mcpServers):");
-                        napkin.AppendLine(@"  ""quametix"": { ""url"": """ + urls[0] + @""" }");
-                        napkin.AppendLine();
-                        napkin.AppendLine("CODEX (CLI) - ~/.codex/config.toml:");
-                        napkin.AppendLine("  [mcp_servers.quametix]");
-                        napkin.AppendLine("  url = \"" + urls[0] + "\"");
-                        napkin.AppendLine();
-                        napkin.AppendLine("Only this PC and LAN / VPN (private) addresses are served; a wrong token gets 401 Unauthorized.");
-                        napkin.AppendLine();
-                        napkin.AppendLine("All tools are read-only:  about_quametix, firewall_status, security_scan, recent_log, list_rules, list_bans,");
-                        napkin.AppendLine("  list_connections, list_listening_ports, recent_port_scans, inbound_probe_summary, recent_failed_logins,");
-                        napkin.AppendLine("  vpn_users, outbound_decisions, network_adapters, web_server, protection_settings, firewall_changes,");
-                        napkin.AppendLine("  security_report, incidents, ftp_server, check_program.  Prompts: security_review, why_blocked, who_is_talking.");
-                        cmdBox.Text = napkin.ToString();
+                            setupText.AppendLine(@"  claude mcp add --transport http quametix " + u);
+                        setupText.AppendLine();
+                        setupText.AppendLine("CLAUDE DESKTOP - add to claude_desktop_config.json (mcpServers):");
+                        setupText.AppendLine(@"  ""quametix"": { ""url"": """ + urls[0] + @""" }");
+                        setupText.AppendLine();
+                        setupText.AppendLine("CODEX (CLI) - ~/.codex/config.toml:");
+                        setupText.AppendLine("  [mcp_servers.quametix]");
+                        setupText.AppendLine("  url = \"" + urls[0] + "\"");
+                        setupText.AppendLine();
+                        setupText.AppendLine("Only this PC and LAN / VPN (private) addresses are served; a wrong token gets 401 Unauthorized.");
+                        setupText.AppendLine();
+                        setupText.AppendLine("All tools are read-only:  about_quametix, firewall_status, security_scan, recent_log, list_rules, list_bans,");
+                        setupText.AppendLine("  list_connections, list_listening_ports, recent_port_scans, inbound_probe_summary, recent_failed_logins,");
+                        setupText.AppendLine("  vpn_users, outbound_decisions, network_adapters, web_server, protection_settings, firewall_changes,");
+                        setupText.AppendLine("  security_report, incidents, ftp_server, check_program.  Prompts: security_review, why_blocked, who_is_talking.");
+                        cmdBox.Text = setupText.ToString();
                         lblStatus.Text = "Endpoint: " + url
                             + (anyIface ? "   - reachable from the LAN - Quametix adds a firewall allow rule for MCP automatically"
                                          + (FwApi.Enabled("public") == false ? " (Windows' Public firewall profile is OFF, so you may also need to allow TCP " + _mcp.Port + " manually)" : "")

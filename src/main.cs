@@ -25,18 +25,18 @@ namespace WinFwView {
             Action fill = () => {
                 if (_vpnAllowed == null) return;
                 Func<string, string> bare = u => { u = u ?? ""; int s = u.IndexOf('\\'); if (s >= 0) u = u.Substring(s + 1); int a = u.IndexOf('@'); return a > 0 ? u.Substring(0, a) : u; };
-                var now = new HashSet<string>(connected.Select(c => bare(c.User)), StringComparer.OrdinalIgnoreCase);
+                var onlineUsers = new HashSet<string>(connected.Select(c => bare(c.User)), StringComparer.OrdinalIgnoreCase);
                 Func<VpnAllowed, DateTime?> last = a => {
                     DateTime? l = a.LastLogon;
                     string[] keys = new[] { a.User, bare(a.Upn) };
                     foreach (var k in keys) { DateTime d; if (!string.IsNullOrEmpty(k) && _vpnLastLogons.TryGetValue(k, out d) && (!l.HasValue || d > l.Value)) l = d; }
-                    if (now.Contains(a.User ?? "") || now.Contains(bare(a.Upn))) l = DateTime.Now;
+                    if (onlineUsers.Contains(a.User ?? "") || onlineUsers.Contains(bare(a.Upn))) l = DateTime.Now;
                     return l;
                 };
                 _vpnAllowView.BeginUpdate();
                 _vpnAllowView.Items.Clear();
                 foreach (var a in _vpnAllowed.OrderBy(x => x.User)) {
-                    bool online = now.Contains(a.User ?? "") || now.Contains(bare(a.Upn));
+                    bool online = onlineUsers.Contains(a.User ?? "") || onlineUsers.Contains(bare(a.Upn));
                     DateTime? l = last(a);
                     TimeSpan age = l == null ? TimeSpan.MaxValue : DateTime.Now - l.Value;
                     var it = new ListViewItem(new[] { a.User, a.Name ?? "", a.Disabled ? "DISABLED" : (a.Locked ? "locked" : "enabled"), l == null ? "never" : l.Value.ToString("yyyy-MM-dd") + (age.TotalDays > 90 ? "  (" + (int)(age.TotalDays / 30) + " months ago)" : ""), a.PwdSet == null ? "" : a.PwdSet.Value.ToString("yyyy-MM-dd"), online ? "yes" : ""});

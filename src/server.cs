@@ -187,9 +187,9 @@ namespace WinFwView
                 foreach (ScanInfo m in ScanRecords(sinceUtc))
                 {
                     bool scan = !m.Trap;
-                    string purl = m.PortList ?? "";
+                    string portList = m.PortList ?? "";
                     int p = 0;
-                    if (purl.Length == 0)
+                    if (portList.Length == 0)
                     {
                         // a scan: every closed port it confirmed by connecting now (4 tries in 60 s, the engine's rule) ...
                         DateTime first = new DateTime(0), last = new DateTime(0);
@@ -208,7 +208,7 @@ namespace WinFwView
                     else
                     {
                         // the ports the scan or trap hit ("22 SSH, 445 SMB, 3389 RDP +4"), those the mode closed
-                        foreach (string part in purl.Split(','))
+                        foreach (string part in portList.Split(','))
                             if (int.TryParse(new string(part.Trim().TakeWhile(char.IsDigit).ToArray()), out p) && ports.Contains(p))
                             {
                                 UaRow r;
@@ -246,11 +246,11 @@ namespace WinFwView
             List<UaRow> rows = _uaRows;
             long total = rows.Sum(r => (long)r.N);
             int addrs = rows.Select(r => r.Ip).Distinct().Count();
-            string mode = since.Date == DateTime.Today ? since.ToString("HH:mm") : since.ToString("yyyy-MM-dd HH:mm");
+            string sinceText = since.Date == DateTime.Today ? since.ToString("HH:mm") : since.ToString("yyyy-MM-dd HH:mm");
             pg.Head.Chip = total == 0 ? "Nothing blocked yet" : Plural(total, "attempt", "attempts") + " from " + Plural(addrs, "address", "addresses");
             pg.Head.ChipColor = total == 0 ? SimpleUi.Green : SimpleUi.Red;
-            pg.Head.Body = (active ? "Under Attack mode is on since " + mode + ", " + UnderAttack.UntilText + ". "
-                                   : "Under Attack mode is off - this shows what was blocked since it last started (" + mode + "). ")
+            pg.Head.Body = (active ? "Under Attack mode is on since " + sinceText + ", " + UnderAttack.UntilText + ". "
+                                   : "Under Attack mode is off - this shows what was blocked since it last started (" + sinceText + "). ")
                 + "Connection attempts from the internet to the ports it closed: " + ClosedText(ports)
                 + ". Your LAN, VPN and whitelisted addresses are not blocked. Source: the blocked connections in this window's live log and the port scans / trap-port hits the protection service recorded."
                 + (showBlocked ? "" : " Blocked lines are switched off for the log (Log page, Show: Blocked) - switch them on to see every attempt.");
@@ -381,21 +381,21 @@ namespace WinFwView
             }
             foreach (ProgRow r in byApp.Values)
             {
-                bool? lan; bool rest; List<string> subnets; string cert;
-                try { _guard.GetScope(r.Path, out lan, out rest, out subnets, out cert); } catch { lan = null; rest = false; subnets = new List<string>(); cert = ""; }
+                bool? anywhere; bool lanOnly; List<string> subnets; string cert;
+                try { _guard.GetScope(r.Path, out anywhere, out lanOnly, out subnets, out cert); } catch { anywhere = null; lanOnly = false; subnets = new List<string>(); cert = ""; }
                 string until = _guard.UntilText(r.Path);
                 var where = new List<string>();
-                if (lan == true) where.Add("LAN and internet");
-                if (lan == false) where.Add("nowhere - not asked again");
-                if (rest) where.Add("LAN / VPN networks - internet blocked");
+                if (anywhere == true) where.Add("LAN and internet");
+                if (anywhere == false) where.Add("nowhere - not asked again");
+                if (lanOnly) where.Add("LAN / VPN networks - internet blocked");
                 if (subnets.Count > 0) where.Add("only " + string.Join(", ", subnets.ToArray()));
                 if (cert.Length > 0) where.Add("certificate checks: " + OutboundGuard.CertWhere(cert) + " on the internet");
                 r.Where = string.Join("; ", where.ToArray());
-                string narrow = rest && subnets.Count > 0 ? "LAN + addresses" : rest ? "LAN only" : subnets.Count > 0 ? "These addresses" : "";
+                string narrow = lanOnly && subnets.Count > 0 ? "LAN + addresses" : lanOnly ? "LAN only" : subnets.Count > 0 ? "These addresses" : "";
                 if (cert.Length > 0) narrow = narrow.Length == 0 ? "Certificate checks" : narrow.Replace(" only", "") + " + certificate checks";
-                r.Decision = lan == false ? "Blocked"
+                r.Decision = anywhere == false ? "Blocked"
                     : until.StartsWith(" - ") ? "Allowed " + until.Substring(3)
-                    : lan == true ? "Allowed everywhere" : narrow.Length > 0 ? narrow : "Allowed";
+                    : anywhere == true ? "Allowed everywhere" : narrow.Length > 0 ? narrow : "Allowed";
             }
             foreach (ProgRow r in rows.Where(x => x.ByName))
             {

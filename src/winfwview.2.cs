@@ -94,10 +94,10 @@ namespace WinFwView
             }));
             // open ports (socket/plug)
             il.Images.Add("ports", mk(g => {
-                var gray = new SolidBrush(Color.FromArgb(0, 150, 150));
-                g.FillRectangle(gray, 5, 6, 6, 7);
-                g.FillRectangle(gray, 5, 2, 2, 4);
-                g.FillRectangle(gray, 9, 2, 2, 4);
+                var teal = new SolidBrush(Color.FromArgb(0, 150, 150));
+                g.FillRectangle(teal, 5, 6, 6, 7);
+                g.FillRectangle(teal, 5, 2, 2, 4);
+                g.FillRectangle(teal, 9, 2, 2, 4);
             }));
             // connections (two nodes)
             il.Images.Add("conns", mk(g => {
@@ -239,14 +239,14 @@ namespace WinFwView
                 if (LoginGuard.WebLogList(EngineSettings.WebLogs).Any(x => x.Value == "Other")) kinds.Add("Other");
                 if (kinds.Count > 0)
                 {
-                    var websrv = new TreeNode("Web Server") { Tag = "web", ImageKey = "web", SelectedImageKey = "web" };
+                    var webNode = new TreeNode("Web Server") { Tag = "web", ImageKey = "web", SelectedImageKey = "web" };
                     foreach (string k in kinds)
                     {
                         var info = webSrv.FirstOrDefault(w => w.Kind == k);
-                        websrv.Nodes.Add(new TreeNode(info != null ? info.Title : k) { Tag = "web:" + k,
+                        webNode.Nodes.Add(new TreeNode(info != null ? info.Title : k) { Tag = "web:" + k,
                             ImageKey = "websrv", SelectedImageKey = "websrv" });
                     }
-                    root.Nodes.Add(websrv);
+                    root.Nodes.Add(webNode);
                 }
             }
             catch { }

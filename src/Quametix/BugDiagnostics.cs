@@ -92,8 +92,8 @@ namespace WinFwView
                 ", " + (Environment.Is64BitProcess ? "64-bit" : "32-bit") + " process");
             try
             {
-                DateTime local = Process.GetCurrentProcess().StartTime.ToUniversalTime();
-                sb.AppendLine("Window started:     " + local.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss") + " local - up " + Ago(DateTime.UtcNow - local));
+                DateTime startedUtc = Process.GetCurrentProcess().StartTime.ToUniversalTime();
+                sb.AppendLine("Window started:     " + startedUtc.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss") + " local - up " + Ago(DateTime.UtcNow - startedUtc));
             }
             catch { }
 

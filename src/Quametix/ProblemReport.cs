@@ -505,9 +505,9 @@ namespace WinFwView
         {
             string own = "Quametix.exe";
             try { own = Path.GetFileName(Application.ExecutablePath); } catch { }
-            string low = p.Trim();
+            string trimmed = p.Trim();
             foreach (string n in new string[] { own, "Quametix.exe" })
-                if (string.Equals(low, n, StringComparison.OrdinalIgnoreCase) ||
+                if (string.Equals(trimmed, n, StringComparison.OrdinalIgnoreCase) ||
                     Regex.IsMatch(p, @"(?im)^\s*Application:\s*" + Regex.Escape(n) + @"\s*$"))
                     return true;
             return false;

@@ -378,8 +378,8 @@ namespace WinFwView
 
         string SelIp(ListView lv, int col) { return lv.SelectedItems.Count > 0 ? lv.SelectedItems[0].SubItems[col].Text : null; }   // col may not exist on every list
         string SelText(ListView lv, int col) { return lv.SelectedItems.Count > 0 ? lv.SelectedItems[0].SubItems[col].Text : null; }   // col may not exist on every list
-        static string RemoteIp(string local)   // "192.0.2.5:443" -> "192.0.2.5"
-        { return string.IsNullOrEmpty(local) ? null : NetProfile.HostOf(local); }
+        static string RemoteIp(string endpoint)   // "192.0.2.5:443" -> "192.0.2.5"
+        { return string.IsNullOrEmpty(endpoint) ? null : NetProfile.HostOf(endpoint); }
         
         static void EnableCopy(ListView lv)
         {

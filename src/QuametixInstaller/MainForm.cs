@@ -291,17 +291,17 @@ string LogState(List<string> st, string path)
 {
     var p = st == null ? null : st.Select(x => x.Split('|')).FirstOrDefault(x => x.Length >= 4 && x[0] == path);
     if (p == null) return path + " (" + (EngineSettings.WebBan ? "starting..." : "web protection off") + ")";
-    long off, lines;
-    long.TryParse(p[1], out off);
-    long.TryParse(p[2], out lines);
+    long linesRead, understood;
+    long.TryParse(p[1], out linesRead);
+    long.TryParse(p[2], out understood);
     var when = UtcTime.FromStamp(p[3]);
-    if (off == 0) return path + " (watching - no new request since Quametix started)";
+    if (linesRead == 0) return path + " (watching - no new request since Quametix started)";
     var age = DateTime.UtcNow - when;
     var ago = age.TotalSeconds < 60 ? (int)age.TotalSeconds + " s" : age.TotalMinutes < 60 ? (int)age.TotalMinutes + " min" : (int)age.TotalHours + " h";
-    if (lines == 0)
-        return path + " - " + off + " lines read but NONE understood: log format not recognised"
+    if (understood == 0)
+        return path + " - " + linesRead + " lines read but NONE understood: log format not recognised"
             + (path.IndexOf("caddy", StringComparison.OrdinalIgnoreCase) >= 0 ? " (set  format json  in the Caddyfile log block)" : " (use W3C, JSON or the combined format)");
-    return path + " - " + off.ToString("N0") + " requests read (" + lines.ToString("N0") + " understood), last " + ago + " ago";
+    return path + " - " + linesRead.ToString("N0") + " requests read (" + understood.ToString("N0") + " understood), last " + ago + " ago";
 }
 }
 }

@@ -18,7 +18,7 @@ namespace WinFwView
     {
         static Dictionary<string, List<string>> _g;
 
-        static string File()
+        static string FilePath()
         {
             string d = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Quametix");
             Directory.CreateDirectory(d);
@@ -31,9 +31,9 @@ namespace WinFwView
             _g = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
             try
             {
-                if (!System.IO.File.Exists(File())) return;
+                if (!File.Exists(FilePath())) return;
                 string cur = null;
-                foreach (string raw in System.IO.File.ReadAllLines(File()))
+                foreach (string raw in File.ReadAllLines(FilePath()))
                 {
                     string t = raw.Trim();
                     if (t.Length == 0 || t.StartsWith("#")) continue;
@@ -111,14 +111,14 @@ namespace WinFwView
                     foreach (string e in kv.Value) sb.AppendLine(e);
                     sb.AppendLine();
                 }
-                System.IO.File.WriteAllText(File(), sb.ToString());
+                File.WriteAllText(FilePath(), sb.ToString());
             }
             catch { }
         }
 
         public static void ExportTo(string path)
         {
-            try { System.IO.File.Copy(File(), path, true); } catch { }
+            try { File.Copy(FilePath(), path, true); } catch { }
         }
 
         public static void ImportFrom(string path)
@@ -127,7 +127,7 @@ namespace WinFwView
             {
                 string cur = null;
                 Dictionary<string, List<string>> add = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
-                foreach (string raw in System.IO.File.ReadAllLines(path))
+                foreach (string raw in File.ReadAllLines(path))
                 {
                     string t = raw.Trim();
                     if (t.Length == 0 || t.StartsWith("#")) continue;

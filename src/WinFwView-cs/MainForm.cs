@@ -95,8 +95,8 @@ namespace WinFwView
                 hit("Port Scans", "scans");
                 hit("Failed Logins", "logins");
                 tm.Items.Add(new ToolStripSeparator());
-                ToolStripMenuItem stop = (ToolStripMenuItem)tm.Items.Add("Under Attack mode...", null, (s, e) => { ShowFromTray(null); ShowUnderAttack(); });
-                stop.ForeColor = Color.FromArgb(180, 0, 0);
+                ToolStripMenuItem underAttack = (ToolStripMenuItem)tm.Items.Add("Under Attack mode...", null, (s, e) => { ShowFromTray(null); ShowUnderAttack(); });
+                underAttack.ForeColor = Color.FromArgb(180, 0, 0);
                 tm.Items.Add(new ToolStripSeparator());
                 ToolStripMenuItem status = new ToolStripMenuItem("") { Enabled = false };
                 tm.Items.Add(status);

@@ -126,7 +126,7 @@ namespace WinFwView
             if (cnt == 0 || !DateTime.TryParseExact(Convert.ToString(rng[0]["a"]), "yyyy-MM-dd HH:mm:ss", inv, DateTimeStyles.None, out lo)
                          || !DateTime.TryParseExact(Convert.ToString(rng[0]["b"]), "yyyy-MM-dd HH:mm:ss", inv, DateTimeStyles.None, out hi)) return 0;
 
-            Func<DateTime, string> daa = x => x.ToString("yyyy-MM-dd HH:mm:ss", inv);
+            Func<DateTime, string> sqlStamp = x => x.ToString("yyyy-MM-dd HH:mm:ss", inv);
 
             // Local-time offset profile at 15-minute resolution.
             // int.MinValue = ambiguous instant (clocks going back).
@@ -145,7 +145,7 @@ namespace WinFwView
             for (int i = 0; i < probes.Count; i++)
             {
                 if (probes[i].Value != int.MinValue) continue;
-                string f = daa(probes[i].Key), tt = i + 1 < probes.Count ? daa(probes[i + 1].Key) : daa(hi.Date.AddDays(2));
+                string f = sqlStamp(probes[i].Key), tt = i + 1 < probes.Count ? sqlStamp(probes[i + 1].Key) : sqlStamp(hi.Date.AddDays(2));
                 stmts.Append(" AND NOT (" + n + " >= ? AND " + n + " < ?)"); prm.Add(f); prm.Add(tt);
                 DateTime first = DateTime.MaxValue;
                 foreach (var r in Query("SELECT rowid AS rid, " + col + " AS v, " + n + " AS w FROM " + table + " WHERE " + like + " AND " + n + " >= ? AND " + n + " < ? ORDER BY rowid DESC", f, tt))
@@ -165,7 +165,7 @@ namespace WinFwView
 
             // Then one *set-based* UPDATE: a CASE keyed on the wall instant gives every unambiguous
             // row its own UTC; the ambiguous ranges are excluded, COALESCE keeps values that don't parse.
-            Func<int, string> dab = mins => {
+            Func<int, string> shiftExpr = mins => {
                 string mod = "'" + (-mins).ToString("+0;-0", inv) + " minutes'";
                 return "CASE WHEN substr(" + col + ",11,1)='T' THEN strftime('%Y-%m-%dT%H:%M:%S', " + n + ", " + mod + ") ELSE strftime('%Y-%m-%d %H:%M:%S', " + n + ", " + mod + ") END";
             };
@@ -174,9 +174,9 @@ namespace WinFwView
             {
                 if (probes[i].Value == int.MinValue) continue;
                 last = probes[i].Value;
-                if (i + 1 < probes.Count) { cs.Append(" WHEN " + n + " < ? THEN " + dab(probes[i].Value)); pr.Add(daa(probes[i + 1].Key)); }
+                if (i + 1 < probes.Count) { cs.Append(" WHEN " + n + " < ? THEN " + shiftExpr(probes[i].Value)); pr.Add(sqlStamp(probes[i + 1].Key)); }
             }
-            string expr = cs.Length > 0 ? "CASE" + cs + " ELSE " + dab(last) + " END" : dab(last);
+            string expr = cs.Length > 0 ? "CASE" + cs + " ELSE " + shiftExpr(last) + " END" : shiftExpr(last);
             pr.AddRange(prm);
             Exec("UPDATE " + table + " SET " + col + " = COALESCE(" + expr + ", " + col + ") WHERE " + like + stmts, pr.ToArray());
             foreach (var r in rid) Exec("UPDATE " + table + " SET " + col + "=? WHERE rowid=?", r.Value, r.Key);

@@ -245,16 +245,16 @@ namespace WinFwView
             bar.Controls.Add(_incFilter);
             _incFilter.TextChanged += (s, e) => RefreshIncidents();
             int bx = 266;
-            Func<string, int, Button> bb = (text, width) =>
+            Func<string, int, Button> addButton = (text, width) =>
             {
                 var b = new Button { Text = text, Left = bx, Top = 3, Width = width, Height = 26 };
                 bar.Controls.Add(b); bx += width + 6; return b;
             };
-            var btnNew = bb("New incident...", 110);
-            var btnOpen = bb("Open...", 70);
-            var btnRep = bb("Report (DORA)...", 120);
-            var btnAi = bb("Ask AI...", 80);
-            var btnMore = bb("More ▾", 80);
+            var btnNew = addButton("New incident...", 110);
+            var btnOpen = addButton("Open...", 70);
+            var btnRep = addButton("Report (DORA)...", 120);
+            var btnAi = addButton("Ask AI...", 80);
+            var btnMore = addButton("More ▾", 80);
             var mm = new ContextMenuStrip();
             var mReg = mm.Items.Add("Incident register (CSV)...");
             var mFwd = mm.Items.Add("Forwarding (REST API, database, e-mail)...");
@@ -304,9 +304,9 @@ namespace WinFwView
                     + (_incFilter.Text.Trim().Length > 0 ? " (filter: " + _incFilter.Text.Trim() + ")" : "") + "?"
                     + "\n\nTip: select one or several incidents (Ctrl / Shift + click) for a report on just those.",
                     "Report (DORA)", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
-                var one = targets.Select(r => Incidents.Get((string)r.Tag)).Where(inc => inc != null).ToList();
-                if (one.Count == 1) SaveIncidentReport(one[0]);
-                else if (one.Count > 1) SaveIncidentsReport(one);
+                var chosen = targets.Select(r => Incidents.Get((string)r.Tag)).Where(inc => inc != null).ToList();
+                if (chosen.Count == 1) SaveIncidentReport(chosen[0]);
+                else if (chosen.Count > 1) SaveIncidentsReport(chosen);
             };
             Tips.SetToolTip(btnRep, "The report for the notification to the authority - for the selected incident(s); several selected (Ctrl / Shift + click) = one document, each incident on a new page");
             mReg.Click += (s2, e2) =>

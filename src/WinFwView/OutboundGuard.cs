@@ -108,8 +108,8 @@ namespace WinFwView
         }
 
         // moment of the last start, in minutes (UTC / local)
-        private static long BootTicks() { try { return (DateTime.UtcNow - TimeSpan.FromMilliseconds(GetTickCount64())).Ticks / 600000000L; } catch { return 0; } }
-        private static long BootTicksLocal() { try { return (DateTime.Now - TimeSpan.FromMilliseconds(GetTickCount64())).Ticks / 600000000L; } catch { return 0; } }
+        private static long BootMinutes() { try { return (DateTime.UtcNow - TimeSpan.FromMilliseconds(GetTickCount64())).Ticks / 600000000L; } catch { return 0; } }
+        private static long BootMinutesLocal() { try { return (DateTime.Now - TimeSpan.FromMilliseconds(GetTickCount64())).Ticks / 600000000L; } catch { return 0; } }
 
         // fixed deadline if the token has one, else MinValue
         private static DateTime EndOf(string v)
@@ -125,8 +125,8 @@ namespace WinFwView
             long t;
             DateTime end = EndOf(v);
             if (end > DateTime.MinValue) return DateTime.UtcNow >= end;
-            if (v.StartsWith("uboot:") && long.TryParse(v.Substring(6), out t)) return Math.Abs(BootTicks() - t) > 2.0;
-            if (v.StartsWith("boot:") && long.TryParse(v.Substring(5), out t)) return Math.Abs(BootTicksLocal() - t) > 2.0;
+            if (v.StartsWith("uboot:") && long.TryParse(v.Substring(6), out t)) return Math.Abs(BootMinutes() - t) > 2.0;
+            if (v.StartsWith("boot:") && long.TryParse(v.Substring(5), out t)) return Math.Abs(BootMinutesLocal() - t) > 2.0;
             return false;
         }
 
@@ -137,7 +137,7 @@ namespace WinFwView
             if (string.IsNullOrEmpty(win) || win == "-") return;
             if (duration == "1h") _until[win] = "u:" + DateTime.UtcNow.AddHours(1).Ticks;
             else if (duration == "8h") _until[win] = "u:" + DateTime.UtcNow.AddHours(8).Ticks;
-            else if (duration == "restart") _until[win] = "uboot:" + BootTicks();
+            else if (duration == "restart") _until[win] = "uboot:" + BootMinutes();
             else _until.Remove(win);
             Save();
         }
@@ -690,7 +690,7 @@ namespace WinFwView
         // all: null = not decided
         public void GetScope(string path, out bool? all, out bool lan, out List<string> ips)
         {
-            string _ignored; GetScope(path, out all, out lan, out ips, out _ignored);
+            GetScope(path, out all, out lan, out ips, out _);
         }
 
         public void GetScope(string path, out bool? all, out bool lan, out List<string> ips, out string certs)

@@ -135,13 +135,13 @@ namespace WinFwView
         private bool SplitterSet;                // the splitter is being moved by code
 
         // the splitter's share of the window width (left pane)
-        private double curShare()
+        private double SplitterShare()
         {
             return _split == null || _split.Width <= 0 ? 0 : (double)_split.SplitterDistance / _split.Width;
         }
 
         // keeps the splitter where both panes stay on screen
-        private void DisEnsure()
+        private void ClampSplitter()
         {
             int max = _split.Width - 60;
             if (max <= _split.Panel1MinSize || (_split.SplitterDistance >= _split.Panel1MinSize && _split.SplitterDistance <= max)) return;

@@ -299,10 +299,10 @@ namespace WinFwView
             split.SplitterMoved += delegate
             {
                 if (SplitterSet || _split.Width < 250 || _split.Height < 200) return; // while applying the layout, or while the form is tiny
-                DisEnsure();
+                ClampSplitter();
                 int d = userDrag ? 1 : 0;
                 if (d == 0 && Reg.GetValue(RegKey, "SplitterLeft", null) == null) d = 2;
-                WriteSplitter(d, curShare());
+                WriteSplitter(d, SplitterShare());
             };
             if (RegInt("SplitterUser", -1) == -1 && RegInt("Splitter", -1) != -1) // migration from the old panel-size key
                 RegSet("SplitterUser", 1);

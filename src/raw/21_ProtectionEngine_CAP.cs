@@ -68,12 +68,12 @@ namespace WinFwView {
                     lines++;
                     var f = raw.Split('\t');
                     if (f.Length < 9) continue;
-                    bool ticks = f[0].StartsWith("u");             // "u" lines carry an exact UTC tick count
-                    if (!ticks) local = true;
+                    bool isUtc = f[0].StartsWith("u");             // "u" lines carry an exact UTC tick count
+                    if (!isUtc) local = true;
                     long t;
                     DateTime utc;
-                    if (!(long.TryParse(ticks ? f[0].Substring(1) : f[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out t) && t > 0 && t < DateTime.MaxValue.Ticks)) continue;
-                    utc = ticks ? new DateTime(t, DateTimeKind.Utc) : UtcTime.WallToUtc(new DateTime(t), false);
+                    if (!(long.TryParse(isUtc ? f[0].Substring(1) : f[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out t) && t > 0 && t < DateTime.MaxValue.Ticks)) continue;
+                    utc = isUtc ? new DateTime(t, DateTimeKind.Utc) : UtcTime.WallToUtc(new DateTime(t), false);
                     if (utc <= cut || utc > DateTime.UtcNow.AddDays(1)) continue;
                     int n; int.TryParse(f[2], out n);
                     keep.Add(new ScanInfo { Utc = utc, Ip = f[1], Ports = n, Slow = f[3] == "1", Duration = f[4], Action = f[5], Banned = f[6] == "1", PortList = f[7], Trap = f[8] == "1" });

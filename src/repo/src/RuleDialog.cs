@@ -131,10 +131,10 @@ namespace WinFwView
             // --- tabs (General / Filtering / Restrictions / Actions) ---
             TabControl tabs = new TabControl { Left = 8, Top = 8, Width = 530, Height = 370 };
             TabPage tabGeneral = new TabPage("General");
-            TabPage tabSettings = new TabPage("Filtering");
+            TabPage tabFiltering = new TabPage("Filtering");
             TabPage tabRestrict = new TabPage("Restrictions");
             TabPage tabActions = new TabPage("Actions");
-            tabs.TabPages.AddRange(new TabPage[] { tabGeneral, tabSettings, tabRestrict, tabActions });
+            tabs.TabPages.AddRange(new TabPage[] { tabGeneral, tabFiltering, tabRestrict, tabActions });
             this.Controls.Add(tabs);
 
             // ----- General tab -----
@@ -182,35 +182,35 @@ namespace WinFwView
 
             // Services: every selection re-applies the protocol / port to the rule below;
             // "(custom)" leaves them untouched so the user can keep typing.
-            tabSettings.Controls.Add(new Label { Text = "Service:", Left = 12, Top = 13, Width = 60 });
-            _service = Combo(tabSettings, 90, 10, 300, ServiceNames(), "(custom)");
+            tabFiltering.Controls.Add(new Label { Text = "Service:", Left = 12, Top = 13, Width = 60 });
+            _service = Combo(tabFiltering, 90, 10, 300, ServiceNames(), "(custom)");
             _service.SelectedIndexChanged += (s, e) => OnServicePicked(inbound);
 
-            tabSettings.Controls.Add(new Label { Text = "Local", Left = 12, Top = 46, Width = 80, Font = new Font(this.Font, FontStyle.Bold) });
-            tabSettings.Controls.Add(new Label { Text = "Address must match:", Left = 20, Top = 70, Width = 120 });
-            _localMode = Combo(tabSettings, 150, 67, 150, addrModes, "My Address");
+            tabFiltering.Controls.Add(new Label { Text = "Local", Left = 12, Top = 46, Width = 80, Font = new Font(this.Font, FontStyle.Bold) });
+            tabFiltering.Controls.Add(new Label { Text = "Address must match:", Left = 20, Top = 70, Width = 120 });
+            _localMode = Combo(tabFiltering, 150, 67, 150, addrModes, "My Address");
             _localAddr = new TextBox { Left = 150, Top = 94, Width = 150, Text = inbound ? dstIp : srcIp, Enabled = false };
-            tabSettings.Controls.Add(_localAddr);
+            tabFiltering.Controls.Add(_localAddr);
 
             string lp = inbound ? dstPort : srcPort;
             string rp = inbound ? srcPort : dstPort;
             string localPortMode = (inbound && IsPort(lp)) ? "one number" : "any number";
             string remotePortMode = (!inbound && IsPort(rp)) ? "one number" : "any number";
-            tabSettings.Controls.Add(new Label { Text = "Port must be:", Left = 20, Top = 120, Width = 120 });
-            _localPortMode = Combo(tabSettings, 150, 117, 150, portModes, localPortMode);
+            tabFiltering.Controls.Add(new Label { Text = "Port must be:", Left = 20, Top = 120, Width = 120 });
+            _localPortMode = Combo(tabFiltering, 150, 117, 150, portModes, localPortMode);
             _localPort = new TextBox { Left = 150, Top = 141, Width = 150, Text = lp };
-            tabSettings.Controls.Add(_localPort);
+            tabFiltering.Controls.Add(_localPort);
 
-            tabSettings.Controls.Add(new Label { Text = "Remote", Left = 12, Top = 170, Width = 80, Font = new Font(this.Font, FontStyle.Bold) });
-            tabSettings.Controls.Add(new Label { Text = "Address must match:", Left = 20, Top = 194, Width = 120 });
-            _remoteMode = Combo(tabSettings, 150, 191, 150, addrModes, "All Addresses");
+            tabFiltering.Controls.Add(new Label { Text = "Remote", Left = 12, Top = 170, Width = 80, Font = new Font(this.Font, FontStyle.Bold) });
+            tabFiltering.Controls.Add(new Label { Text = "Address must match:", Left = 20, Top = 194, Width = 120 });
+            _remoteMode = Combo(tabFiltering, 150, 191, 150, addrModes, "All Addresses");
             _remoteAddr = new TextBox { Left = 150, Top = 218, Width = 150, Text = inbound ? srcIp : dstIp };
-            tabSettings.Controls.Add(_remoteAddr);
+            tabFiltering.Controls.Add(_remoteAddr);
 
-            tabSettings.Controls.Add(new Label { Text = "Port must be:", Left = 20, Top = 244, Width = 120 });
-            _remotePortMode = Combo(tabSettings, 150, 241, 150, portModes, remotePortMode);
+            tabFiltering.Controls.Add(new Label { Text = "Port must be:", Left = 20, Top = 244, Width = 120 });
+            _remotePortMode = Combo(tabFiltering, 150, 241, 150, portModes, remotePortMode);
             _remotePort = new TextBox { Left = 310, Top = 241, Width = 70, Text = inbound ? srcPort : dstPort };
-            tabSettings.Controls.Add(_remotePort);
+            tabFiltering.Controls.Add(_remotePort);
 
             // Address boxes are not editable for "My Address", "All Addresses", "Local Subnet" and groups.
             Action<ComboBox, TextBox> addrSync = (cb, tb) =>
@@ -240,10 +240,10 @@ namespace WinFwView
             _blockOut = Check(tabRestrict, 20, 128, "Block outgoing connections");
 
             tabRestrict.Controls.Add(new Label { Text = "Hours of Use", Left = 12, Top = 158, Width = 120, Font = new Font(this.Font, FontStyle.Bold) });
-            RadioButton honAlways = new RadioButton { Text = "Rule applies always", Left = 20, Top = 180, Width = 200, Checked = true };
-            tabRestrict.Controls.Add(honAlways);
-            RadioButton honLimited = new RadioButton { Text = "Limited hours (not supported by Windows Firewall)", Left = 20, Top = 202, Width = 340, Enabled = false };
-            tabRestrict.Controls.Add(honLimited);
+            RadioButton hoursAlways = new RadioButton { Text = "Rule applies always", Left = 20, Top = 180, Width = 200, Checked = true };
+            tabRestrict.Controls.Add(hoursAlways);
+            RadioButton hoursLimited = new RadioButton { Text = "Limited hours (not supported by Windows Firewall)", Left = 20, Top = 202, Width = 340, Enabled = false };
+            tabRestrict.Controls.Add(hoursLimited);
 
             // ----- Actions tab -----
             tabActions.Controls.Add(new Label { Text = "Filtering", Left = 12, Top = 10, Width = 120, Font = new Font(this.Font, FontStyle.Bold) });

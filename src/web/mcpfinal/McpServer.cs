@@ -159,7 +159,7 @@ namespace WinFwView
             string[] lines = Encoding.ASCII.GetString(hdr.ToArray()).Split(new[] { "\r\n" }, StringSplitOptions.None);
             string[] rl = lines[0].Split(' ');
             if (rl.Length < 2) { Send(s, 400, "text/plain", "bad request"); return; }
-            string http = rl[0].ToUpperInvariant();
+            string method = rl[0].ToUpperInvariant();
             string target = rl[1];
 
             Dictionary<string, string> hdrs = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -177,19 +177,19 @@ namespace WinFwView
             int q = target.IndexOf('?');
             string path0 = q >= 0 ? target.Substring(0, q) : target;
             string pathTok = path0.Trim('/');
-            int slash = pathTok.Length > 0 ? pathTok.Split('/')[0].Length : 0;
-            string pt = slash > 0 ? pathTok.Substring(0, slash) : "";
-            if (string.IsNullOrEmpty(Token) || pt != Token)
+            int tokenLength = pathTok.Length > 0 ? pathTok.Split('/')[0].Length : 0;
+            string pathToken = tokenLength > 0 ? pathTok.Substring(0, tokenLength) : "";
+            if (string.IsNullOrEmpty(Token) || pathToken != Token)
             {
                 Send(s, 401, "text/plain", "unauthorized"); return;
             }
 
-            if (http == "GET")
+            if (method == "GET")
             {
                 Send(s, 200, "application/json", _json.Serialize(Map("server", "Quametix MCP", "ok", true, "tools", _tools.Count)));
                 return;
             }
-            if (http != "POST") { Send(s, 405, "text/plain", "method not allowed"); return; }
+            if (method != "POST") { Send(s, 405, "text/plain", "method not allowed"); return; }
 
             string expect; string te;
             if (hdrs.TryGetValue("Expect", out expect) && expect.Equals("100-continue", StringComparison.OrdinalIgnoreCase))

@@ -187,16 +187,16 @@ namespace WinFwView
             {
                 // The service watches: one IPC call to ask it.
                 all = new List<FirewallChange>();
-                var fw0 = EngineIpc.Call("logins", new Dictionary<string, object> { { "usince", DateTime.UtcNow.Ticks }, { "since", DateTime.Now.Ticks }, { "fsince", 0 } }, 3000);
-                object fla0;
-                if (fw0 != null && fw0.TryGetValue("fw", out fla0) && fla0 is object[])
-                    foreach (object o0 in (object[])fla0)
+                var reply = EngineIpc.Call("logins", new Dictionary<string, object> { { "usince", DateTime.UtcNow.Ticks }, { "since", DateTime.Now.Ticks }, { "fsince", 0 } }, 3000);
+                object rawFw;
+                if (reply != null && reply.TryGetValue("fw", out rawFw) && rawFw is object[])
+                    foreach (object o in (object[])rawFw)
                     {
-                        Dictionary<string, object> d0 = o0 as Dictionary<string, object>;
-                        if (d0 != null && EngineIpc.When(d0) > DateTime.MinValue)
-                            all.Add(new FirewallChange { Utc = EngineIpc.When(d0), Alert = EngineIpc.S(d0, "a") == "True", Text = EngineIpc.S(d0, "x") });
+                        Dictionary<string, object> d = o as Dictionary<string, object>;
+                        if (d != null && EngineIpc.When(d) > DateTime.MinValue)
+                            all.Add(new FirewallChange { Utc = EngineIpc.When(d), Alert = EngineIpc.S(d, "a") == "True", Text = EngineIpc.S(d, "x") });
                     }
-                if (fw0 == null) { lock (_fwChanges) all = _fwChanges.ToList(); }   // engine unreachable: own list
+                if (reply == null) { lock (_fwChanges) all = _fwChanges.ToList(); }   // engine unreachable: own list
             }
             var since = DateTime.UtcNow.AddHours(-hours);
             var cs = all.Where(c => c.Utc >= since).OrderBy(c => c.Utc).ToList();

@@ -80,11 +80,11 @@ namespace WinFwView
                     {
                         string autogrow = FirewallLog.EnsureSecurityLogSize();
                         if (autogrow != null) Log(autogrow);
-                        bool set;
-                        string security = FirewallLog.SecurityLogStatus(out set);
-                        if (set && !_haltAlerted) Alerts.Raise("audit", "Security log is full and set to keep old events - Windows has STOPPED auditing (" + security + ")", null);
-                        _haltAlerted = set;
-                        if (set) Log("WARNING: " + security + " - the Security log is full and set to keep old events, so Windows has STOPPED auditing. Open Quametix (it offers to switch the log to overwrite-as-needed) or change it in Event Viewer.");
+                        bool halted;
+                        string security = FirewallLog.SecurityLogStatus(out halted);
+                        if (halted && !_haltAlerted) Alerts.Raise("audit", "Security log is full and set to keep old events - Windows has STOPPED auditing (" + security + ")", null);
+                        _haltAlerted = halted;
+                        if (halted) Log("WARNING: " + security + " - the Security log is full and set to keep old events, so Windows has STOPPED auditing. Open Quametix (it offers to switch the log to overwrite-as-needed) or change it in Event Viewer.");
                         var miss = FirewallLog.AuditMissing();
                         if (miss == null || miss.Count == 0) { AuditWatch.NoteOk(); return; }
                         FirewallLog.EnableAudit();

@@ -242,20 +242,20 @@ namespace WinFwView
 
                 // 'Who is' describes the DESTINATION - it works before (or without) any decision.
                 var whoIs = new Button { Left = 14, Top = 142, Width = 86, Text = "Who is" };
-                var desc2 = new Label { Left = 108, Top = 144, Width = 470, Height = 54, ForeColor = Color.Gray, Text = "" };
+                var whoIsText = new Label { Left = 108, Top = 144, Width = 470, Height = 54, ForeColor = Color.Gray, Text = "" };
 
                 // 'Allow:' duration - applies to every Allow choice below; ignored by 'all versions'
                 f.Controls.Add(new Label { Left = 600, Top = 146, AutoSize = true, Text = "Allow:" });
                 var forBox = new ComboBox { Left = 646, Top = 142, Width = 190, DropDownStyle = ComboBoxStyle.DropDownList };
                 forBox.Items.AddRange(ForTexts);
                 forBox.SelectedIndex = 0;
-                forBox.SelectedIndexChanged += (_, __) => { desc2.Text = ""; _promptFor = ForKeys[Math.Max(0, forBox.SelectedIndex)]; }; // the duration is its own answer - the computed description is for the next click
+                forBox.SelectedIndexChanged += (_, __) => { whoIsText.Text = ""; _promptFor = ForKeys[Math.Max(0, forBox.SelectedIndex)]; }; // the duration is its own answer - the computed description is for the next click
                 Tips.SetToolTip(forBox, "For the Allow buttons (not 'all versions'): when the time is up, Quametix removes the allow and asks again at the next connection.");
                 f.Controls.Add(forBox);
 
-                whoIs.Click += (_, __) => desc2.Text = MakeIdentityNote(fe, sig, host, path);
+                whoIs.Click += (_, __) => whoIsText.Text = MakeIdentityNote(fe, sig, host, path);
                 f.Controls.Add(whoIs);
-                f.Controls.Add(desc2);
+                f.Controls.Add(whoIsText);
 
                 OutboundReco(fe, path, sig, certIssuer, certHost, out string recoAction, out string recoReason);
                 bool noAllowVersions = lsass;                       // lsass is never 'all versions'
@@ -501,7 +501,7 @@ namespace WinFwView
         private AiChatForm AskOutboundAi(Form owner, List<string[]> rows, bool narrowed)
         {
             var slice = rows.Take(80).ToList();                             // the prompt budget - enough to see a whole policy
-            var prog = new StringBuilder("Outbound application firewall - programs the administrator decided about (Outbound > Allowed programs):\n");
+            var context = new StringBuilder("Outbound application firewall - programs the administrator decided about (Outbound > Allowed programs):\n");
             this.Cursor = Cursors.WaitCursor;
             try
             {
@@ -509,15 +509,15 @@ namespace WinFwView
                 {
                     string path = r[2];
                     bool anyVer = r[0].StartsWith("Allow (all");          // 'all versions' decides NO file - a gone folder must not stamp "[file no longer exists]" on it
-                    prog.Append("- " + r[0] + " - " + r[1] + ": " + path);
+                    context.Append("- " + r[0] + " - " + r[1] + ": " + path);
                     if (!anyVer && File.Exists(path))
                     {
                         var s = Signature.Check(path, out var signer);
                         string desc = FileDescLine(path);
-                        prog.Append("  [" + (string.IsNullOrEmpty(desc) ? "" : desc + "; ") + (s == Signature.Status.Valid ? "signed by " + signer : s == Signature.Status.Invalid ? "signature NOT trusted" : "UNSIGNED") + "]");
+                        context.Append("  [" + (string.IsNullOrEmpty(desc) ? "" : desc + "; ") + (s == Signature.Status.Valid ? "signed by " + signer : s == Signature.Status.Invalid ? "signature NOT trusted" : "UNSIGNED") + "]");
                     }
-                    else if (!anyVer) prog.Append("  [file no longer exists]");
-                    prog.Append("\n");
+                    else if (!anyVer) context.Append("  [file no longer exists]");
+                    context.Append("\n");
                 }
             }
             finally { this.Cursor = Cursors.Default; }
@@ -526,7 +526,7 @@ namespace WinFwView
                 : narrowed
                     ? "Review these programs: what are they, and is each allow / block decision right? Which should be narrower or blocked?"
                     : "Review my outbound decisions: which programs should NOT be allowed out (risky, unsigned, script tools, gone), which allows should be narrower (LAN only, one address), and is anything blocked that should work?";
-            return AskAi(q, prog.ToString(), owner);
+            return AskAi(q, context.ToString(), owner);
         }
 
         private static bool IsAddressSpec(string a)
