@@ -165,7 +165,7 @@ namespace WinFwView {
     /// <summary>Appends an entry to the timeline, chained to the hash of the previous one.</summary>
     public static void Add(Incident i, string who, string text) {
       string prev = i.Timeline.Count > 0 ? i.Timeline[i.Timeline.Count - 1].Hash : "";
-      var now = new DateTime(DateTime.UtcNow.Ticks, DateTimeKind.Utc);
+      var now = DateTime.UtcNow;
       var e = new Incident.Entry { Time = now, Stamp = StampOf(now), Who = who ?? "", Text = text ?? "" };
       e.Hash = HashOf(prev, e);
       i.Timeline.Add(e);

@@ -97,7 +97,7 @@ namespace WinFwView {
                 sb.AppendLine("  " + x.Action + "  " + x.Name + "  (profiles " + x.Profiles + ", remote " + x.RemoteIp + (string.IsNullOrEmpty(x.Program) || x.Program == "Any" ? "" : ", program " + x.Program) + ")");
             List<FwEvent> hist;
             lock (_logHistory)
-                hist = _logHistory.Where(x => (proto == "TCP" ? x.DstPort == port : x.DstPort == port) && (string.IsNullOrEmpty(x.Direction) || x.Direction == "RECEIVE" || x.Direction == "Inbound")).ToList();
+                hist = _logHistory.Where(x => x.DstPort == port && (string.IsNullOrEmpty(x.Direction) || x.Direction == "RECEIVE" || x.Direction == "Inbound")).ToList();
             if (hist.Count > 0)
                 sb.AppendLine("Inbound attempts on this port this session: " + hist.Count + " (" + hist.Count(x => x.Action == "Allowed") + " allowed, from " + hist.Select(x => x.SrcIp).Distinct().Count() + " addresses)");
             return sb.ToString();

@@ -360,9 +360,8 @@ namespace WinFwView
             public ContextMenuStrip Menu()
             {
                 ContextMenuStrip menu = new ContextMenuStrip();
-                foreach (ColumnHeader c in lv.Columns)
+                foreach (ColumnHeader col in lv.Columns)
                 {
-                    ColumnHeader col = c;
                     ToolStripMenuItem mi = new ToolStripMenuItem(col.Text.Length > 0 ? col.Text : "(col)") { Checked = col.Width > 0, CheckOnClick = true };
                     mi.CheckedChanged += (s2, e2) =>
                     {

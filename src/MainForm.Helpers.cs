@@ -616,7 +616,7 @@ namespace WinFwView
 
             public void DefaultPorts(object s, EventArgs e)
             {
-                ports.Value = 10;
+                ports.Value = EngineSettings.DefaultScanMinPorts;
             }
 
             public void DefaultGap(object s, EventArgs e)

@@ -77,9 +77,7 @@ namespace WinFwView
                     string[] conflicts = _bans.Entries.Where(e => !e.Removed && e.Ip != ip && BanStore.RangesOverlap(key, e.Ip)).Select(e => SpanText(e.Ip)).ToArray();
                     if (conflicts.Length > 0) { err.Text = "This range overlaps an existing ban: " + string.Join(", ", conflicts.Take(3)) + (conflicts.Length > 3 ? " and more" : ""); return; }
                     int sel = cExp.SelectedIndex - (cExp.Items.Count > codes.Length ? 1 : 0);
-                    string code = sel >= 0 && sel < codes.Length ? codes[sel] : ""; DateTime? exp = sel < 0 ? b.Expires : code == "h" ? DateTime.UtcNow.AddHours(1)
-                             : code == "d" ? DateTime.UtcNow.AddDays(1) : code == "w" ? DateTime.UtcNow.AddDays(7)
-                             : code == "m" ? DateTime.UtcNow.AddDays(30) : (DateTime?)null;
+                    string code = sel >= 0 && sel < codes.Length ? codes[sel] : "";
                     UndoStore.LogBanEdit(ip, b.Reason, BanLengthCode(b), "address changed to " + (key == "Whole PC" ? "Whole PC" : SpanText(key)));
                     string why = _bans.Edit(ip, key, tReason.Text, sel < 0 ? "keep" : code, false);
                     if (why != null && !reset)

@@ -281,10 +281,9 @@ namespace WinFwView
                     };
                     _configPanel.Controls.Add(lockBox);
                 }
-                string profArg = profLow;
-                string defaultInboundText = FwApi.BlockAllInbound(profArg) == true ? "Block all (even allowed programs)" : (FwApi.DefaultInbound(profArg) == 1 ? "Allow  - every port open unless a rule blocks it!" : "Block (unless a rule allows it)");
+                string defaultInboundText = FwApi.BlockAllInbound(profLow) == true ? "Block all (even allowed programs)" : (FwApi.DefaultInbound(profLow) == 1 ? "Allow  - every port open unless a rule blocks it!" : "Block (unless a rule allows it)");
                 mk("Default inbound:", defaultInboundText, 130);
-                mk("Default outbound:", FwApi.DefaultOutbound(profArg) == 0 ? "Block - Quametix asks per program" : "Allow (any program may connect out)", 155);
+                mk("Default outbound:", FwApi.DefaultOutbound(profLow) == 0 ? "Block - Quametix asks per program" : "Allow (any program may connect out)", 155);
             }
             else
             {

@@ -165,14 +165,13 @@ namespace WinFwView
             // ---------- SSH / RDP ----------
             foreach (string log in new[] { "Security", "System", "Application", "OpenSSH/Operational", "Microsoft-Windows-RemoteDesktopServices-RdpCoreTS/Operational" })
             {
-                string entryName = log;
-                once("Failed logins", "Log available: " + entryName.Replace("Microsoft-Windows-", ""), delegate {
+                once("Failed logins", "Log available: " + log.Replace("Microsoft-Windows-", ""), delegate {
                     try
                     {
-                        using (var r = new EventLogReader(new EventLogQuery(entryName, PathType.LogName) { ReverseDirection = true }))
+                        using (var r = new EventLogReader(new EventLogQuery(log, PathType.LogName) { ReverseDirection = true }))
                         using (var rec = r.ReadEvent()) { return "ok"; }
                     }
-                    catch (EventLogNotFoundException) { return entryName.StartsWith("Security") || entryName == "System" || entryName == "Application" ? must(false, "missing") : "SKIP: not on this system (no OpenSSH / RDP log - fine)"; }
+                    catch (EventLogNotFoundException) { return log.StartsWith("Security") || log == "System" || log == "Application" ? must(false, "missing") : "SKIP: not on this system (no OpenSSH / RDP log - fine)"; }
                 });
             }
             once("Failed logins", "Event parsers (synthetic events)", () => { var errs = LoginGuard.SelfTest(); must(errs.Count == 0, string.Join("; ", errs.ToArray())); return "all samples ok (IPv4 + IPv6)"; });

@@ -165,7 +165,7 @@ namespace WinFwView
             HashSet<int> ports = EngineSettings.ParsePorts(UnderAttack.Ports);
             bool active = UnderAttack.Active, showBlocked = _showBlocked;
             DateTime sinceUtc = UtcTime.ToUtc(since);
-            var log = new List<FwEvent>();
+            List<FwEvent> log;
             lock (_logHistory)
                 log = _logHistory.Where(e => e.Action == "Blocked" && e.Kind == null && e.Direction == "Inbound"
                     && UtcTime.ToUtc(e.Time) >= sinceUtc && ports.Contains(e.DstPort)).ToList();

@@ -385,20 +385,19 @@ namespace WinFwView
                     {
                         // With NAT running, inbound traffic on ports without a matching local socket
                         // is attributed to Routing and Remote Access when it is hosted in this process.
-                        int lp0 = f.Direction == "Inbound" ? f.DstPort : f.SrcPort;
                         ServiceMap.Svc rras = null;
                         if (f.Direction == "Inbound" && RrasNatActive())
                             rras = hosted.Find(delegate(ServiceMap.Svc s) { return string.Equals(s.Name, "RemoteAccess", StringComparison.OrdinalIgnoreCase); });
                         if (rras != null)
                         {
                             f.Service = rras.Name;
-                            f.ServiceInfo = rras.Name + " - " + rras.Display + "   (determined: Routing and Remote Access NAT receives traffic for all ports of the NAT/public interface; no other service in this process has a socket on port " + lp0 + ")";
+                            f.ServiceInfo = rras.Name + " - " + rras.Display + "   (determined: Routing and Remote Access NAT receives traffic for all ports of the NAT/public interface; no other service in this process has a socket on port " + lport + ")";
                         }
                         else
                         {
                             string why = f.SrcPort == 0 && f.DstPort == 0
                                 ? "Windows recorded this without any port, so the socket tag cannot say which service"
-                                : "no socket was open on local port " + lp0 + " to tell which";
+                                : "no socket was open on local port " + lport + " to tell which";
                             f.Service = "one of " + hosted.Count + " services";
                             f.ServiceInfo = "one of these " + hosted.Count + " services sharing this process (" + why + "):; " + ServiceMap.Describe(f.Pid);
                         }

@@ -201,7 +201,7 @@ namespace WinFwView
                     };
                     string key = string.Join(";", ips.ToArray());
                     adapterNode.Name = key;
-                    // Loopback monitored but switched OFF by default (doc 13 §B):
+                    // Loopback monitored but switched OFF by default:
                     // its listeners stay visible; nothing is reported or enforced.
                     bool isLoop = ni.NetworkInterfaceType == NetworkInterfaceType.Loopback;
                     adapterNode.Checked = !isLoop;
@@ -230,7 +230,7 @@ namespace WinFwView
                 ImageKey = "scans", SelectedImageKey = "scans" });
             root.Nodes.Add(new TreeNode("Failed Logins") { Tag = "logins",
                 ImageKey = "logins", SelectedImageKey = "logins" });
-            // Web server (doc 07): present only when one is detected; "Other" too
+            // Web server: present only when one is detected; "Other" too
             // when a web log is configured under some other server.
             try
             {
@@ -250,7 +250,7 @@ namespace WinFwView
                 }
             }
             catch { }
-            // FTP Server (doc 08): present only when an FTP service is detected.
+            // FTP Server: present only when an FTP service is detected.
             try
             {
                 var ftp = FtpServers.Detect();

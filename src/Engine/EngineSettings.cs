@@ -136,7 +136,7 @@ namespace WinFwView
         public static readonly int[] BanHourChoices = { 1, 24, 168, 720, 0 };
 
         public static int ScanPorts { get { return Math.Max(2, Int("ScanPorts", DefaultScanMinPorts)); } set { Set("ScanPorts", value); } }
-        public static int ScanGapSec { get { return Math.Max(1, Int("ScanGapSec", 60)); } set { Set("ScanGapSec", value); } }
+        public static int ScanGapSec { get { return Math.Max(1, Int("ScanGapSec", MainForm.DefaultScanGapSec)); } set { Set("ScanGapSec", value); } }
         public static bool AutoBanScans { get { return Bool("AutoBanScans", true); } set { SetBool("AutoBanScans", value); } }
         public static int AutoBanHours { get { return Int("AutoBanHours", 168); } set { Set("AutoBanHours", value); } }
         public static bool TrapBan { get { return Bool("TrapBan", true); } set { SetBool("TrapBan", value); } }

@@ -250,9 +250,9 @@ namespace WinFwView
             foreach (var l in (NetProfile.LanRuleRemoteIps ?? "").Split(',')) exc(l, false);
             foreach (byte[][] range in ScanExceptions.Ranges) addRange(range[0], range[1]);
             foreach (var n in EngineSettings.Text("UnderAttackKeep", "").Split(',')) exc(n, true);
-            var merged = new List<uint[]>(); foreach (var k in keep.OrderBy(delegate (uint[] x) { return x[0]; })) { var r = k; if (merged.Count > 0 && r[0] <= merged[merged.Count - 1][1] + 1UL) merged[merged.Count - 1][1] = Math.Max(merged[merged.Count - 1][1], r[1]); else merged.Add(new uint[] { r[0], r[1] }); }
+            var merged = new List<uint[]>(); foreach (var r in keep.OrderBy(delegate (uint[] x) { return x[0]; })) { if (merged.Count > 0 && r[0] <= merged[merged.Count - 1][1] + 1UL) merged[merged.Count - 1][1] = Math.Max(merged[merged.Count - 1][1], r[1]); else merged.Add(new uint[] { r[0], r[1] }); }
             var all = new List<string>(); ulong cur = 0;
-            foreach (var k in merged) { var r = k; if (r[0] > cur) all.Add(S((uint)cur) + "-" + S(r[0] - 1)); cur = (ulong)r[1] + 1; }
+            foreach (var r in merged) { if (r[0] > cur) all.Add(S((uint)cur) + "-" + S(r[0] - 1)); cur = (ulong)r[1] + 1; }
             if (cur <= UInt32.MaxValue) all.Add(S((uint)cur) + "-255.255.255.255");
             all.AddRange(Internet6(keep6));
             return string.Join(",", all.ToArray());

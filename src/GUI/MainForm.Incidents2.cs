@@ -170,7 +170,7 @@ public partial class MainForm
             {
                 if (string.IsNullOrWhiteSpace(note.Text)) return;
                 pending.Add(note.Text.Trim());
-                tl.Items.Add(new ListViewItem(new[] { UtcTime.ToLocal(DateTime.Now).ToString("yyyy-MM-dd HH:mm:ss"), Environment.UserName, note.Text.Trim() }));
+                tl.Items.Add(new ListViewItem(new[] { DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), Environment.UserName, note.Text.Trim() }));
                 note.Clear();
             };
 

@@ -102,8 +102,7 @@ namespace WinFwView {
             // Ports: the ports named in scan and trap-port events (e.g. "(445)").
             var ports = new Dictionary<string, long>();
             foreach (var r in Q("SELECT detail FROM events WHERE kind IN ('scan','trap') AND t>=? AND t<?", F, T)) {
-                var d2 = S(r, "detail");
-                foreach (Match m in Regex.Matches(d2, @"\b(\d{1,5}) ([A-Za-z][\w\-./]*)")) {
+                foreach (Match m in Regex.Matches(S(r, "detail"), @"\b(\d{1,5}) ([A-Za-z][\w\-./]*)")) {
                     string key = m.Groups[1].Value + " " + m.Groups[2].Value;
                     long c; ports.TryGetValue(key, out c); ports[key] = c + 1;
                 }

@@ -77,7 +77,7 @@ namespace WinFwView {
                               : GetExtendedUdpTable(buf, ref size, false, af, UDP_TABLE_OWNER_MODULE, 0);
                 if (rc != 0) return;                                   // 122 = table grew since the size query - rare, skip
                 int n = Marshal.ReadInt32(buf);                        // dwNumEntries
-                if (n < 0 || (long)8 + (long)n * L.Size > size) return;
+                if (n < 0 || 8 + (long)n * L.Size > size) return;
                 for (int i = 0; i < n; i++) {
                     IntPtr row = new IntPtr(buf.ToInt64() + 8 + (long)i * L.Size);
                     int pw = Marshal.ReadInt32(row, L.Port);           // network short, zero-extended

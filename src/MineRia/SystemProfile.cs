@@ -106,10 +106,8 @@ namespace WinFwView {
                 // No registry value means the Windows DEFAULT applies, and the default differs:
                 // client SKUs are Restricted, but Windows Server from build 9200 on ships RemoteSigned.
                 if (policy == null) {
-                    int bld = 0;
-                    int.TryParse(build, out bld);
                     bool server = instType.StartsWith("Server");
-                    policy = server && bld >= 9200
+                    policy = server && b >= 9200
                         ? "RemoteSigned (default)"
                         : "Restricted (default - .ps1 files do not run; use pasted commands or -ExecutionPolicy Bypass for one run)";
                 }

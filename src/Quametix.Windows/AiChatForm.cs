@@ -417,7 +417,7 @@ namespace WinFwView
             };
             foreach (var raw in lines)
             {
-                string line = raw, t = line.Trim();
+                string t = raw.Trim();
                 if (t.StartsWith("```"))
                 {
                     if (!inCode) { closeList(); flushTable(); inCode = true; lang = t.Substring(3).Trim(); code.Length = 0; }

@@ -109,7 +109,7 @@ namespace WinFwView
                     DateTime since;
                     if (DateTime.TryParse(EngineIpc.S(s, "started"), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out since))
                     {
-                        since = since.Kind == DateTimeKind.Unspecified ? since.ToUniversalTime() : since.ToUniversalTime();
+                        since = since.ToUniversalTime();
                         svc += ", started " + since.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss") + " local - up " + Ago(DateTime.UtcNow - since);
                     }
                 }

@@ -83,17 +83,15 @@ namespace WinFwView
             var shown = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (var a in adapters)
             {
-                var aname = a;                 // closure must capture a per-iteration copy
-                var key = "adapter:" + aname;
-                string net = NetProfile.ProfileOf(aname);
-                var item = new ToolStripMenuItem("    " + aname + (net.Length > 0 ? "   [" + net + "]" : ""),
+                var key = "adapter:" + a;
+                string net = NetProfile.ProfileOf(a);
+                var item = new ToolStripMenuItem("    " + a + (net.Length > 0 ? "   [" + net + "]" : ""),
                                                  null, delegate { toggleNet(key); }) { Tag = key };
                 netItems.Add(item); cm.Items.Add(item); shown.Add(key);
             }
             // 3. filtered adapters that are not connected now - offered so their filters can be reset
-            foreach (var gone in NetKeys().Where(n => !shown.Contains(n)).ToList())
+            foreach (var gk in NetKeys().Where(n => !shown.Contains(n)).ToList())
             {
-                var gk = gone;
                 var item = new ToolStripMenuItem("    " + gk.Substring(8) + "   (not connected)", null, delegate { toggleNet(gk); }) { Tag = gk };
                 netItems.Add(item); cm.Items.Add(item);
             }
@@ -149,7 +147,7 @@ namespace WinFwView
         {
             if (_logView == null) return;
             _logView.SelectedItems.Clear();
-            if (_logView.Items.Count > 0) { _logView.EnsureVisible(_logView.Items.Count - 1); ((DoubleBufferedListView)(object)_logView).ScrollToBottom(); }
+            if (_logView.Items.Count > 0) { _logView.EnsureVisible(_logView.Items.Count - 1); ((DoubleBufferedListView)_logView).ScrollToBottom(); }
         }
         internal void GlobalLeftDown(IntPtr hwnd)   // called by the low-level mouse hook on every left-button-down
         {
@@ -350,7 +348,7 @@ namespace WinFwView
             det.Select(0, 0);
             dlg.ShowDialog(this);
             _logView.SelectedItems.Clear();
-            if (_logView.Items.Count > 0) { _logView.EnsureVisible(_logView.Items.Count - 1); ((DoubleBufferedListView)(object)_logView).ScrollToBottom(); }
+            if (_logView.Items.Count > 0) { _logView.EnsureVisible(_logView.Items.Count - 1); ((DoubleBufferedListView)_logView).ScrollToBottom(); }
             } finally { if (dlg != null) dlg.Dispose(); }
         }
 

@@ -25,8 +25,8 @@ namespace WinFwView
             // adopt this user's so a first login does not leave the service on its hidden defaults.
             if (!EngineSettings.Exists && _elevated)
             {
-                EngineSettings.ScanPorts = RegInt("ScanPorts", 10);
-                EngineSettings.ScanGapSec = RegInt("ScanGapSec", 60);
+                EngineSettings.ScanPorts = RegInt("ScanPorts", EngineSettings.DefaultScanMinPorts);
+                EngineSettings.ScanGapSec = RegInt("ScanGapSec", DefaultScanGapSec);
                 EngineSettings.AutoBanScans = true;
             }
         }
@@ -152,10 +152,10 @@ namespace WinFwView
         private static ImageList MakeIcons()
         {
             ImageList il = new ImageList { ImageSize = new Size(16, 16), ColorDepth = ColorDepth.Depth32Bit };
-            il.Images.Add((Image)Check(Color.FromArgb(0, 150, 0)));      // 0 allow on
-            il.Images.Add((Image)Cross(Color.FromArgb(190, 0, 0)));       // 1 block on
-            il.Images.Add((Image)Check(Color.FromArgb(170, 205, 170)));   // 2 allow off
-            il.Images.Add((Image)Cross(Color.FromArgb(220, 180, 180)));   // 3 block off
+            il.Images.Add(Check(Color.FromArgb(0, 150, 0)));      // 0 allow on
+            il.Images.Add(Cross(FwColor.Deny));       // 1 block on
+            il.Images.Add(Check(Color.FromArgb(170, 205, 170)));   // 2 allow off
+            il.Images.Add(Cross(Color.FromArgb(220, 180, 180)));   // 3 block off
             return il;
         }
         private static Bitmap Check(Color c)

@@ -85,7 +85,7 @@ namespace WinFwView
                         {
                             string name = Marshal.PtrToStringUni(sqlite3_column_name16(stmt, c));
                             int t = sqlite3_column_type(stmt, c);
-                            row[name] = t == T_NULL ? null : (object)(t == 1 ? (object)sqlite3_column_int64(stmt, c) : Marshal.PtrToStringUni(sqlite3_column_text16(stmt, c)));
+                            row[name] = t == T_NULL ? null : (t == 1 ? (object)sqlite3_column_int64(stmt, c) : Marshal.PtrToStringUni(sqlite3_column_text16(stmt, c)));
                         }
                         rows.Add(row);
                     }

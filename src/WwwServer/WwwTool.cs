@@ -961,8 +961,7 @@ namespace WinFwView
 					item.IndexOf("inetpub", StringComparison.OrdinalIgnoreCase) >= 0 || item.IndexOf("W3SVC", StringComparison.OrdinalIgnoreCase) >= 0 ? "IIS" : "Other";
 				list.Add(new KeyValuePair<string, string>(item, kind));
 			}
-			var d = list.GroupBy(x => x.Key, StringComparer.OrdinalIgnoreCase).Select(g => g.First()).ToList();
-			return d;
+			return list.GroupBy(x => x.Key, StringComparer.OrdinalIgnoreCase).Select(g => g.First()).ToList();
 		}
 
 		Dictionary<string, FileTail> WebSources(string setting)

@@ -323,7 +323,7 @@ private void ShowSimplePage(string which)
     if (_nav != null)
         _nav.Selected = which == "Overview" || which == "FwChanges" || which == "UaBlocked" ? "overview"
             : which == "Bans" ? "attacks" : which == "Logins" ? "logins" : which == "Programs" ? "programs" : which == "Check" ? "check" : which == "Log" ? "log"
-            : which == "Incidents" ? "incidents" : which == "Reports" ? "reports" : (string)null;
+            : which == "Incidents" ? "incidents" : which == "Reports" ? "reports" : null;
     if (_logTools != null) foreach (var t in _logTools) t.Visible = !_simple || which == "Log";
     if (which == "Overview")
     {
@@ -491,8 +491,7 @@ private void StartBackgroundCheck(bool manual)
     if (manual) _chkManual = true;
     if (_chkBusy) return;
     _chkBusy = true;
-    bool spin = manual;
-    if (spin) Busy(true);
+    if (manual) Busy(true);
     new Thread(() =>
     {
         List<Finding> all; string err = null;
@@ -501,7 +500,7 @@ private void StartBackgroundCheck(bool manual)
         BeginInvoke(new Action(() =>
         {
             _chkBusy = false;
-            if (spin) Busy(false);
+            if (manual) Busy(false);
             if (err != null) all = new List<Finding> { new Finding(3, "Scan error", err, "") { Fix = null } };
             _chkList = all;
             _chkAt = DateTime.MinValue;

@@ -320,7 +320,6 @@ namespace WinFwView {
                 // permissions and must survive - deleting by name would wipe them like the
                 // cloned Slack TCP+UDP twins that broke voice calls.
                 foreach (var r in FirewallRules.List()) {
-                    string key = FwApi.DupKey(r);
                     foreach (var n in names)
                         if (string.Equals(r.Name, n, StringComparison.Ordinal)) { removed += FirewallRules.DeleteExactDup(r); break; }
                 }

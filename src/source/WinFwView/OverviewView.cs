@@ -84,7 +84,7 @@ namespace WinFwView {
       // Green by default; red/orange only when there's actually something to look at, so a clean
       // machine reads as clean at a glance.
       Color c1 = State == 2 ? Hex(0x7A0000) : State == 1 ? Hex(0x9A5A00) : Hex(0x0F6B45);
-      Color c2 = State == 2 ? Hex(0xC41616) : State == 1 ? Hex(0xD08A1A) : Hex(0x1D9A62);
+      Color c2 = State == 2 ? Red : State == 1 ? Hex(0xD08A1A) : Green;
       using (var path = Round(r, P(16)))
       using (var grad = new LinearGradientBrush(r, c1, c2, 30, true)) g.FillPath(grad, path);
 
@@ -197,12 +197,11 @@ namespace WinFwView {
       Graphics g = e.Graphics;
       Hq(g);
       g.Clear(BackColor);
-      float ss = S;
       var r = new RectangleF(P(2), P(1), Width - P(5), Height - P(6));
       if (r.Width < 20 || r.Height < 20) return;
       float rad = P(14);
       for (int i = 3; i >= 1; i--)
-        using (var sh = Round(new RectangleF(r.X, r.Y + i * ss, r.Width, r.Height), rad))
+        using (var sh = Round(new RectangleF(r.X, r.Y + i * S, r.Width, r.Height), rad))
         using (var shb = new SolidBrush(Color.FromArgb(_hover ? 18 : 10, 20, 40, 70))) g.FillPath(shb, sh);
       using (var path = Round(r, rad)) {
         g.FillPath(Brushes.White, path);

@@ -30,8 +30,7 @@ namespace WinFwView
 
 public static class FirewallRules {
     public static List<FwRule> List() {
-        List<FwRule> r = FwApi.Rules();
-        return r ?? ListViaNetshText();
+        return FwApi.Rules() ?? ListViaNetshText();
     }
 
     // Fallback: parses `netsh advfirewall firewall show rule name=all verbose`.

@@ -105,15 +105,15 @@ namespace WinFwView
         {
             int size = 0;
             int entry = tcp ? 56 : 28;
-            if (tcp) GetExtendedTcpTable(IntPtr.Zero, ref size, true, AF_INET6, 5, 0);
-            else GetExtendedUdpTable(IntPtr.Zero, ref size, true, AF_INET6, 1, 0);
+            if (tcp) GetExtendedTcpTable(IntPtr.Zero, ref size, true, AF_INET6, TCP_OWNER_PID, 0);
+            else GetExtendedUdpTable(IntPtr.Zero, ref size, true, AF_INET6, UDP_OWNER_PID, 0);
             if (size <= 0) return;
             size += 4096;
             IntPtr buf = Marshal.AllocHGlobal(size);
             try
             {
-                uint rc = tcp ? GetExtendedTcpTable(buf, ref size, true, AF_INET6, 5, 0)
-                              : GetExtendedUdpTable(buf, ref size, true, AF_INET6, 1, 0);
+                uint rc = tcp ? GetExtendedTcpTable(buf, ref size, true, AF_INET6, TCP_OWNER_PID, 0)
+                              : GetExtendedUdpTable(buf, ref size, true, AF_INET6, UDP_OWNER_PID, 0);
                 if (rc != 0) return;
                 int n = Marshal.ReadInt32(buf);
                 if (n < 0 || 4 + (long)n * entry > size) return;
@@ -173,8 +173,8 @@ namespace WinFwView
                         list.Add(new Conn
                         {
                             Proto = "TCP", Local = Ip(r.local) + ":" + Port(r.localPort),
-                            Remote = Ip(r.remote) + ":" + Port(r.remotePort), LocalPort = (int)Port(r.localPort),
-                            State = (uint)r.state < TcpStates.Length ? TcpStates[r.state] : r.state.ToString(),
+                            Remote = Ip(r.remote) + ":" + Port(r.remotePort), LocalPort = Port(r.localPort),
+                            State = r.state < TcpStates.Length ? TcpStates[r.state] : r.state.ToString(),
                             Pid = (int)r.pid, Process = names.ContainsKey((int)r.pid) ? names[(int)r.pid] : "",
                             Path = paths.ContainsKey((int)r.pid) ? paths[(int)r.pid] : "[Process ID : " + r.pid + "]"
                         });
@@ -186,7 +186,7 @@ namespace WinFwView
                         list.Add(new Conn
                         {
                             Proto = "UDP", Local = Ip(r.local) + ":" + Port(r.localPort), Remote = "*:*",
-                            LocalPort = (int)Port(r.localPort), State = "LISTEN",
+                            LocalPort = Port(r.localPort), State = "LISTEN",
                             Pid = (int)r.pid, Process = names.ContainsKey((int)r.pid) ? names[(int)r.pid] : "",
                             Path = paths.ContainsKey((int)r.pid) ? paths[(int)r.pid] : "[Process ID : " + r.pid + "]"
                         });

@@ -168,10 +168,10 @@ namespace WinFwView
                 : "OFF (Security > Web & flood protection)")
                 + ". Connection flood: " + (EngineSettings.RateBan ? "ban above " + EngineSettings.RateLimit + " TCP connections/min" : "off")
                 + ". Never banned: LAN, whitelisted addresses and Cloudflare (the real visitor is behind it - Cloudflare's own addresses are never banned).");
-            var attackers = (from x in _webRows.Values where ((ListViewItem)x).Tag != null select x).OrderByDescending(x => (DateTime)((ListViewItem)x).Tag).ToList();
+            var attackers = (from x in _webRows.Values where x.Tag != null select x).OrderByDescending(x => (DateTime)x.Tag).ToList();
             if (attackers.Count == 0) { sb.AppendLine("No web errors from any address since Quametix started."); return sb.ToString(); }
             int hits = attackers.Sum(x => { int n; int.TryParse(x.SubItems[5].Text, out n); return n; });
-            sb.AppendLine("ADDRESSES WITH WEB ERRORS since Quametix started: " + attackers.Count + " (" + hits + " errors), auto-banned: " + attackers.Count(x => ((ListViewItem)x).SubItems[7].Text.StartsWith("auto-banned")) + ". Newest first:");
+            sb.AppendLine("ADDRESSES WITH WEB ERRORS since Quametix started: " + attackers.Count + " (" + hits + " errors), auto-banned: " + attackers.Count(x => x.SubItems[7].Text.StartsWith("auto-banned")) + ". Newest first:");
             foreach (var a in attackers.Take(max))
                 sb.AppendLine("  " + a.SubItems[0].Text + "  " + a.SubItems[1].Text + (a.SubItems[2].Text.Length > 0 ? " " + a.SubItems[2].Text : "") + (a.SubItems[3].Text.Length > 0 ? ", " + a.SubItems[3].Text : "") + (NetProfile.IsPrivate(a.SubItems[1].Text) ? " [LAN]" : "") + "  [" + a.SubItems[4].Text + "]  " + a.SubItems[5].Text + " errors, last: " + a.SubItems[6].Text + (a.SubItems[7].Text.Length > 0 ? "  -> " + a.SubItems[7].Text : ""));
             return sb.ToString();
