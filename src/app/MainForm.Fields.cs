@@ -96,16 +96,6 @@ namespace WinFwView
         // a version folder in a program's path: "app-5.1.4", "1.3.814", "v2.0"
         private static readonly Regex VerSeg = new Regex(@"^(app-|v)?\d+(\.\d+){1,3}$", RegexOptions.IgnoreCase);
 
-        // HKCU values by key name (Registry.GetValue wants the hive in the name)
-        private static class Reg
-        {
-            public static object GetValue(string key, string name, object def)
-            {
-                try { using (RegistryKey k = Registry.CurrentUser.OpenSubKey(key)) return k == null ? def : k.GetValue(name, def); }
-                catch { return def; }
-            }
-        }
-
         // how list cells with dates are read back
         private static class DateTimes
         {

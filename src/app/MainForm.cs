@@ -301,7 +301,7 @@ namespace WinFwView
                 if (SplitterSet || _split.Width < 250 || _split.Height < 200) return; // while applying the layout, or while the form is tiny
                 ClampSplitter();
                 int d = userDrag ? 1 : 0;
-                if (d == 0 && Reg.GetValue(RegKey, "SplitterLeft", null) == null) d = 2;
+                if (d == 0 && RegStr("SplitterLeft", null) == null) d = 2;
                 WriteSplitter(d, SplitterShare());
             };
             if (RegInt("SplitterUser", -1) == -1 && RegInt("Splitter", -1) != -1) // migration from the old panel-size key
