@@ -11,7 +11,7 @@ using Xunit;
 
 namespace WinFwView.Tests
 {
-    // The MCP server (src/web/mcpfinal/McpServer.cs): JSON-RPC 2.0 through HandleBody, and who Serve lets in.
+    // The MCP server (src/McpServer.cs): JSON-RPC 2.0 through HandleBody, and who Serve lets in.
     public class McpTests
     {
         static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
