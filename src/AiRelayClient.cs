@@ -49,7 +49,7 @@ namespace WinFwView
             }
         }
 
-        /// <summary>Answers the MCP requests the relay's AI sends back through the tunnel (Quametix.cs SetupMcp).</summary>
+        /// <summary>Answers the MCP requests the relay's AI sends back through the tunnel (MainForm.McpSetup.cs SetupMcp).</summary>
         public static Func<string, string> McpHandler;
 
         public static void SetToken(string token) { EngineSettings.SetText("AiRelayToken", token ?? ""); }

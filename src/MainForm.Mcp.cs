@@ -8,7 +8,7 @@ using System.Windows.Forms;
 namespace WinFwView
 {
     // MainForm members that only the MCP / help / ban-edit / connections files use
-    // (Quametix.cs, WinFwView.4.cs, MainForm.2.cs, MainForm.4.cs, MainForm.7.cs).
+    // (MainForm.McpSetup.cs, MainForm.McpDialog.cs, MainForm.AiContext.cs, MainForm.McpTools.cs, MainForm.Handlers.cs).
     public partial class MainForm
     {
         private bool _connBusy;                          // a connections / open-ports query is running

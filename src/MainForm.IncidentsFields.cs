@@ -7,7 +7,7 @@ using System.Windows.Forms;
 
 namespace WinFwView;
 
-// MainForm members that only the incidents, reports and MainForm.6.cs pages use.
+// MainForm members that only the incidents, reports and MainForm.ListHooks.cs pages use.
 public partial class MainForm
 {
     // Incidents (DORA) page
@@ -22,7 +22,7 @@ public partial class MainForm
     private Button _repCreate, _repCsv, _repAi;
     private Label _repState;
 
-    // pages by key (MainForm.6.cs)
+    // pages by key (MainForm.ListHooks.cs)
     private readonly Dictionary<string, Control> _tab = new Dictionary<string, Control>();
 
     Incident SelectedIncident()

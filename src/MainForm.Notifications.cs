@@ -360,7 +360,7 @@ namespace WinFwView
             return row;
         }
         private static string Str(object o) { return o == null ? "" : o.ToString(); }
-        // The firewall changes the history holds since fromUtc, newest first (read as MainForm.5.cs reads the day's)
+        // The firewall changes the history holds since fromUtc, newest first (read as MainForm.Overview.cs reads the day's)
         private static List<FwRow> FwRowsSince(DateTime fromUtc)
         {
             List<FwRow> rows = new List<FwRow>();
